@@ -1,0 +1,22 @@
+using ApplicationCore.Entities;
+using ApplicationCore.Enums;
+using System.Collections.Generic;
+
+namespace ApplicationCore.Requests
+{
+    /// <summary>
+    /// Creates a workflow in organisation OrgId; the steps list is not created here, so it stays
+    /// null unless the caller sets it.
+    /// </summary>
+    public class AuthenticationWorkflowCreateRequest : RequestBase
+    {
+        public AuthenticationWorkflowCreateRequest(ServiceType serviceType, string nameOfUserMakingRequest, string userIdMakingRequest)
+            : base(serviceType, nameOfUserMakingRequest, userIdMakingRequest)
+        {
+        }
+        public int OrgId { get; set; }
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public List<AuthenticationWorkflowStepBase> AuthenticationWorkflowSteps { get; set; }
+    }
+}

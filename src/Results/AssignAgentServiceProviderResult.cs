@@ -1,0 +1,9 @@
+namespace ApplicationCore.Results;
+/// <summary>
+/// Success flag with an optional message explaining a failure.
+/// </summary>
+public class AssignAgentServiceProviderResult
+{
+    public bool Success { get; set; }
+    public string? ErrorMessage { get; set; }
+}

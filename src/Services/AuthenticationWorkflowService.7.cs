@@ -1,0 +1,7 @@
+using ApplicationCore.Interfaces;
+
+namespace ApplicationCore.Services;
+
+public partial class AuthenticationWorkflowService : IAuthenticationWorkflowService
+{
+}
