@@ -63,10 +63,10 @@ public class AzureAdIdentitySource : IdentitySource
             // values store neither.
             switch (accessUserCredentialStorageMethod)
             {
-                case AccessUserCredentialStorageMethod.WindowsCertificateStore:
+                case Enums.AccessUserCredentialStorageMethod.WindowsCertificateStore:
                     AccessUserCredentialCertificateThumbprint = accessUserCredentialCertificateThumbprint;
                     break;
-                case AccessUserCredentialStorageMethod.SafeIdTokenService:
+                case Enums.AccessUserCredentialStorageMethod.SafeIdTokenService:
                     UserName = userName;
                     Password = password;
                     break;

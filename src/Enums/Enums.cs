@@ -101,7 +101,26 @@ namespace ApplicationCore.Enums
     {
         AuthenticatorPin=1,
         AuthenticatorPinChange=2,
-        Activation =3
+        Activation =3,
+        DeviceFingerprintResult = 4,
+        EntraGetPhoneCallInfo = 5,
+        EntraPushAuthenticationResult = 6,
+        EntraPushAuthenticationSent = 7,
+        EntraVerifyOneWaySmsResult = 8,
+        EntraVerifyPhoneAppOtpResult = 9,
+        EntraVerifyVoiceOtpResult = 10,
+        GridCardPositionResponse = 11,
+        GridCardResult = 12,
+        GridCardTokenPositionChallengeInstructions = 13,
+        GridCardTokenSelfActivationInstructions = 14,
+        GridCardTokenVectorType = 15,
+        PinLength = 16,
+        PushAuthenticationResult = 17,
+        RfidResult = 18,
+        SelectAuthenticationMethod = 19,
+        TokenActivationResult = 20,
+        TwoWayCallResult = 21,
+        WriteUpdatedServerPin = 22
     }
     public enum EntraCloudType
     {
@@ -142,6 +161,14 @@ namespace ApplicationCore.Enums
         AdminConsole=2,
         Oidc=3,
         NpsExtensionClient=4,
+        EntraMicrosoftAuthenticator = 5,
+        EntraOneWaySms = 6,
+        EntraSoftwareOTP = 7,
+        EntraVoice = 8,
+        GridCard = 9,
+        LocalDeviceFingerprint = 10,
+        LocalRfid = 11,
+        TwoWayCall = 12
     }
     public enum ServiceProviderAttributeMappingType
     {
@@ -196,7 +223,8 @@ namespace ApplicationCore.Enums
         [Display(Name = "Access Granted - MFA Required")]
         MfaRequired = 1,
         [Display(Name = "Access Granted - MFA NOT Required")]
-        MfaNotRequired = 2
+        MfaNotRequired = 2,
+        Error = 3
     }
 
     /// <summary>
@@ -215,7 +243,44 @@ namespace ApplicationCore.Enums
         ActivityLogRetention = 25,
 
         [Display(Name = "User MFA License")]
-        MfaUserLicense = 26
+        MfaUserLicense = 26,
+        AdminConsole = 27,
+        AdminConsoleApiRequest = 28,
+        AdminConsoleAuthenticator = 29,
+        AdminConsoleBulkTokenActions = 30,
+        AdminConsoleFullFeature = 31,
+        AdminConsoleOathAssignmentToken = 32,
+        AdminConsoleService = 33,
+        AdminConsoleTokenAssignment = 34,
+        AdminConsoleUserMgmt = 35,
+        ArcherAsn_Per_Token = 36,
+        ArcherAsn_Per_User = 37,
+        AzureAdDiamondToken = 38,
+        AzureAdPocketToken = 39,
+        BulkTokenActions = 40,
+        EndUserServiceOathAssignmentToken = 41,
+        EntraToken = 42,
+        MyTokenPortalOathAzureAdSync = 43,
+        MyTokenPortalU2FAzureAdSync = 44,
+        ProtectedIdentity = 45,
+        RevokeAndAssignUser = 46,
+        RpapService = 47,
+        SALESFORCE_TOKEN = 48,
+        SSPR_SALESFORCE_TOKEN = 49,
+        SafeIdAdminConsole = 50,
+        SafeIdServices = 51,
+        SafeNet_Identity_Assurance = 52,
+        SafeNet_Identity_AssuranceAdmin = 53,
+        SalesforceAdminUnassignSingle = 54,
+        SalesforceSelfUnassignSingle = 55,
+        SelfService = 56,
+        Simple = 57,
+        SoftwareOathToken = 58,
+        TokenAssignment = 59,
+        TokenManagementApiRequest = 60,
+        TokenServiceAdministrationConsole = 61,
+        UnprotectedOU = 62,
+        UserPortalUserMgmt = 63
     }
     public enum IdentitySourceGroupType
     {
@@ -240,7 +305,20 @@ namespace ApplicationCore.Enums
     public enum WorkflowStepResponseType
     {
         Plaintext = 1,
-        Mschapv2 = 2
+        Mschapv2 = 2,
+        EntraOneWayCall = 3,
+        EntraPushAuthentication = 4,
+        EntraVerifyOneWaySMS = 5,
+        EntraVerifyPhoneAppOTP = 6,
+        EntraVerifySoftwareOTP = 7,
+        LocalDeviceFingerprintMSCHAPv2 = 8,
+        LocalDeviceFingerprintOTP = 9,
+        LocalGridCardOTP = 10,
+        LocalGridCardPosition = 11,
+        LocalRfidPlaintext = 12,
+        NewPin = 13,
+        PinLength = 14,
+        PinlessActivationAcknowledgement = 15
     }
     public enum EamNextAction
     {
@@ -365,7 +443,7 @@ namespace ApplicationCore.Enums
         [Display(Name = "Key Vault")]
         KeyVaultUsernameAndPassword = 1,
         [Display(Name = "SafeID Token Service Certificate Store")]
-        WindowsCertificateStore = 2,    
+        WindowsCertificateStore = 2
     }
 
     public enum ContactRole

@@ -1,5 +1,4 @@
 using System.Linq.Expressions;
-using ApplicationCore.DomainModels;
 using ApplicationCore.Entities;
 using ApplicationCore.Enums;
 using Org.BouncyCastle.Tsp;

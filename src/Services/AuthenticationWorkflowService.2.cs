@@ -1,10 +1,8 @@
 using ApplicationCore.Constants;
 using ApplicationCore.Entities;
-using ApplicationCore.Entities.QueryExtensions;
 using ApplicationCore.Enums;
 using ApplicationCore.Helpers;
 using ApplicationCore.Interfaces;
-using ApplicationCore.Migrations;
 using ApplicationCore.Results;
 using ApplicationCore.Specifications;
 using Ardalis.Specification;

@@ -1,7 +1,6 @@
 using ApplicationCore.Entities;
 using ApplicationCore.Enums;
 using ApplicationCore.Interfaces;
-using ApplicationCore.Repositories;
 using ApplicationCore.Specifications;
 using System.Drawing.Imaging;
 using System.Text.Json;

@@ -1,10 +1,8 @@
-using ApplicationCore.Authentication;
-using ApplicationCore.Authentication.Otp;
-using ApplicationCore.DTOs;
 using ApplicationCore.Entities;
 using ApplicationCore.Enums;
 using ApplicationCore.Helpers;
 using ApplicationCore.Interfaces;
+using ApplicationCore.Requests;
 using ApplicationCore.Results;
 using ApplicationCore.Specifications;
 using Microsoft.Extensions.Caching.Memory;

@@ -132,8 +132,8 @@ public class AzureAdNotificationProcessingService : IAzureAdNotificationProcessi
                         tenantGroupMemberChanges.Add(new IdentitySourceGroupMemberChange
                         {
                             ChangeType = deltaGroupMember.Removed != null && deltaGroupMember.Removed == "deleted" 
-                                                                ? IdentitySourceGroupMembershipChangeType.Removal
-                                                                : IdentitySourceGroupMembershipChangeType.Addition,
+                                                                ? IdentitySourceGroupMembershipChangeType.Removed
+                                                                : IdentitySourceGroupMembershipChangeType.Added,
                             GroupId = groupMembershipUpdateSubscription.GroupId,
                             UserIdentifier = deltaGroupMember.Id
                         });

@@ -1,3 +1,4 @@
+using DeviceId;
 using ApplicationCore.Authorization;
 using ApplicationCore.Entities;
 using ApplicationCore.Entities.Email;
@@ -1388,6 +1389,14 @@ namespace ApplicationCore.Services
                      .Where(x => x % 2 == 0)
                      .Select(x => Convert.ToByte(hex.Substring(x, 2), 16))
                      .ToArray();
+        }
+
+        /// <summary>
+        /// This machine's id, from its machine name, OS version and user name.
+        /// </summary>
+        public string GetMachineId()
+        {
+            return new DeviceIdBuilder().AddMachineName().AddOsVersion().AddUserName().ToString();
         }
     }
 }

@@ -10,9 +10,7 @@ using Ardalis.Specification;
 using System.Security.Cryptography;
 using System.Security;
 using ApplicationCore.Entities.Email;
-using ApplicationCore.Entities.Request;
 using ApplicationCore.Enums;
-using ApplicationCore.External.Agent;
 
 namespace ApplicationCore.Services
 {

@@ -3,7 +3,6 @@ using ApplicationCore.Enums;
 using ApplicationCore.EventArguments;
 using ApplicationCore.Interfaces;
 using ApplicationCore.Requests;
-using ApplicationCore.Responses;
 using ApplicationCore.Results;
 using ApplicationCore.Specifications;
 using Microsoft.Extensions.Logging;

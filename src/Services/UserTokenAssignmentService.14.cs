@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using ApplicationCore.Authorization;
 using ApplicationCore.Entities;
 using ApplicationCore.Entities.Email;
-using ApplicationCore.Entities.JsonWebToken;
 using ApplicationCore.EventArguments;
 using ApplicationCore.Interfaces;
 using ApplicationCore.Requests;

@@ -1,7 +1,6 @@
 using ApplicationCore.Authorization;
 using ApplicationCore.Entities;
 using ApplicationCore.Entities.Email;
-using ApplicationCore.Entities.MicrosoftGraph;
 using ApplicationCore.EventArguments;
 using ApplicationCore.Exceptions;
 using ApplicationCore.Interfaces;

@@ -4,7 +4,6 @@ using ApplicationCore.EventArguments;
 using ApplicationCore.Helpers;
 using ApplicationCore.Interfaces;
 using ApplicationCore.Requests;
-using ApplicationCore.Responses.AzureAD.GetUsersResponse;
 using ApplicationCore.Results;
 using ApplicationCore.Specifications;
 using Microsoft.Extensions.Logging;

@@ -8,14 +8,10 @@ using ApplicationCore.Constants;
 using ApplicationCore.Authorization;
 using ApplicationCore.Exceptions;
 using ApplicationCore.Extensions;
-using ApplicationCore.Providers.ServiceNowClient;
-using ApplicationCore.Providers.ServiceNowClient.ClientRequestObjects;
 using ApplicationCore.Enums;
 using ApplicationCore.Requests;
 using ApplicationCore.Results;
 using ApplicationCore.Helpers;
-using ApplicationCore.Services.AzureKeyVaultUserSecretClient;
-using ApplicationCore.Blazor.Interfaces;
 
 namespace ApplicationCore.Services
 {

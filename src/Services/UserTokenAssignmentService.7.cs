@@ -8,57 +8,14 @@ using ApplicationCore.Interfaces;
 using ApplicationCore.Requests;
 using ApplicationCore.Results;
 using ApplicationCore.Specifications;
-using ApplicationCore.Utilities;
 using Ardalis.Specification;
 using Microsoft.Extensions.Logging;
 using OtpNet;
 using QRCoder;
 using System.Security.Cryptography;
 
-public partial class UserTokenAssignmentService(
-    IAsyncRepository<ActivityLog> asyncActivityLogRepository,
-    IAsyncRepository<IdentitySource> asyncIdentitySourceRepository,
-    IAsyncRepository<Organisation> asyncOrganisationRepository,
-    IAsyncRepository<OathOtpConfiguration> asyncOathOtpConfigurationRepository,
-    IAsyncRepository<OathOtpToken> asyncOathOtpTokenRepository,
-    IAsyncRepository<OathOtpTokenAssignment> asyncOathOtpTokenAssignmentRepository,
-    IAsyncRepository<OathOtpTokenProduct> asyncOathOtpTokenProductRepository,
-    IAsyncRepository<OtpTokenPolicy> asyncOtpTokenPolicyRepository,
-    IAsyncRepository<Token> asyncTokenRepository,
-    IAsyncRepository<TokenAssignment> asyncTokenAssignmentRepository,
-    IAsyncRepository<TokenCondition> asyncTokenConditionRepository,
-    IAsyncRepository<TokenProduct> asyncTokenProductRepository,
-    IEmailSender emailSender,
-    IActivityLogService activityLogService,
-    ILicenseService licenseService,
-    IOktaService oktaService,
-    ISafeIdService safeIdService,
-    OathTokenRepository oathTokenRepository,
-    EmailConfiguration emailConfiguration,
-    ILogger<UserTokenAssignmentService> logger) : IUserTokenAssignmentService
+public partial class UserTokenAssignmentService
 {
-    IAsyncRepository<ActivityLog> _asyncActivityRepository = asyncActivityLogRepository;
-    IAsyncRepository<IdentitySource> _asyncIdentitySourceRepository = asyncIdentitySourceRepository;
-    IAsyncRepository<Organisation> _asyncOrganisationRepository = asyncOrganisationRepository;
-    IAsyncRepository<OathOtpConfiguration> _asyncOathOtpConfigurationRepository = asyncOathOtpConfigurationRepository;
-    IAsyncRepository<OathOtpToken> _asyncOathOtpTokenRepository = asyncOathOtpTokenRepository;
-    IAsyncRepository<OathOtpTokenAssignment> _asyncOathOtpTokenAssignmentRepository = asyncOathOtpTokenAssignmentRepository;
-    IAsyncRepository<OathOtpTokenProduct> _asyncOathOtpTokenProductRepository = asyncOathOtpTokenProductRepository;
-    IAsyncRepository<OtpTokenPolicy> _asyncOtpTokenPolicyRepository = asyncOtpTokenPolicyRepository;
-    IAsyncRepository<Token> _asyncTokenRepository = asyncTokenRepository;
-    IAsyncRepository<TokenCondition> _asyncTokenConditionRepository = asyncTokenConditionRepository;
-    IAsyncRepository<TokenProduct> _asyncTokenProductRepository = asyncTokenProductRepository;
-    IEmailSender _emailSender = emailSender;
-    IActivityLogService _activityLogService = activityLogService;
-    ILicenseService _licenseService = licenseService;
-    IAsyncRepository<TokenAssignment> _asyncTokenAssignmentRepository = asyncTokenAssignmentRepository;
-    IOktaService _oktaService = oktaService;
-    ISafeIdService _safeIdService = safeIdService;
-    OathTokenRepository _oathTokenRepository = oathTokenRepository;
-    readonly ILogger<UserTokenAssignmentService> _logger = logger;
-    EmailConfiguration _emailConfiguration = emailConfiguration;
-    
-
     public async Task BulkOktaTokenAssignment(OktaBulkTokenAssignmentRequest oktaBulkTokenAssignmentRequest)
     {
         OnTaskProgress(this, new ProgressEventArgs { Finished = false, Message = "Bulk Assignment started" });

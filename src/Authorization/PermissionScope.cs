@@ -1,0 +1,5 @@
+namespace ApplicationCore.Authorization;
+
+public class PermissionScope
+{
+}

@@ -1,0 +1,5 @@
+namespace ApplicationCore.Entities.AzureAuthenticationMethods;
+
+public class AzureWindowsHelloForBusinessAuthenticationMethod
+{
+}

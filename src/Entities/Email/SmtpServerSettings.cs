@@ -1,0 +1,5 @@
+namespace ApplicationCore.Entities.Email;
+
+public class SmtpServerSettings
+{
+}

@@ -1,0 +1,5 @@
+namespace ApplicationCore.Entities.Fido;
+
+public class FidoUser
+{
+}

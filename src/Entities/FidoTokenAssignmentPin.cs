@@ -1,0 +1,5 @@
+namespace ApplicationCore.Entities;
+
+public class FidoTokenAssignmentPin
+{
+}

@@ -1,0 +1,5 @@
+namespace ApplicationCore.EventArguments;
+
+public class ProgressEventArgs
+{
+}

@@ -1,0 +1,5 @@
+namespace ApplicationCore.Requests;
+
+public class TokenAssignmentSafeIdAppTokenRemovalRequest
+{
+}
