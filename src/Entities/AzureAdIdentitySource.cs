@@ -97,6 +97,12 @@ public class AzureAdIdentitySource : IdentitySource
 
     public string GroupObjectId { get; set; }
 
+    /// <summary>
+    /// When set, only the members of group GroupObjectId belong to this directory, so several
+    /// directories can share one tenant.
+    /// </summary>
+    public bool EnableGroupFiltering { get; set; }
+
     public bool UsingMultitenantRegistration { get; set; }
 
     public DateTime? LastOathSync { get; set; }

@@ -13,6 +13,10 @@ public class ConditionalAccessPolicy : Policy
     {
     }
 
+    protected ConditionalAccessPolicy()
+    {
+    }
+
     public bool AllApplications { get; set; } = false;
 
     public bool AllUsers { get; set; } = false;

@@ -1,5 +1,9 @@
 namespace ApplicationCore.Entities;
 
-public class OpendIdIdentityProvider
+/// <summary>
+/// An OpenID Connect identity provider; the configuration endpoint holds the tenant id for Entra.
+/// </summary>
+public class OpendIdIdentityProvider : IdentityProvider
 {
+    public string OpenIdConfigurationEndpoint { get; set; }
 }

@@ -101,26 +101,7 @@ namespace ApplicationCore.Enums
     {
         AuthenticatorPin=1,
         AuthenticatorPinChange=2,
-        Activation =3,
-        DeviceFingerprintResult = 4,
-        EntraGetPhoneCallInfo = 5,
-        EntraPushAuthenticationResult = 6,
-        EntraPushAuthenticationSent = 7,
-        EntraVerifyOneWaySmsResult = 8,
-        EntraVerifyPhoneAppOtpResult = 9,
-        EntraVerifyVoiceOtpResult = 10,
-        GridCardPositionResponse = 11,
-        GridCardResult = 12,
-        GridCardTokenPositionChallengeInstructions = 13,
-        GridCardTokenSelfActivationInstructions = 14,
-        GridCardTokenVectorType = 15,
-        PinLength = 16,
-        PushAuthenticationResult = 17,
-        RfidResult = 18,
-        SelectAuthenticationMethod = 19,
-        TokenActivationResult = 20,
-        TwoWayCallResult = 21,
-        WriteUpdatedServerPin = 22
+        Activation =3
     }
     public enum EntraCloudType
     {
@@ -161,14 +142,6 @@ namespace ApplicationCore.Enums
         AdminConsole=2,
         Oidc=3,
         NpsExtensionClient=4,
-        EntraMicrosoftAuthenticator = 5,
-        EntraOneWaySms = 6,
-        EntraSoftwareOTP = 7,
-        EntraVoice = 8,
-        GridCard = 9,
-        LocalDeviceFingerprint = 10,
-        LocalRfid = 11,
-        TwoWayCall = 12
     }
     public enum ServiceProviderAttributeMappingType
     {
@@ -305,20 +278,7 @@ namespace ApplicationCore.Enums
     public enum WorkflowStepResponseType
     {
         Plaintext = 1,
-        Mschapv2 = 2,
-        EntraOneWayCall = 3,
-        EntraPushAuthentication = 4,
-        EntraVerifyOneWaySMS = 5,
-        EntraVerifyPhoneAppOTP = 6,
-        EntraVerifySoftwareOTP = 7,
-        LocalDeviceFingerprintMSCHAPv2 = 8,
-        LocalDeviceFingerprintOTP = 9,
-        LocalGridCardOTP = 10,
-        LocalGridCardPosition = 11,
-        LocalRfidPlaintext = 12,
-        NewPin = 13,
-        PinLength = 14,
-        PinlessActivationAcknowledgement = 15
+        Mschapv2 = 2
     }
     public enum EamNextAction
     {
@@ -443,7 +403,7 @@ namespace ApplicationCore.Enums
         [Display(Name = "Key Vault")]
         KeyVaultUsernameAndPassword = 1,
         [Display(Name = "SafeID Token Service Certificate Store")]
-        WindowsCertificateStore = 2
+        WindowsCertificateStore = 2,    
     }
 
     public enum ContactRole

@@ -10,7 +10,7 @@ namespace ApplicationCore.Requests
     public class AzureAdSwitchToMultitenantRequest : RequestBase
     {
         public AzureAdSwitchToMultitenantRequest(ServiceType serviceType)
-            : base(serviceType)
+            : base(serviceType, null, null)
         {
         }
 

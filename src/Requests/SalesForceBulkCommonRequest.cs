@@ -24,12 +24,12 @@ public class SalesForceBulkVersionTokenAssingmentRequest : SalesForceBulkRequest
 
         // Only TOTP is accepted; other algorithms throw ArgumentException before the token is
         // stored.
-        if (oathOtpToken.TokenProduct.Algorithm !=  "TOTP")
+        if (((OathOtpTokenProduct)oathOtpToken.TokenProduct).Algorithm !=  "TOTP")
         {
             throw new ArgumentException("Sales Force only works with TOTP tokens");
         }
         // The token step must be exactly 30 seconds; any other interval throws.
-        if (oathOtpToken.TokenProduct.TimeInterval != 30)
+        if (((OathOtpTokenProduct)oathOtpToken.TokenProduct).TimeInterval != 30)
         {
             throw new ArgumentException("Sales Force only works with TOTP OATH Tokens with a 30 second time interval");
         }

@@ -1,5 +1,17 @@
-namespace ApplicationCore.Requests;
+using ApplicationCore.Enums;
 
-public class TokenAssignmentSafeIdAppTokenRemovalRequest
+namespace ApplicationCore.Requests
 {
+    /// <summary>
+    /// Removes the token of assignment TokenAssingmentId from the SafeID app.
+    /// </summary>
+    public class TokenAssignmentSafeIdAppTokenRemovalRequest : RequestBase
+    {
+        public TokenAssignmentSafeIdAppTokenRemovalRequest(ServiceType serviceType, string nameOfUserMakingRequest, string userIdMakingRequest, int? azureKeyVaultId = null)
+            : base(serviceType, nameOfUserMakingRequest, userIdMakingRequest, azureKeyVaultId)
+        {
+        }
+
+        public int TokenAssingmentId { get; set; }
+    }
 }

@@ -1,5 +1,16 @@
-namespace ApplicationCore.Requests;
+using ApplicationCore.Enums;
 
-public class TokenCreateNoteRequest
+namespace ApplicationCore.Requests
 {
+    public class TokenCreateNoteRequest : RequestBase
+    {
+        public TokenCreateNoteRequest(ServiceType serviceType, string nameOfUserMakingRequest, string userIdMakingRequest)
+            : base(serviceType, nameOfUserMakingRequest, userIdMakingRequest)
+        {
+        }
+
+        public int TokenId { get; set; }
+
+        public string Comment { get; set; }
+    }
 }

@@ -1,5 +1,16 @@
-namespace ApplicationCore.Requests;
+using ApplicationCore.Enums;
 
-public class TokenDeletionRequest
+namespace ApplicationCore.Requests
 {
+    public class TokenDeletionRequest : RequestBase
+    {
+        public TokenDeletionRequest(ServiceType serviceType, string nameOfUserMakingRequest, string userIdMakingRequest, int? azureKeyVaultId = null)
+            : base(serviceType, nameOfUserMakingRequest, userIdMakingRequest, azureKeyVaultId)
+        {
+        }
+
+        public int OrgId { get; set; }
+
+        public int TokenId { get; set; }
+    }
 }

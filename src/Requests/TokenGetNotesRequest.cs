@@ -1,5 +1,14 @@
-namespace ApplicationCore.Requests;
+using ApplicationCore.Enums;
 
-public class TokenGetNotesRequest
+namespace ApplicationCore.Requests
 {
+    public class TokenGetNotesRequest : RequestBase
+    {
+        public TokenGetNotesRequest(ServiceType serviceType, string nameOfUserMakingRequest, string userIdMakingRequest)
+            : base(serviceType, nameOfUserMakingRequest, userIdMakingRequest)
+        {
+        }
+
+        public int TokenId { get; set; }
+    }
 }

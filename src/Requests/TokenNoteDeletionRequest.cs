@@ -1,5 +1,14 @@
-namespace ApplicationCore.Requests;
+using ApplicationCore.Enums;
 
-public class TokenNoteDeletionRequest
+namespace ApplicationCore.Requests
 {
+    public class TokenNoteDeletionRequest : RequestBase
+    {
+        public TokenNoteDeletionRequest(ServiceType serviceType, string nameOfUserMakingRequest, string userIdMakingRequest)
+            : base(serviceType, nameOfUserMakingRequest, userIdMakingRequest)
+        {
+        }
+
+        public int TokenNoteId { get; set; }
+    }
 }

@@ -1,5 +1,14 @@
-namespace ApplicationCore.Requests;
+using ApplicationCore.Enums;
 
-public class TokenStoreDeletionRequest
+namespace ApplicationCore.Requests
 {
+    public class TokenStoreDeletionRequest : RequestBase
+    {
+        public TokenStoreDeletionRequest(ServiceType serviceType, string nameOfUserMakingRequest, string userIdMakingRequest)
+            : base(serviceType, nameOfUserMakingRequest, userIdMakingRequest)
+        {
+        }
+
+        public int TokenStoreId { get; set; }
+    }
 }

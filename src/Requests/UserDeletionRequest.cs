@@ -1,5 +1,16 @@
+using ApplicationCore.Enums;
+
 namespace ApplicationCore.Requests;
 
-public class UserDeletionRequest
+/// <summary>
+/// Deletes the local user UserId.
+/// </summary>
+public class UserDeletionRequest : RequestBase
 {
+    public UserDeletionRequest(ServiceType serviceType, string nameOfUserMakingRequest, string userIdMakingRequest)
+        : base(serviceType, nameOfUserMakingRequest, userIdMakingRequest)
+    {
+    }
+
+    public int UserId { get; set; }
 }

@@ -1,5 +1,13 @@
-namespace ApplicationCore.Requests;
+using ApplicationCore.Enums;
 
-public class UserMfaLicenseUnassignRequest
+namespace ApplicationCore.Requests
 {
+    public class UserMfaLicenseUnassignRequest : RequestBase
+    {
+        public UserMfaLicenseUnassignRequest(ServiceType serviceType, string nameOfUserMakingRequest, string userIdMakingRequest)
+            : base(serviceType, nameOfUserMakingRequest, userIdMakingRequest)
+        {
+        }
+        public int UserMfaLicenseAssignmentId { get; set; }
+    }
 }

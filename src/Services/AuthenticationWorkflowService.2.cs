@@ -315,9 +315,9 @@ namespace ApplicationCore.Services
                 case "EPUSHNM":
 
                     // temp solution to get the org id from the identity source
-                    AzureAdIdentitySource identitySource = await _asyncAzureAdIdentitySourceRepository.GetByIdAsync(4138);
+                    AzureAdIdentitySource identitySource = await _asyncAzureAdIdentitySourceRepository.GetByIdAsync(sessionData.AuthenticationUser.IdentitySourceId);
 
-                    EntraStartPushAuthenticationResult pushResult = await _azureAuthenticationService.SendPushAndGetNumberToMatch(identitySource, "user@tenant.example");
+                    EntraStartPushAuthenticationResult pushResult = await _azureAuthenticationService.SendPushAndGetNumberToMatch(identitySource, sessionData.AuthenticationUser.Upn);
 
                     if (pushResult.PushRequestSent)
                     {
@@ -334,9 +334,9 @@ namespace ApplicationCore.Services
                 case "ESMS":
 
                     // temp solution to get the org id from the identity source
-                    AzureAdIdentitySource smsIdentitySource = await _asyncAzureAdIdentitySourceRepository.GetByIdAsync(4138);
+                    AzureAdIdentitySource smsIdentitySource = await _asyncAzureAdIdentitySourceRepository.GetByIdAsync(sessionData.AuthenticationUser.IdentitySourceId);
 
-                    EntraSendOneWaySmsResult smsResult = await _azureAuthenticationService.SendOneWaySMS(smsIdentitySource, "user@tenant.example");
+                    EntraSendOneWaySmsResult smsResult = await _azureAuthenticationService.SendOneWaySMS(smsIdentitySource, sessionData.AuthenticationUser.Upn);
 
                     if (smsResult.SmsSent)
                     {
@@ -353,9 +353,9 @@ namespace ApplicationCore.Services
                 case "EVOICEOTP":
 
                     // temp solution to get the org id from the identity source
-                    AzureAdIdentitySource voiceIdentitySource = await _asyncAzureAdIdentitySourceRepository.GetByIdAsync(4138);
+                    AzureAdIdentitySource voiceIdentitySource = await _asyncAzureAdIdentitySourceRepository.GetByIdAsync(sessionData.AuthenticationUser.IdentitySourceId);
 
-                    EntraSendOtpViaVoiceResult voiceResult = await _azureAuthenticationService.SendOtpViaVoice(voiceIdentitySource, "user@tenant.example", EntraPhoneType.Mobile);
+                    EntraSendOtpViaVoiceResult voiceResult = await _azureAuthenticationService.SendOtpViaVoice(voiceIdentitySource, sessionData.AuthenticationUser.Upn, EntraPhoneType.Mobile);
 
                     if (voiceResult.OtpSent)
                     {
@@ -454,7 +454,7 @@ namespace ApplicationCore.Services
                 {
                     case WorkflowStepResponseType.Plaintext:
 
-                        var (otpVerified, _) = await _oathTokenOtpVerificationService.VerifyOtp(token, token.TokenProduct, (string)response);
+                        var (otpVerified, _) = await _oathTokenOtpVerificationService.VerifyOtp(token, (OathOtpTokenProduct)token.TokenProduct, (string)response);
 
                         if (otpVerified)
                         {
@@ -465,7 +465,7 @@ namespace ApplicationCore.Services
 
                     case WorkflowStepResponseType.Mschapv2:
 
-                        if (await _oathTokenOtpVerificationService.VerifyOtp(token, token.TokenProduct, (Mschapv2WorkflowStepResponse)response, username))
+                        if (await _oathTokenOtpVerificationService.VerifyOtp(token, (OathOtpTokenProduct)token.TokenProduct, (Mschapv2WorkflowStepResponse)response, username))
                         {
                             oathOtpTokenForVerification = token;
                         }

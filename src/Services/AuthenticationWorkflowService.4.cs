@@ -9,7 +9,7 @@ namespace ApplicationCore.Services;
 
 public partial class AuthenticationWorkflowService : IAuthenticationWorkflowService
 {
-    public async Task<List<AuthenticationMethodOption>> GetAuthenticationOptions(SessionData sessionData)
+    public async Task<List<AuthenticationMethodOption>> GetAuthenticationMethodOptions(SessionData sessionData)
     {
         // The caller receives one entry per recognised code, except DOTP, in the step's configured
         // order.
@@ -302,7 +302,7 @@ public partial class AuthenticationWorkflowService : IAuthenticationWorkflowServ
                         var gridCardFlag = false;
                         do
                         {
-                            var challengePoint = new Tuple<byte, byte>((byte)RandomNumberGenerator.GetInt32(0, gridX - 1), (byte)RandomNumberGenerator.GetInt32(0, gridY - 1));
+                            var challengePoint = new Tuple<byte, byte>((byte)RandomNumberGenerator.GetInt32(0, gridX), (byte)RandomNumberGenerator.GetInt32(0, gridY));
 
                             if (!challengePointsForChallenge.Any(x => x.Item1 == challengePoint.Item1 && x.Item2 == challengePoint.Item2))
                             {
@@ -320,7 +320,7 @@ public partial class AuthenticationWorkflowService : IAuthenticationWorkflowServ
 
                     do
                     {
-                        var challengePoint = new Tuple<byte, byte>((byte)RandomNumberGenerator.GetInt32(0, gridX - 1), (byte)RandomNumberGenerator.GetInt32(0, gridY - 1));
+                        var challengePoint = new Tuple<byte, byte>((byte)RandomNumberGenerator.GetInt32(0, gridX), (byte)RandomNumberGenerator.GetInt32(0, gridY));
 
                         if (!challengePointsForChallenge.Any(x => x.Item1 == challengePoint.Item1 && x.Item2 == challengePoint.Item2))
                         {

@@ -1,5 +1,6 @@
 using ApplicationCore.Entities;
 using ApplicationCore.Enums;
+using ApplicationCore.Exceptions;
 using ApplicationCore.Helpers;
 using ApplicationCore.Interfaces;
 using ApplicationCore.Requests;
@@ -137,12 +138,12 @@ public partial class AuthenticationWorkflowService: IAuthenticationWorkflowServi
 
                     break;
                 case "DFP":
-                    var dfpResult = await ProcessDeviceFingerprintOtp(sessionData.Username, sessionData.AuthenticationUser, processWorkflowStepResponseRequest.ResponseType, processWorkflowStepResponseRequest.Response);
+                    var dfpResult = await ReceiveAndVerifyDeviceFingerprintResponse(sessionData.AuthenticationUser, processWorkflowStepResponseRequest.ResponseType, processWorkflowStepResponseRequest.Response);
                     stepSuccess = dfpResult.Item1;
                     sessionData.CurrentStepAssignmentId = dfpResult.Item2;
                     break;
                 case "RFID":
-                    var rfidResult = await ProcessRfid(sessionData.Username, sessionData.AuthenticationUser, processWorkflowStepResponseRequest.ResponseType, processWorkflowStepResponseRequest.Response);
+                    var rfidResult = await ReceiveAndVerifyRfidResponse(sessionData.AuthenticationUser, processWorkflowStepResponseRequest.ResponseType, processWorkflowStepResponseRequest.Response);
                     stepSuccess = rfidResult.Item1;
                     sessionData.CurrentStepAssignmentId = rfidResult.Item2;
                     break;

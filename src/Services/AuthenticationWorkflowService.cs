@@ -1,5 +1,6 @@
 using ApplicationCore.Authorization;
 using ApplicationCore.Entities;
+using ApplicationCore.Exceptions;
 using ApplicationCore.Enums;
 using ApplicationCore.Interfaces;
 using ApplicationCore.Models.Serialization.Notifications;
@@ -143,7 +144,7 @@ public partial class AuthenticationWorkflowService : IAuthenticationWorkflowServ
                     conditionalAccessResult.AuthenticationWorkflow.AuthenticationWorkflowSteps.First(x =>
                         x.StepOrder == 1);
                 int stepIndex = 0;
-                var sessionData = CreateSessionData(conditionalAccessResult.ConditionalAccessPolicyName!,
+                SessionData sessionData = CreateSessionData(conditionalAccessResult.ConditionalAccessPolicyName!,
                     conditionalAccessResult.WorkflowName!, request.ServiceType,
                     request.ApplicationId, request.ApplicationName, request.Username, user,
                     conditionalAccessResult.AuthenticationWorkflow.AuthenticationWorkflowSteps, (byte)(stepIndex + 1),
@@ -324,7 +325,7 @@ public partial class AuthenticationWorkflowService : IAuthenticationWorkflowServ
     public async Task CreateAuthenticationWorkflow(AuthenticationWorkflowCreateRequest request)
     {
         if (!PermissionsHelper.CanUserCreateTopLevelResourceOrInstallLicense(
-                request.PermissionsClaimValue, request.OrgId, "UP"))
+                request.PermissionsClaimValue, request.OrgId, "AWF"))
         {
             throw new AuthorizationException("You are not authorized to create Authentication Workflows!");
         }

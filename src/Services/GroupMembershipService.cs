@@ -2,6 +2,7 @@ using ApplicationCore.Authorization;
 using ApplicationCore.Entities;
 using ApplicationCore.Entities.Email;
 using ApplicationCore.Enums;
+using ApplicationCore.Exceptions;
 using ApplicationCore.EventArguments;
 using ApplicationCore.Interfaces;
 using ApplicationCore.Requests;
@@ -92,7 +93,7 @@ namespace ApplicationCore.Services
             // The licence type depends on the calling console: AdminConsole maps to
             // CustomerAdministrationConsole, and anything else maps to
             // TokenServiceAdministrationConsole.
-            if (!await _licenseService.DoesOrganisationHaveEnoughLicenses(identitySourceCreateGroupMemberSyncRequest.OrgId, identitySourceCreateGroupMemberSyncRequest.ServiceType == ServiceType.AdminConsole ? LicenseType.CustomerAdministrationConsole : LicenseType.TokenServiceAdministrationConsole, includeMes: false, includeReports: false))
+            if (!await _licenseService.DoesOrganisationHaveEnoughLicenses(identitySourceCreateGroupMemberSyncRequest.OrgId, identitySourceCreateGroupMemberSyncRequest.ServiceType == ServiceType.AdminConsole ? LicenseType.CustomerAdministrationConsole : LicenseType.TokenServiceAdministrationConsole, false, false))
             {
                 OnTaskProgress.Invoke(this, new ProgressEventArgs() { Finished = true, Message = $"Your Organisation does not have enough licenses to complete this action" });
                 return;
@@ -206,7 +207,7 @@ namespace ApplicationCore.Services
         /// </summary>
         public async Task SyncGroupSubscriptionMembers(IdentitySourceGroupMemberSyncRequest identitySourceGroupMemberSyncRequest)
         {
-            if (!await _licenseService.DoesOrganisationHaveEnoughLicenses(identitySourceGroupMemberSyncRequest.OrgId, identitySourceGroupMemberSyncRequest.ServiceType == ServiceType.AdminConsole ? LicenseType.CustomerAdministrationConsole : LicenseType.TokenServiceAdministrationConsole, includeMes: false, includeReports: false))
+            if (!await _licenseService.DoesOrganisationHaveEnoughLicenses(identitySourceGroupMemberSyncRequest.OrgId, identitySourceGroupMemberSyncRequest.ServiceType == ServiceType.AdminConsole ? LicenseType.CustomerAdministrationConsole : LicenseType.TokenServiceAdministrationConsole, false, false))
             {
                 OnTaskProgress.Invoke(this, new ProgressEventArgs() { Finished = true, Message = $"Your Organisation does not have enough licenses to complete this action" });
                 return;
@@ -311,7 +312,7 @@ namespace ApplicationCore.Services
             {
                 // Without enough licences, the changes are dropped without any progress message or
                 // error.
-                if (!await _licenseService.DoesOrganisationHaveEnoughLicenses(azureAdIdentitySource.OrgId, LicenseType.CustomerAdministrationConsole, includeMes: false, includeReports: false))
+                if (!await _licenseService.DoesOrganisationHaveEnoughLicenses(azureAdIdentitySource.OrgId, LicenseType.CustomerAdministrationConsole, false, false))
                 {
                     return;
                 }
@@ -443,7 +444,7 @@ namespace ApplicationCore.Services
 
                     //unassign tokens
                     if (!azureAdIdentitySource.UseNewApi)
-                        await _azureADTokenService.BulkUnassignAllUserTokens(azureAdIdentitySource, tokenUnassignmentRequests.Select(x => x.Upn).ToList());
+                        await _azureADTokenService.BulkUnassignAllUserTokens(azureAdIdentitySource, tokenUnassignmentRequests.Select(x => x.Upn).ToList(), "SYSTEM", null);
                     else
                         await _azureAdV2TokenService.BulkUnassignAllUserTokens(azureAdIdentitySource, tokenUnassignmentRequests.Select(x => x.Upn).ToList());
 
@@ -549,7 +550,7 @@ namespace ApplicationCore.Services
                     List<BulkTokenActionResult> bulkAssignmentResults;
                     // Only requests paired with a token are sent for assignment.
                     if (!azureAdIdentitySource.UseNewApi)
-                        bulkAssignmentResults = await _azureADTokenService.AssignTokens(azureAdIdentitySource, tokenAssignmentRequests.Where(x => x.OathOtpToken != null).ToList(), true);
+                        bulkAssignmentResults = await _azureADTokenService.AssignTokens(azureAdIdentitySource, tokenAssignmentRequests.Where(x => x.OathOtpToken != null).ToList(), true, "SYSTEM", null);
                     else
                         bulkAssignmentResults = await _azureAdV2TokenService.AssignTokens(azureAdIdentitySource, tokenAssignmentRequests.Where(x => x.OathOtpToken != null).ToList(), true);
 

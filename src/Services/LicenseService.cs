@@ -907,7 +907,7 @@ namespace ApplicationCore.Services
 
         public async Task CreateLicenseAssignmentPolicy(LicenseAssignmentPolicyCreateRequest request)
         {
-            if (!PermissionsHelper.CanUserCreateTopLevelResourceOrInstallLicense(request.PermissionsClaimValue, request.OrgId, "CR"))
+            if (!PermissionsHelper.CanUserCreateTopLevelResourceOrInstallLicense(request.PermissionsClaimValue, request.OrgId, "POL"))
             {
                 throw new AuthorizationException("You are not authorized to update this policy");
             }

@@ -7,6 +7,7 @@ using ApplicationCore.Authorization;
 using ApplicationCore.Entities;
 using ApplicationCore.Entities.Email;
 using ApplicationCore.Enums;
+using ApplicationCore.Exceptions;
 using ApplicationCore.Helpers;
 using ApplicationCore.Interfaces;
 using ApplicationCore.Requests;

@@ -1,5 +1,6 @@
 using ApplicationCore.Authorization;
 using ApplicationCore.Entities;
+using ApplicationCore.Exceptions;
 using ApplicationCore.Interfaces;
 using ApplicationCore.Requests;
 using ApplicationCore.Specifications;
@@ -77,6 +78,7 @@ namespace ApplicationCore.Services
                         default:
                             throw new NotImplementedException();
                     }
+                    userIdentity.UserId = user.UserId;
                     await _asyncUserIdentityRepository.AddAsync(userIdentity);
                 }
             }
@@ -146,6 +148,7 @@ namespace ApplicationCore.Services
                         default:
                             throw new NotImplementedException();
                     }
+                    userIdentity.UserId = user.UserId;
                     await _asyncUserIdentityRepository.AddAsync(userIdentity);
                 }
             }

@@ -4,6 +4,7 @@ using ApplicationCore.Interfaces;
 using ApplicationCore.Models;
 using ApplicationCore.Requests;
 using ApplicationCore.Entities;
+using ApplicationCore.Exceptions;
 using ApplicationCore.Specifications;
 using ApplicationCore.Models.ResponseModels;
 using Ardalis.Specification;
@@ -311,7 +312,7 @@ namespace ApplicationCore.Services
         private async Task DeleteAllUserRecordsAssociatedWithIdentitySourceIdentifier(int orgId, int identitySourceId, string userIdentifier)
         {
             //Clean Each Token Assignment
-            List<TokenAssignment> assignments = await _asyncTokenAssignmentRepository.ListAsync(new TokenAssignmentWithTokenByIdentitySourceIdAndUserUuidSpecification(identitySourceId, userIdentifier));
+            var assignments = await _asyncTokenAssignmentRepository.ListAsync(new TokenAssignmentWithTokenByIdentitySourceIdAndUserUuidSpecification(identitySourceId, userIdentifier));
             foreach (var assignment in assignments)
             {
                 try

@@ -2,6 +2,7 @@ using ApplicationCore.Authorization;
 using ApplicationCore.Entities;
 using ApplicationCore.Entities.Email;
 using ApplicationCore.EventArguments;
+using ApplicationCore.Exceptions;
 using ApplicationCore.Interfaces;
 using ApplicationCore.Requests;
 using ApplicationCore.Specifications;
@@ -41,7 +42,7 @@ namespace ApplicationCore.Services
             {
                 // Check Licenses
                 var canAssignToken = await _licenseService.DoesOrganisationHaveEnoughLicenses(salesForceTokenAssignmentRequest.OrgId,
-                    salesForceTokenAssignmentRequest.ServiceType == ServiceType.AdminConsole ? LicenseType.SALESFORCE_TOKEN : LicenseType.SSPR_SALESFORCE_TOKEN);
+                    salesForceTokenAssignmentRequest.ServiceType == ServiceType.AdminConsole ? LicenseType.SALESFORCE_TOKEN : LicenseType.SSPR_SALESFORCE_TOKEN, false, false);
                 if (!canAssignToken)
                 {
                     // A licence shortage ends the process before the try-level error handling
@@ -169,7 +170,7 @@ namespace ApplicationCore.Services
                 //check an otp if required
                 if (!string.IsNullOrWhiteSpace(salesForceTokenAssignmentRequest.OtpToVerify))
                 {
-                    var otpVerificationResult = await _oathTokenOtpVerificationService.VerifyOtpAndResyncToken(oathToken, oathToken.TokenProduct, salesForceTokenAssignmentRequest.OtpToVerify);
+                    var otpVerificationResult = await _oathTokenOtpVerificationService.VerifyOtpAndResyncToken(oathToken, (OathOtpTokenProduct)oathToken.TokenProduct, salesForceTokenAssignmentRequest.OtpToVerify);
 
                     //stop process if verification failed
                     if (!otpVerificationResult.Item1)
@@ -266,7 +267,7 @@ namespace ApplicationCore.Services
                             try
                             {
                                 //send the QR code via email
-                                await _safeIdService.SendQrCode(oathToken, oathToken.TokenProduct, organisation,
+                                await _safeIdService.SendQrCode(oathToken, (OathOtpTokenProduct)oathToken.TokenProduct, organisation,
                                     new EmailAddress
                                     {
                                         Address = salesForceTokenAssignmentRequest.Email,
@@ -302,7 +303,7 @@ namespace ApplicationCore.Services
                             try
                             {
                                 //push the token to the safeid app
-                                await _safeIdService.PushTokenToSafeIdAppService(oathToken, oathToken.TokenProduct, organisation,
+                                await _safeIdService.PushTokenToSafeIdAppService(oathToken, (OathOtpTokenProduct)oathToken.TokenProduct, organisation,
                                                           new EmailAddress { Address = salesForceTokenAssignmentRequest.Email, Name = salesForceTokenAssignmentRequest.EmailName }, otpTokenPolicy,
                                                           salesForceUser.Username, salesForceUser.Id, salesForceUser.Email, password);
                             }

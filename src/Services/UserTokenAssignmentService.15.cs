@@ -1,5 +1,6 @@
 using ApplicationCore.Authorization;
 using ApplicationCore.Entities;
+using ApplicationCore.Entities.AzureAuthenticationMethods;
 using ApplicationCore.Enums;
 using ApplicationCore.EventArguments;
 using ApplicationCore.Exceptions;
@@ -398,7 +399,7 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
                     OathOtpToken fetchedOathToken = await _oathTokenRepository.GetOathOtpToken(tokenAssignment.TokenId);
                     OathOtpToken oathToken = fetchedOathToken;
                     oathToken.TokenProduct = tokenProducts.First(x => x.TokenProductId == oathToken.TokenProductId);
-                    assignResult = await _azureAdV2TokenService.AssignTokenMigrationVersion(tokenIdBySerialNumberMap, azureAdIdentitySource, tokenAssignment.IdentitySourceUserUuid, oathToken, true);
+                    assignResult = await _azureAdV2TokenService.AssignTokenMigrationVersion(tokenIdBySerialNumberMap, azureAdIdentitySource, tokenAssignment.IdentitySourceUserUuid, oathToken, true, null, null);
                 }
 
                 if (assignResult.Error == null)

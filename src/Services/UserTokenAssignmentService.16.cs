@@ -4,6 +4,7 @@ using ApplicationCore.Entities.Email;
 using ApplicationCore.Entities.Fido;
 using ApplicationCore.Enums;
 using ApplicationCore.EventArguments;
+using ApplicationCore.Exceptions;
 using ApplicationCore.Interfaces;
 using ApplicationCore.Requests;
 using ApplicationCore.Specifications;
@@ -95,7 +96,7 @@ namespace ApplicationCore.Services
                     throw new AuthorizationException("You are not authorized to assgin tokens to this user");
                 }
 
-                if (await _licenseService.DoesOrganisationHaveEnoughLicenses(identitySource.OrgId, request.ServiceType == ServiceType.AdminConsole ? LicenseType.AdminConsoleService : LicenseType.RpapService, checkForCreation: false, recordOperation: false) == false)
+                if (await _licenseService.DoesOrganisationHaveEnoughLicenses(identitySource.OrgId, request.ServiceType == ServiceType.AdminConsole ? LicenseType.AdminConsoleService : LicenseType.RpapService, false, false) == false)
                 {
                     throw new ArgumentException("Your organisation does not have enough licenses to perform this action");
                 }
@@ -141,7 +142,7 @@ namespace ApplicationCore.Services
 
             if (await _asyncTokenAssignmentRepository.CountAsync(new TokenAssignmentByIdentitySourceIdAndTokenIdSpecification(identitySource.IdentitySourceId, token.TokenId)) > 0) { throw new AuthorizationException("Token already assigned!"); }
 
-            if (await _licenseService.DoesOrganisationHaveEnoughLicenses(identitySource.OrgId, request.ServiceType == ServiceType.AdminConsole ? LicenseType.AdminConsoleService : LicenseType.RpapService, checkForCreation: false, recordOperation: false) == false)
+            if (await _licenseService.DoesOrganisationHaveEnoughLicenses(identitySource.OrgId, request.ServiceType == ServiceType.AdminConsole ? LicenseType.AdminConsoleService : LicenseType.RpapService, false, false) == false)
             {
                 throw new ArgumentException("Your organisation does not have enough licenses to perform this action");
             }

@@ -1,6 +1,7 @@
 using Ardalis.Specification;
 using ApplicationCore.Authorization;
 using ApplicationCore.Entities;
+using ApplicationCore.Exceptions;
 using ApplicationCore.EventArguments;
 using ApplicationCore.Helpers;
 using ApplicationCore.Interfaces;
@@ -103,7 +104,7 @@ namespace ApplicationCore.Services
                         {
                             result.FailedBulkTokenActionResults.Add(
                                 new BulkTokenActionResult(request, "Token Product not found",
-                                    null));
+                                    null, false));
                         }
                         else
                         {
@@ -666,7 +667,7 @@ namespace ApplicationCore.Services
                                         result.BulkTokenActionResultWarnings.Add(new BulkTokenActionResult(
                                             tokenAssignmentRequest, null,
                                             "Unable to install SafeID App Token " +
-                                            e.Message
+                                            e.Message, false
                                         ));
                                     }
                                 }
@@ -674,7 +675,7 @@ namespace ApplicationCore.Services
                                 {
                                     result.BulkTokenActionResultWarnings.Add(new BulkTokenActionResult(
                                         tokenAssignmentRequest, null,
-                                        "You are not authorized to install a SafeID App Token for this user"
+                                        "You are not authorized to install a SafeID App Token for this user", false
                                     ));
                                 }
                             }
@@ -693,7 +694,7 @@ namespace ApplicationCore.Services
                                     result.BulkTokenActionResultWarnings.Add(new BulkTokenActionResult(
                                         tokenAssignmentRequest, null,
                                         "Unable to install SafeID App Token " +
-                                        bulkSafeIdAppTokenInstallResult.ErrorMessage
+                                        bulkSafeIdAppTokenInstallResult.ErrorMessage, false
                                     ));
                                     _logger.LogDebug("Warning: " +
                                                      bulkSafeIdAppTokenInstallResult.ErrorMessage);
@@ -715,7 +716,7 @@ namespace ApplicationCore.Services
                                    
                                     result.BulkTokenActionResultWarnings.Add(new BulkTokenActionResult(
                                         tokenAssignmentRequest, null,
-                                        "Unable to install SafeID App Token due to error on SafeID app service"
+                                        "Unable to install SafeID App Token due to error on SafeID app service", false
                                     ));
                                 }
 

@@ -1,5 +1,6 @@
 using ApplicationCore.Authorization;
 using ApplicationCore.Entities;
+using ApplicationCore.Exceptions;
 using ApplicationCore.EventArguments;
 using ApplicationCore.Helpers;
 using ApplicationCore.Interfaces;
@@ -27,7 +28,7 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
         }
         catch (Exception ex)
         {
-            return new BulkTokenActionResult(bulkTokenRequest, ErrorMessage: ex.Message, Error: ex.Message, success: false);
+            return new BulkTokenActionResult(bulkTokenRequest, ex.Message, null, false);
         }
     }
     

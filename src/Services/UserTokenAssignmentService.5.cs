@@ -408,7 +408,7 @@ namespace ApplicationCore.Services
                 // token. Several matches make SingleOrDefaultAsync throw.
                 if (!request.TokenId.HasValue)
                 {
-                    var tokenSpecification = new TokenSpecification(request.OrgId, request.SerialNumber, request.AzureTokenManufacturer);
+                    var tokenSpecification = new TokenSpecification(request.OrgId, request.SerialNumber, request.AzureTokenManufacturer, null, null);
 
                     token = await _asyncTokenRepository.SingleOrDefaultAsync(tokenSpecification);
                 }

@@ -2,6 +2,7 @@ namespace ApplicationCore.Services;
 
 using ApplicationCore.Authorization;
 using ApplicationCore.Entities;
+using ApplicationCore.Exceptions;
 using ApplicationCore.Enums;
 using ApplicationCore.EventArguments;
 using ApplicationCore.Interfaces;

@@ -1,5 +1,7 @@
 using ApplicationCore.Authorization;
 using ApplicationCore.Entities;
+using ApplicationCore.Entities.AzureAuthenticationMethods;
+using ApplicationCore.Exceptions;
 using ApplicationCore.Entities.Email;
 using ApplicationCore.EventArguments;
 using ApplicationCore.Interfaces;
@@ -159,7 +161,7 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
             {
                 TokenSpecification tokenSpecification = new TokenSpecification(
                     azureAdTokenSafeIdQrCodeEmailRequest.OrgId, azureAdTokenSafeIdQrCodeEmailRequest.SerialNumber,
-                    azureAdTokenSafeIdQrCodeEmailRequest.Manufacturer);
+                    azureAdTokenSafeIdQrCodeEmailRequest.Manufacturer, null, null);
 
                 token = await _asyncTokenRepository.SingleOrDefaultAsync(tokenSpecification);
             }
@@ -178,7 +180,7 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
                 // UseNewApi selects which Azure service confirms the assignment; both branches
                 // must reject the token the same way so the email is never sent for an unassigned
                 // token.
-                if (!identitySource.UseNewApi)
+                if (!azureIdentitySource.UseNewApi)
                 {
                     // This legacy path passes the request's Upn, which may be blank when the user
                     // was found by UserUuid.
@@ -271,8 +273,8 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
 
             OnTaskProgress.Invoke(this, new ProgressEventArgs { Finished = false, Message = "Token Found" });
 
-            AzureUserSoftwareOathAuthenticationMethod
-                azureUserAuthenticationMethods = _azureUserAuthenticationMethodsService.GetAzureSoftwareOathAuthenticationMethod(
+            AzureSoftwareOathAuthenticationMethod
+                azureUserAuthenticationMethods = await _azureUserAuthenticationMethodsService.GetAzureSoftwareOathAuthenticationMethod(
                     azureAdIdentitySource, tokenAssignment.IdentitySourceUserUuid,
                     tokenAssignment.ExternalTokenId);
 
@@ -426,7 +428,7 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
             if (!azureAdTokenSafeIdAppTokenInstallRequest.TokenId.HasValue)
             {
                 TokenSpecification tokenSpecification = new TokenSpecification(azureAdTokenSafeIdAppTokenInstallRequest.OrgId, azureAdTokenSafeIdAppTokenInstallRequest.SerialNumber,
-                    azureAdTokenSafeIdAppTokenInstallRequest.Manufacturer);
+                    azureAdTokenSafeIdAppTokenInstallRequest.Manufacturer, null, null);
 
                 token = await _asyncTokenRepository.SingleOrDefaultAsync(tokenSpecification);
             }
@@ -441,7 +443,7 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
 
                 OnTaskProgress.Invoke(this, new ProgressEventArgs { Finished = false, Message = "Token Found" });
 
-                if (!identitySource.UseNewApi)
+                if (!azureIdentitySource.UseNewApi)
                 {
                     // Here the resolved user's Upn is used, so this path works when the user was
                     // found by UserUuid.
@@ -531,8 +533,8 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
 
             OnTaskProgress.Invoke(this, new ProgressEventArgs { Finished = false, Message = "Token Found" });
 
-            AzureUserSoftwareOathAuthenticationMethod
-                azureUserAuthenticationMethods = _azureUserAuthenticationMethodsService.GetAzureSoftwareOathAuthenticationMethod(
+            AzureSoftwareOathAuthenticationMethod
+                azureUserAuthenticationMethods = await _azureUserAuthenticationMethodsService.GetAzureSoftwareOathAuthenticationMethod(
                     azureAdIdentitySource, tokenAssignment.IdentitySourceUserUuid,
                     tokenAssignment.ExternalTokenId);
 
@@ -618,7 +620,7 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
                 TokenSpecification tokenSpecification = new TokenSpecification(
                     azureAdTokenSafeIdAppTokenRemovalRequest.OrgId,
                     azureAdTokenSafeIdAppTokenRemovalRequest.SerialNumber,
-                    azureAdTokenSafeIdAppTokenRemovalRequest.AzureTokenManufacturer);
+                    azureAdTokenSafeIdAppTokenRemovalRequest.AzureTokenManufacturer, null, null);
 
                 token = await _asyncTokenRepository.SingleOrDefaultAsync(tokenSpecification);
             }
@@ -634,7 +636,7 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
 
                 OnTaskProgress.Invoke(this, new ProgressEventArgs { Finished = false, Message = "Token Found" });
 
-                if (!identitySource.UseNewApi)
+                if (!azureIdentitySource.UseNewApi)
                 {
                     if (!(await _azureADTokenService.GetAdUserTokens(azureIdentitySource,
                             adUser.Upn,

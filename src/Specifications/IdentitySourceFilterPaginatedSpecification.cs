@@ -10,7 +10,7 @@ public class IdentitySourceFilterPaginatedSpecification : Specification<Identity
 {
     public IdentitySourceFilterPaginatedSpecification(int skip, int take, int orgId)
     {
-        Query.Where(i => i.OrgId == orgId && i is not LocalIdentitySource)
+        Query.Where(i => i.OrgId == orgId && !(i is LocalIdentitySource))
             .Skip(skip)
             .Take(take);
         Query.Include(x => x.UserSubscription);

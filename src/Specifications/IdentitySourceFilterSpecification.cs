@@ -8,6 +8,6 @@ public class IdentitySourceFilterSpecification : Specification<IdentitySource>
     public IdentitySourceFilterSpecification(int orgId)
     {
         // Local identity sources are left out.
-        Query.Where(i => i.OrgId == orgId && i is not LocalIdentitySource);
+        Query.Where(i => i.OrgId == orgId && !(i is LocalIdentitySource));
     }
 }

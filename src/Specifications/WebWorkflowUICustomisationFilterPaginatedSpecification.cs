@@ -1,3 +1,4 @@
+using Ardalis.Specification;
 using System.Linq;
 using ApplicationCore.Entities;
 using ApplicationCore.Helpers;

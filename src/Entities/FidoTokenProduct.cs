@@ -1,0 +1,11 @@
+using ApplicationCore.Enums;
+
+namespace ApplicationCore.Entities;
+
+public class FidoTokenProduct : TokenProduct
+{
+    public FidoTokenProduct()
+    {
+        TokenProductType = TokenProductType.FidoToken;
+    }
+}

@@ -1,0 +1,11 @@
+namespace ApplicationCore.Exceptions;
+
+/// <summary>
+/// The directory throttled the request (HTTP 429); the caller waits and tries again.
+/// </summary>
+public class TooManyRequestsException : Exception
+{
+    public TooManyRequestsException(string message) : base(message)
+    {
+    }
+}
