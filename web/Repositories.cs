@@ -1,0 +1,219 @@
+using ApplicationCore.Entities;
+using ApplicationCore.Enums;
+using ApplicationCore.Interfaces;
+using ApplicationCore.Requests;
+using Microsoft.EntityFrameworkCore;
+
+namespace Web;
+
+/// <summary>
+/// OATH OTP tokens and their drift state.
+/// </summary>
+public class OathTokenRepository(SecurityDbContext dbContext) : IOathTokenRepository
+{
+    public async Task CreateOathOtpToken(OathOtpToken oathOtpToken)
+    {
+        dbContext.Add(oathOtpToken);
+        await dbContext.SaveChangesAsync();
+    }
+
+    public async Task<OathOtpToken> GetOathOtpToken(int tokenId) => await dbContext.Set<OathOtpToken>().FindAsync(tokenId);
+
+    public async Task<OathOtpToken> GetOathOtpTokenWithTokenProduct(int tokenId) =>
+        await dbContext.Set<OathOtpToken>().Include(x => x.TokenProduct).FirstOrDefaultAsync(x => x.TokenId == tokenId);
+
+    public async Task UpdateOathTokenTimeSkewOrCounter(int tokenId, int newTimeSkewOrCounterValue)
+    {
+        var token = await GetOathOtpToken(tokenId);
+        token.TimeSkewOrCounter = newTimeSkewOrCounterValue;
+        await dbContext.SaveChangesAsync();
+    }
+
+    public async Task UpdateOathToken(OathOtpTokenUpdateRequest oathOtpTokenUpdateRequest)
+    {
+        var token = await GetOathOtpToken(oathOtpTokenUpdateRequest.TokenId);
+        token.Secret = oathOtpTokenUpdateRequest.Secret;
+        token.TimeSkewOrCounter = oathOtpTokenUpdateRequest.TimeSkewOrCounter;
+        token.TokenStoreId = oathOtpTokenUpdateRequest.TokenStoreId;
+        token.AssetNumber = oathOtpTokenUpdateRequest.AssetNumber;
+        await dbContext.SaveChangesAsync();
+    }
+
+    public async Task<List<OathOtpToken>> GetUnassignedOathTokens(int orgId, List<int> tokenProductIds, int identitySourceId,
+        int desiredNumber) =>
+        await dbContext.Set<OathOtpToken>()
+            .Where(x => x.OrgId == orgId && tokenProductIds.Contains(x.TokenProductId) &&
+                        !x.TokenAssignments.Any(a => a.IdentitySourceId == identitySourceId))
+            .OrderBy(x => x.TokenId).Take(desiredNumber).ToListAsync();
+
+    public async Task<List<OathOtpToken>> GetOathOtpTokensByIdentitySouceIdAndUserUuid(int identitySourceId, string userUuid) =>
+        await dbContext.Set<OathOtpToken>().Include(x => x.TokenProduct)
+            .Where(x => x.TokenAssignments.Any(a => a.IdentitySourceId == identitySourceId && a.IdentitySourceUserUuid == userUuid))
+            .ToListAsync();
+}
+
+/// <summary>
+/// Grid card tokens; a user's tokens come paired with the id of their assignment.
+/// </summary>
+public class GridCardTokenRepository(SecurityDbContext dbContext) : IGridCardTokenRepository
+{
+    public async Task<List<Tuple<GridCardToken, int>>> GetGridCardTokensByIdentitySouceIdAndUserUuid(int identitySourceId,
+        string userUuid) =>
+        (await AssignedTokens<GridCardToken>(dbContext, identitySourceId, userUuid)).Select(x => Tuple.Create(x.Token, x.TokenAssignmentId)).ToList();
+
+    public async Task<GridCardToken> CreateGridCardToken(GridCardToken gridCardToken)
+    {
+        dbContext.Add(gridCardToken);
+        await dbContext.SaveChangesAsync();
+        return gridCardToken;
+    }
+
+    public async Task<GridCardToken> GetGridCardToken(int tokenId) => await dbContext.Set<GridCardToken>().FindAsync(tokenId);
+
+    public async Task UpdateGridCardToken(int tokenId, int tokenStoreId, string assetNumber, byte width, byte height,
+        string secret)
+    {
+        var token = await GetGridCardToken(tokenId);
+        token.TokenStoreId = tokenStoreId;
+        token.AssetNumber = assetNumber;
+        token.Width = width;
+        token.Height = height;
+        token.Secret = GridCardSecret(secret, width);
+        await dbContext.SaveChangesAsync();
+    }
+
+    /// <summary>
+    /// The secret comes as the grid's cell values row after row, one character a cell.
+    /// </summary>
+    private static byte[][] GridCardSecret(string secret, byte width) =>
+        secret.Chunk(width).Select(row => row.Select(cell => (byte)cell).ToArray()).ToArray();
+
+    /// <summary>
+    /// Tokens of type T assigned to the user in the identity source, with their assignment ids.
+    /// </summary>
+    internal static async Task<List<(T Token, int TokenAssignmentId)>> AssignedTokens<T>(SecurityDbContext dbContext,
+        int identitySourceId, string userUuid) where T : Token =>
+        (await dbContext.Set<TokenAssignment>().Include(x => x.Token)
+            .Where(x => x.IdentitySourceId == identitySourceId && x.IdentitySourceUserUuid == userUuid && x.Token is T)
+            .ToListAsync()).Select(x => ((T)x.Token, x.TokenAssignmentId)).ToList();
+}
+
+/// <summary>
+/// RFID tokens; a user's tokens come paired with the id of their assignment.
+/// </summary>
+public class RfidTokenRepository(SecurityDbContext dbContext) : IRfidTokenRepository
+{
+    public async Task<List<Tuple<RfidToken, int>>> GetRfidTokensByIdentitySouceIdAndUserUuid(int identitySourceId, string userUuid) =>
+        (await GridCardTokenRepository.AssignedTokens<RfidToken>(dbContext, identitySourceId, userUuid)).Select(x => Tuple.Create(x.Token, x.TokenAssignmentId)).ToList();
+
+    public async Task<RfidToken> CreateRfidToken(RfidToken rfidToken)
+    {
+        dbContext.Add(rfidToken);
+        await dbContext.SaveChangesAsync();
+        return rfidToken;
+    }
+
+    public async Task<RfidToken> GetRfidToken(int tokenId) => await dbContext.Set<RfidToken>().FindAsync(tokenId);
+
+    public async Task UpdateRfidToken(RfidTokenUpdateRequest rfidTokenUpdateRequest)
+    {
+        var token = await GetRfidToken(rfidTokenUpdateRequest.TokenId);
+        token.Uid = rfidTokenUpdateRequest.Secret;
+        token.TokenStoreId = rfidTokenUpdateRequest.TokenStoreId;
+        token.AssetNumber = rfidTokenUpdateRequest.AssetNumber;
+        await dbContext.SaveChangesAsync();
+    }
+}
+
+/// <summary>
+/// Device fingerprint tokens; a user's token comes paired with the id of its assignment.
+/// </summary>
+public class DeviceFingerprintTokenRepository(SecurityDbContext dbContext) : IDeviceFingerprintTokenRepository
+{
+    public async Task<DeviceFingerprintToken> CreateDeviceFingerprintToken(DeviceFingerprintToken deviceFingerprintToken)
+    {
+        dbContext.Add(deviceFingerprintToken);
+        await dbContext.SaveChangesAsync();
+        return deviceFingerprintToken;
+    }
+
+    public async Task<Tuple<DeviceFingerprintToken, int>> GetDeviceFingerprintTokenByIdentitySouceIdAndUserUuidAndSerialNumber(
+        int identitySourceId, string userUuid, string serialNumber) =>
+        (await GridCardTokenRepository.AssignedTokens<DeviceFingerprintToken>(dbContext, identitySourceId, userUuid))
+            .Where(x => x.Token.SerialNumber == serialNumber).Select(x => Tuple.Create(x.Token, x.TokenAssignmentId)).FirstOrDefault();
+}
+
+/// <summary>
+/// UserToken links, with one lookup that loads the user and the user's identities.
+/// </summary>
+public class UserTokenRepository(SecurityDbContext dbContext) : EfRepository<UserToken>(dbContext), IUserTokenRepository
+{
+    public async Task<UserToken> GetUserTokenWithUserAndUserIdentities(int userId, int tokenId) =>
+        await _dbContext.Set<UserToken>().Include(x => x.User).ThenInclude(x => x.UserIdentities)
+            .FirstOrDefaultAsync(x => x.UserId == userId && x.TokenId == tokenId);
+}
+
+/// <summary>
+/// Members of a group membership update subscription, held as user uuids.
+/// </summary>
+public class IdentitySourceGroupMemberRepository(SecurityDbContext dbContext) : IIdentitySourceGroupMemberRepository
+{
+    public async Task DeleteIdentitySourceGroupMember(int GroupMembershipUpdateSubscriptionId, string UserUuid) =>
+        await dbContext.Set<IdentitySourceGroupMember>()
+            .Where(x => x.GroupMembershipUpdateSubscriptionId == GroupMembershipUpdateSubscriptionId && x.UserUuid == UserUuid)
+            .ExecuteDeleteAsync();
+
+    public async Task<List<string>> GetGroupMembers(int groupMembershipUpdateSubscriptionId) =>
+        await dbContext.Set<IdentitySourceGroupMember>()
+            .Where(x => x.GroupMembershipUpdateSubscriptionId == groupMembershipUpdateSubscriptionId)
+            .Select(x => x.UserUuid).ToListAsync();
+}
+
+/// <summary>
+/// Users by the identity through which they came from an identity source.
+/// </summary>
+public class UserRepository(SecurityDbContext dbContext) : IUserRepository
+{
+    public async Task DeleteUserByIdentitySourceIdenfier(int identitySourceId, string identitySourceIdentifier)
+    {
+        var users = await dbContext.Set<User>()
+            .Where(x => x.UserIdentities.Any(i => i.IdentitySourceId == identitySourceId && i.IdentityUUID == identitySourceIdentifier))
+            .ToListAsync();
+        dbContext.RemoveRange(users);
+        await dbContext.SaveChangesAsync();
+    }
+
+    public async Task<List<string>> GetAllUsersUuidByIdentitySourceId(int identitySourceId) =>
+        await dbContext.Set<UserIdentity>().Where(x => x.IdentitySourceId == identitySourceId)
+            .Select(x => x.IdentityUUID).ToListAsync();
+}
+
+/// <summary>
+/// Token assignments scoped to an identity source.
+/// </summary>
+public class TokenAssignmentRepository(SecurityDbContext dbContext) : ITokenAssignmentRepository
+{
+    public async Task DeleteIdentitySourceTokenAssignments(int identitySourceId, TokenProductType tokenProductType, bool alternativeAssignmentProcess) =>
+        await dbContext.Set<TokenAssignment>()
+            .Where(x => x.IdentitySourceId == identitySourceId && x.TokenProductType == tokenProductType &&
+                        x.AlternativeAssignmentProcess == alternativeAssignmentProcess)
+            .ExecuteDeleteAsync();
+
+    public async Task<int> DeleteIdentitySourceTokenAssignmentByUserUuid(int identitySourceId, string userUuid) =>
+        await dbContext.Set<TokenAssignment>()
+            .Where(x => x.IdentitySourceId == identitySourceId && x.IdentitySourceUserUuid == userUuid)
+            .ExecuteDeleteAsync();
+
+    public async Task<List<string>> GetAllUuidsForIdentitySource(int identitySourceId) =>
+        await dbContext.Set<TokenAssignment>().Where(x => x.IdentitySourceId == identitySourceId)
+            .Select(x => x.IdentitySourceUserUuid).Distinct().ToListAsync();
+}
+
+/// <summary>
+/// Bulk removal of an organisation's old activity log entries.
+/// </summary>
+public class ActivityLogRepository(SecurityDbContext dbContext) : IActivityLogRepository
+{
+    public async Task DeleteActivityLogsByOrgIdBeforeDate(int orgId, DateTime dateTime) =>
+        await dbContext.Set<ActivityLog>().Where(x => x.OrgId == orgId && x.DateTime < dateTime).ExecuteDeleteAsync();
+}
