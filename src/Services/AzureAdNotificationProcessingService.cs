@@ -66,7 +66,7 @@ public class AzureAdNotificationProcessingService : IAzureAdNotificationProcessi
                     continue;
                 }
 
-                identitySourceByTenantId.Add(azureAdIdentitySource.TenantId, azureAdIdentitySource);
+                identitySourceByTenantId.Add(azureAdChangeNotification.TenantId, azureAdIdentitySource);
             }
 
             if (!azureUsersDeletionProcessingRequestByTenantId.ContainsKey(azureAdIdentitySource.TenantId))

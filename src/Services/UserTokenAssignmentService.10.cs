@@ -54,7 +54,7 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
                 Message = "Token Found"
             });
 
-            var azureAuthMethod = _azureUserAuthenticationMethodsService.GetAzureSoftwareOathAuthenticationMethod(azureAdIdentitySource, tokenAssignment.IdentitySourceUserUuid, tokenAssignment.ExternalTokenId);
+            var azureAuthMethod = await _azureUserAuthenticationMethodsService.GetAzureSoftwareOathAuthenticationMethod(azureAdIdentitySource, tokenAssignment.IdentitySourceUserUuid, tokenAssignment.ExternalTokenId);
             // When the directory no longer holds the authentication method, the local assignment
             // is deleted before failing, so the stale record does not survive the error.
             if (azureAuthMethod == null)

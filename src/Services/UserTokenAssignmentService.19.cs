@@ -643,24 +643,24 @@ namespace ApplicationCore.Services
                 case AzureAdIdentitySource azure:
                     var azureUser = await _azureADService.GetUserFromAzureAD(azure, request.Upn);
                     user = azureUser;
-                    upn = azureUser.Upn;
+                    upn = azureUser?.Upn;
                     break;
                 case LocalIdentitySource:
                     // Local users are looked up by request.UserId, which must have a value for
                     // this identity source type.
                     var ramUser = await _asyncUserRepository.GetByIdAsync(request.UserId!.Value);
                     user = ramUser;
-                    upn = ramUser.UserName;
+                    upn = ramUser?.UserName;
                     break;
                 case OktaIdentitySource okta:
                     var oktaUser = await _oktaService.GetOktaUser(okta, request.Uuid);
                     user = oktaUser;
-                    upn = oktaUser.Profile.Login;
+                    upn = oktaUser?.Profile.Login;
                     break;
                 case SalesForceIdentitySource salesForce:
                     var salesForceUser = await _salesForceService.GetSalesForceUser(salesForce, request.Uuid);
                     user = salesForceUser;
-                    upn = salesForceUser.Username;
+                    upn = salesForceUser?.Username;
                     break;
                 default:
                     throw new NotImplementedException();

@@ -182,10 +182,10 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
                 // token.
                 if (!azureIdentitySource.UseNewApi)
                 {
-                    // This legacy path passes the request's Upn, which may be blank when the user
-                    // was found by UserUuid.
+                    // This legacy path passes the found user's Upn, so a lookup by UserUuid
+                    // works as well.
                     if (!(await _azureADTokenService.GetAdUserTokens(azureIdentitySource,
-                            azureAdTokenSafeIdQrCodeEmailRequest.Upn,
+                            adUser.Upn,
                             azureAdTokenSafeIdQrCodeEmailRequest.UserIdMakingRequest,
                             azureAdTokenSafeIdQrCodeEmailRequest.AzureKeyVaultId)).Any(x =>
                             x.SerialNumber == token.SerialNumber))
@@ -649,12 +649,11 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
                 }
                 else
                 {
-                    // This branch checks the serial number from the request, while the legacy
-                    // branch compares against token.SerialNumber; when the token was looked up by
-                    // TokenId the two may differ.
+                    // Both branches check the found token's serial number, so a lookup by
+                    // TokenId works as well.
                     if (!await _azureAdV2TokenService.IsTokenAssignedToUser(azureIdentitySource,
                             adUser.Upn,
-                            azureAdTokenSafeIdAppTokenRemovalRequest.SerialNumber))
+                            token.SerialNumber))
                     {
                         throw new ArgumentException("Token not assigned to user in Azure");
                     }

@@ -56,7 +56,7 @@ namespace ApplicationCore.Services
 
                 // The Azure lookup happens after the permission check, so an unauthorized caller
                 // cannot trigger the local assignment deletion that follows.
-                var externalToken = _azureUserAuthenticationMethodsService.GetAzureSoftwareOathAuthenticationMethod(azureAdIdentitySource, tokenAssignment.IdentitySourceUserUuid, tokenAssignment.ExternalTokenId);
+                var externalToken = await _azureUserAuthenticationMethodsService.GetAzureSoftwareOathAuthenticationMethod(azureAdIdentitySource, tokenAssignment.IdentitySourceUserUuid, tokenAssignment.ExternalTokenId);
 
                 // When Azure no longer holds the method, the local assignment record is removed
                 // before failing, which keeps the local table in line with the directory for the
