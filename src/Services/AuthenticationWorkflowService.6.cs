@@ -102,7 +102,7 @@ public partial class AuthenticationWorkflowService: IAuthenticationWorkflowServi
 
                     break;
                 case "OTP":
-                    if (string.IsNullOrWhiteSpace((string)processWorkflowStepResponseRequest.Response) && sessionData.ServiceProviderType==ServiceProviderType.Eam)
+                    if (string.IsNullOrWhiteSpace(processWorkflowStepResponseRequest.Response as string) && sessionData.ServiceProviderType==ServiceProviderType.Eam)
                     {
                         return new AgentDisplayPromptInstruction(sessionData.ServiceProviderType, sessionData.SessionId, sessionData.SessionWorkflowSteps[sessionData.CurrentStep - 1], await GetAuthenticationMethodOptions(sessionData), sessionData.CurrentStep, sessionData.SessionWorkflowSteps.Count, null, null,null, sessionData.CurrentAuthenticatorId, "OTP cannot be blank!");
                     }

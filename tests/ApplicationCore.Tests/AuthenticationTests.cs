@@ -104,11 +104,11 @@ public class AuthenticationTests
         await service.UpdateAuthenticationWorkflow(new AuthenticationWorkflowUpdateRequest(ServiceType.AdminConsole, "admin", "1")
         {
             PermissionsClaimValue = TestApp.AllPermissions, AuthenticationWorkflowId = created.AuthenticationWorkflowId,
-            Name = "Renamed", Description = "e", AuthenticationWorkflowSteps = Steps("GCCR", "OTP", "PIN")
+            Name = "Renamed", Description = "e", AuthenticationWorkflowSteps = Steps("GCCR", "OTP", "RFID,DFP")
         });
         var updated = app.Db().Set<AuthenticationWorkflow>().Include(x => x.AuthenticationWorkflowSteps).Single();
         Assert.Equal("Renamed", updated.Name);
-        Assert.Equal(["GCCR", "OTP", "PIN"], updated.AuthenticationWorkflowSteps.OrderBy(x => x.StepOrder).Select(x => x.AuthMethods));
+        Assert.Equal(["GCCR", "OTP", "RFID,DFP"], updated.AuthenticationWorkflowSteps.OrderBy(x => x.StepOrder).Select(x => x.AuthMethods));
         Assert.Equal(3, app.Db().Set<AuthenticationWorkflowStep>().Count());
 
         // A claim that doesn't reach the workflow.
@@ -119,6 +119,30 @@ public class AuthenticationTests
         await service.DeleteAuthenticationWorkflow(new AuthenticationWorkflowDeletionRequest(ServiceType.AdminConsole, "admin", "1")
             { PermissionsClaimValue = TestApp.AllPermissions, AuthenticationWorkflowId = created.AuthenticationWorkflowId });
         Assert.Empty(app.Db().Set<AuthenticationWorkflow>());
+    }
+
+    [Fact]
+    public async Task WorkflowStepRulesAndWorkflowInUse()
+    {
+        using var app = new TestApp();
+        await Arrange(app, "OTP");
+        var service = app.Get<IAuthenticationWorkflowService>();
+        async Task<string> Create(List<AuthenticationWorkflowStepBase> steps) => (await Assert.ThrowsAsync<ArgumentException>(() => service.CreateAuthenticationWorkflow(
+            new AuthenticationWorkflowCreateRequest(ServiceType.AdminConsole, "admin", "1") { PermissionsClaimValue = TestApp.AllPermissions, OrgId = 1, Name = "W", AuthenticationWorkflowSteps = steps }))).Message;
+
+        Assert.Equal("One or more steps have incorrect step order values!", await Create([new() { StepOrder = 1, AuthMethods = "OTP" }, new() { StepOrder = 3, AuthMethods = "PUSH" }]));
+        Assert.Equal("All steps must contain at least one authentication method!", await Create(Steps("OTP", " ")));
+        Assert.Equal("One or more steps contain duplicate authentication methods!", await Create(Steps("OTP,PUSH,OTP")));
+
+        // The workflow of the "All users" policy can't be deleted; an unknown one isn't found.
+        var workflowId = app.Db().Set<AuthenticationWorkflow>().Single().AuthenticationWorkflowId;
+        var inUse = await Assert.ThrowsAsync<ArgumentException>(() => service.DeleteAuthenticationWorkflow(
+            new AuthenticationWorkflowDeletionRequest(ServiceType.AdminConsole, "admin", "1") { PermissionsClaimValue = TestApp.AllPermissions, AuthenticationWorkflowId = workflowId }));
+        Assert.EndsWith("so it cannot be deleted\r\n\r\nAll users\r\n", inUse.Message);
+        var unknown = await Assert.ThrowsAsync<ArgumentException>(() => service.UpdateAuthenticationWorkflow(
+            new AuthenticationWorkflowUpdateRequest(ServiceType.AdminConsole, "admin", "1") { PermissionsClaimValue = TestApp.AllPermissions, AuthenticationWorkflowId = 99, AuthenticationWorkflowSteps = Steps("OTP") }));
+        Assert.Equal("Workflow not found", unknown.Message);
+        Assert.Single(app.Db().Set<AuthenticationWorkflow>());
     }
 
     [Fact]
@@ -149,6 +173,9 @@ public class AuthenticationTests
         Assert.IsType<AgentGrantAccessInstruction>(await service.ProcessWorkflowStepResponse(Answer(first.SessionId, "2468")));
         var session = service.GetSessionDataForCompletedWorkflow(first.SessionId);
         Assert.Equal((3, "alice@org.example"), (session.CurrentStep, session.AuthenticationUser.Upn));
+        var signIns = app.Db().Set<ActivityLog>().OrderBy(x => x.DateTime).Select(x => x.ActivityDescription).ToList();
+        Assert.Equal(["Conditional Access Policy All users and Workflow Workflow. Incorrect response entered. 2 attempts remaining",
+            "Conditional Access Policy All users and Workflow Workflow"], signIns);
 
         // A session id that has timed out.
         app.Stub<IMemoryCache>().Remove(first.SessionId);
@@ -245,6 +272,49 @@ public class AuthenticationTests
         Assert.IsType<AgentGrantAccessInstruction>(await service.ProcessWorkflowStepResponse(Answer(start.SessionId, "Secret-1")));
 
         Assert.Equal("Your login session has timed out", ((AgentDenyAccessInstruction)await service.ChangeCurrentStepAuthenticator("gone", "8")).ErrorMessage);
+    }
+
+    [Fact]
+    public async Task GridFreeNavigationThenExpiredServerPinIsChanged()
+    {
+        using var app = new TestApp();
+        var (user, application, identitySourceId) = await Arrange(app, "GCFN");
+        await AddTokens(app, identitySourceId, user.UserId.ToString());
+        var db = app.Db();
+        db.Set<TokenAssignment>().Single(x => x.TokenProductType == TokenProductType.GridCardToken).PinSetDate = DateTime.UtcNow.AddDays(-40);
+        db.Set<PinPolicy>().Single().PinLifeTimeInDays = 30;
+        await db.SaveChangesAsync();
+        var service = app.Get<IAuthenticationWorkflowService>();
+        var sessionId = ((AgentDisplayPromptInstruction)await service.StartSession(AdminConsoleSession(user, application))).SessionId;
+
+        // A path of cells that aren't neighbours, then one that is (A, B, G, L on the 5x4 grid).
+        Assert.Equal("Incorrect response. Please try again.", ((AgentDisplayPromptInstruction)await service.ProcessWorkflowStepResponse(Answer(sessionId, "AGMS"))).ErrorMessage);
+        Assert.Equal(WorkflowSubStepType.AuthenticatorPin, ((AgentDisplayPromptInstruction)await service.ProcessWorkflowStepResponse(Answer(sessionId, "ABGL"))).WorkflowSubStepType);
+        var wrongPin = (AgentDisplayPromptInstruction)await service.ProcessWorkflowStepResponse(Answer(sessionId, "1111"));
+        Assert.Equal((WorkflowSubStepType.AuthenticatorPin, "Incorrect response. Please try again."), (wrongPin.WorkflowSubStepType, wrongPin.ErrorMessage));
+        var change = (AgentDisplayPromptInstruction)await service.ProcessWorkflowStepResponse(Answer(sessionId, "2468"));
+        Assert.Equal((WorkflowSubStepType.AuthenticatorPinChange, "Please enter a new PIN"), (change.WorkflowSubStepType, change.WorkflowSubStepPrompt));
+
+        Assert.IsType<AgentGrantAccessInstruction>(await service.ProcessWorkflowStepResponse(Answer(sessionId, "9753")));
+        var assignment = app.Db().Set<TokenAssignment>().Single(x => x.TokenProductType == TokenProductType.GridCardToken);
+        Assert.Equal("9753", assignment.Pin);
+        Assert.True(assignment.PinSetDate > DateTime.UtcNow.AddMinutes(-1));
+    }
+
+    [Fact]
+    public async Task DeviceFingerprintAnswerOfADeviceNotAssigned()
+    {
+        using var app = new TestApp();
+        var (user, application, identitySourceId) = await Arrange(app, "DFP");
+        await AddSelfRegistrationData(app, identitySourceId, user.UserId.ToString());
+        var product = app.Db().Set<DeviceFingerprintTokenProduct>().Single();
+        await app.Add(new DeviceFingerprintToken(product.TokenProductId, app.Db().Set<TokenStore>().Single().TokenStoreId, "D7", [1, 2], 1, app.Db().Set<TokenCondition>().Single().TokenConditionId));
+        var service = app.Get<IAuthenticationWorkflowService>();
+        var sessionId = ((AgentDisplayPromptInstruction)await service.StartSession(AdminConsoleSession(user, application))).SessionId;
+
+        // 200404 for a device the organisation has, 404404 for one it hasn't.
+        Assert.Equal(200404, ((AgentDisplayPromptInstruction)await service.ProcessWorkflowStepResponse(Answer(sessionId, "D7_123456"))).ErrorCode);
+        Assert.Equal(404404, ((AgentDisplayPromptInstruction)await service.ProcessWorkflowStepResponse(Answer(sessionId, "D8_123456"))).ErrorCode);
     }
 
     [Fact]
@@ -357,7 +427,7 @@ public class AuthenticationTests
         Assert.Equal((true, true, true), (registered.Success, registered.ActivationRequired, registered.ActivationOptionsResult.ActivationCodeSent));
         var assignment = app.Db().Set<TokenAssignment>().Single();
         Assert.Equal((false, "1357"), (assignment.Activated, assignment.Pin));
-        Assert.Contains(assignment.ActivationCode, Assert.Single(app.Stub<Stubs.EmailService>().SentMessages[1]).Body);
+        Assert.Contains(assignment.ActivationCode, Assert.Single(app.Stub<Stubs.EmailService>().SentMessages[1]).Content);
 
         var wrong = (AgentDisplayPromptInstruction)await service.ProcessWorkflowStepResponse(Answer(sessionId, "nope"));
         Assert.Equal((WorkflowSubStepType.Activation, "Code incorrect"), (wrong.WorkflowSubStepType, wrong.ErrorMessage));
@@ -399,7 +469,8 @@ public class AuthenticationTests
         Assert.Equal((workflow.AuthenticationWorkflowId, "u-carol", "g2", true, application.ApplicationId),
             (created.AuthenticationWorkflowId, Assert.Single(created.UserAssignments).Identifier, Assert.Single(created.GroupAssignments).Identifier,
                 created.GroupAssignments[0].Exclude, Assert.Single(created.Applications).ApplicationId));
-        Assert.Equal(("New", "One step"), ((await Assess(app, ids, application, "carol")).ConditionalAccessPolicyName, (await Assess(app, ids, application, "carol")).WorkflowName));
+        var carolNow = await Assess(app, ids, application, "carol");
+        Assert.Equal(("New", "One step"), (carolNow.ConditionalAccessPolicyName, carolNow.WorkflowName));
 
         await service.UpdateConditionalAccessPolicy(new ConditionalAccessPolicyUpdateRequest(ServiceType.AdminConsole, "admin", "1")
         {
@@ -469,5 +540,132 @@ public class AuthenticationTests
         var otherOrg = await app.Add(new AuthenticationWorkflow { OrgId = 2, Name = "Other", Description = "", AuthenticationWorkflowSteps = [] });
         await Assert.ThrowsAsync<AuthorizationException>(() => service.CreateConditionalAccessPolicy(Request(ConditionalAccessPolicyAssessment.MfaRequired, otherOrg.AuthenticationWorkflowId, false)));
         Assert.Single(app.Db().Set<ConditionalAccessPolicy>());
+    }
+
+    [Fact]
+    public async Task J20_NpsExtension()
+    {
+        using var app = new TestApp();
+        var (ids, application) = await ArrangeEntra(app);
+        var db = app.Db();
+        db.Add(new Domain { OrgId = 1, FQDN = "org.example", Applications = [db.Set<Application>().Find(application.ApplicationId)], IdentitySources = [db.Set<IdentitySource>().Find(ids)] });
+        db.Add(new NpsExtensionClientServiceProvider(1, "sp-guid", "NPS", application.ApplicationId, "") { Agents = [new NpsExtensionAgent(1, "nps-client", "NPS", [1], [2])] });
+        await db.SaveChangesAsync();
+        await AddTokens(app, ids, "u-alice");
+        var nps = app.Get<INpsExtensionService>();
+
+        // MFA check: Alice is found in her directory, and has no MFA licence.
+        var check = await nps.MfaCheck(new NpsExtensionMfaCheckRequest { Username = "alice@org.example" }, "nps-client", "https://sts.example");
+        Assert.Equal((0, false, true), ((int)Property(check, "StatusCode"), (bool)Property(Property(check, "Value"), "validAccess"), (bool)Property(Property(check, "Value"), "authCode")));
+        var log = app.Db().Set<ActivityLog>().Single();
+        Assert.Equal(("alice (alice@org.example)", "User does not have an MFA License"), (log.Actor, log.ActivityDescription));
+        var unknownClient = await nps.MfaCheck(new NpsExtensionMfaCheckRequest { Username = "alice@org.example" }, "other", "https://sts.example");
+        Assert.Equal((400, "A service provider has not been found for this Radius client"), ((int)Property(unknownClient, "StatusCode"), (string)Property(unknownClient, "message")));
+
+        // Verify, on the session that a licensed check opens (put straight into the session cache).
+        var sessionId = NpsSession(app, ids, "OTP,PUSH");
+        var wrong = Property(await nps.Verify(Verify(sessionId, "000000"), "https://sts.example"), "Value");
+        Assert.Equal((true, "OTP", "Incorrect response. Please try again. Please enter your OTP code. Alernatively please enter 1 for Push"),
+            ((bool)Property(wrong, "validAccess"), (string)Property(wrong, "authCode"), (string)Property(wrong, "message")));
+        var granted = Property(await nps.Verify(Verify(sessionId, new Totp(OtpSeed).ComputeTotp()), "https://sts.example"), "Value");
+        Assert.Equal((true, false), ((bool)Property(granted, "validAccess"), (bool)Property(granted, "authCode")));
+
+        var request = Verify(sessionId, "1");
+        request.Protocol = "chap";
+        Assert.Equal(400, (int)Property(await nps.Verify(request, "https://sts.example"), "StatusCode"));
+    }
+
+    [Fact]
+    public async Task NpsVerifySwitchesToPushByNumberAndDeniesTimedOutSession()
+    {
+        using var app = new TestApp();
+        var (ids, _) = await ArrangeEntra(app);
+        app.Stub<Stubs.PushAuthenticationService>().SetAuthenticator(ids, "u-alice", 7, "Phone", PushAuthenticationResponse.Accept);
+        var nps = app.Get<INpsExtensionService>();
+
+        var pushed = Property(await nps.Verify(Verify(NpsSession(app, ids, "OTP,PUSH"), "1"), "https://sts.example"), "Value");
+        Assert.Equal((true, false), ((bool)Property(pushed, "validAccess"), (bool)Property(pushed, "authCode")));
+
+        // MS-CHAPv2 carries the OTP hidden in an NT-Response (RADIUS form: ident, flags, peer
+        // challenge, 8 reserved bytes, NT-Response).
+        await AddTokens(app, ids, "u-alice");
+        byte[] challenge = RandomNumberGenerator.GetBytes(16), peer = RandomNumberGenerator.GetBytes(16);
+        var ntResponse = Helpers.Mschapv2Verifier.GenerateNtResponse(challenge, peer, "alice@org.example", new Totp(OtpSeed).ComputeTotp());
+        var mschap = new NpsExtensionVerifyRequest
+        {
+            Session_id = NpsSession(app, ids, "OTP"), Protocol = "MSCHAPv2",
+            Credential = new NpsExtensionCredential
+                { Ms_chap_challenge = Convert.ToBase64String(challenge), Ms_chap2_response = Convert.ToBase64String([0, 0, .. peer, .. new byte[8], .. ntResponse]) }
+        };
+        Assert.Equal(false, Property(Property(await nps.Verify(mschap, "https://sts.example"), "Value"), "authCode"));
+
+        var denied = Property(await nps.Verify(Verify("gone", "1"), "https://sts.example"), "Value");
+        Assert.Equal((false, 401), ((bool)Property(denied, "validAccess"), (int)Property(denied, "errorCode")));
+    }
+
+    [Fact]
+    public async Task EntraStepsGoThroughTheEntraStandIn()
+    {
+        using var app = new TestApp();
+        var (ids, _) = await ArrangeEntra(app);
+        var tenant = app.Stub<Stubs.AzureTenants>().For(ids);
+        tenant.FindUser("u-alice").MobilePhone = "+44 100";
+        var service = app.Get<IAuthenticationWorkflowService>();
+        var sessionId = EntraSession(app, ids, ServiceProviderType.Oidc, "ESMS", "EVOICEOTP", "EPUSHNM", "EPUSH");
+
+        // Each Entra step starts by sending the code or push, and checks the answer with Entra.
+        var sms = await service.StartEntraAuthenticationWorkflowStep(sessionId);
+        Assert.True(sms.Started);
+        var smsCode = Assert.Single(tenant.PhoneSessions.Values).Code;
+        Assert.Equal(2, ((AgentDisplayPromptInstruction)await service.ProcessWorkflowStepResponse(Answer(sessionId, smsCode))).CurrentStep);
+        Assert.True((await service.StartEntraAuthenticationWorkflowStep(sessionId)).Started);
+        var voice = Assert.Single(tenant.PhoneSessions.Values);
+        Assert.Equal(("Voice", "+44 100"), (voice.Channel, voice.PhoneNumber));
+        Assert.Equal(3, ((AgentDisplayPromptInstruction)await service.ProcessWorkflowStepResponse(Answer(sessionId, voice.Code))).CurrentStep);
+        var push = await service.StartEntraAuthenticationWorkflowStep(sessionId);
+        Assert.Equal(Assert.Single(tenant.PhoneSessions.Values).Code, push.Entropy);
+        var unanswered = (AgentDisplayPromptInstruction)await service.ProcessWorkflowStepResponse(Answer(sessionId, null));
+        Assert.Equal((3, "The user did not respond"), (unanswered.CurrentStep, unanswered.ErrorMessage));
+        tenant.Answers["alice@org.example"] = true;
+        Assert.Equal(4, ((AgentDisplayPromptInstruction)await service.ProcessWorkflowStepResponse(Answer(sessionId, null))).CurrentStep);
+        await Assert.ThrowsAsync<ArgumentException>(() => service.StartEntraAuthenticationWorkflowStep(sessionId));
+        Assert.IsType<AgentGrantAccessInstruction>(await service.ProcessWorkflowStepResponse(Answer(sessionId, null)));
+
+        // An EAM session asks again for a blank code.
+        var eam = EntraSession(app, ids, ServiceProviderType.Eam, "OTP");
+        Assert.Equal("OTP cannot be blank!", ((AgentDisplayPromptInstruction)await service.ProcessWorkflowStepResponse(Answer(eam, " "))).ErrorMessage);
+
+        // A wrong SMS code denies access.
+        var other = EntraSession(app, ids, ServiceProviderType.Oidc, "ESMS");
+        await service.StartEntraAuthenticationWorkflowStep(other);
+        Assert.Equal("Access Denied", ((AgentDenyAccessInstruction)await service.ProcessWorkflowStepResponse(Answer(other, "x"))).ErrorMessage);
+    }
+
+    private static NpsExtensionVerifyRequest Verify(string sessionId, string code) =>
+        new() { Session_id = sessionId, Username = "alice@org.example", Protocol = " PAP ", Credential = new NpsExtensionCredential { Code = code } };
+
+    private static string NpsSession(TestApp app, int identitySourceId, string authMethods) =>
+        EntraSession(app, identitySourceId, ServiceProviderType.NpsExtensionClient, authMethods);
+
+    /// <summary>
+    /// A session of Alice from the Entra directory, as StartSession keeps it once her licence
+    /// passes (no licence can, so it is put straight into the session cache).
+    /// </summary>
+    private static string EntraSession(TestApp app, int identitySourceId, ServiceProviderType serviceProviderType, params string[] steps)
+    {
+        var session = new SessionData
+        {
+            SessionId = Guid.NewGuid().ToString(), Username = "alice@org.example", CurrentStep = 1, ServiceType = ServiceType.NpsExtension,
+            ServiceProviderType = serviceProviderType, StsUrl = "https://sts.example", ApplicationName = "App",
+            ConditionalAccessPolicyName = "Policy", WorkflowName = "Workflow", ChallengeDataByAuthCode = [],
+            SessionWorkflowSteps = steps.Select((x, i) => new SessionWorkflowStep { StepOrder = i + 1, AuthMethods = x }).ToList(),
+            AuthenticationUser = new AuthenticationUser
+            {
+                OrgId = 1, IdentitySourceId = identitySourceId, IdentitySourceType = IdentitySourceType.Entra, Uuid = "u-alice",
+                Upn = "alice@org.example", DisplayName = "alice"
+            }
+        };
+        app.Stub<IMemoryCache>().Set(session.SessionId, session, DateTimeOffset.UtcNow.AddMinutes(20));
+        return session.SessionId;
     }
 }
