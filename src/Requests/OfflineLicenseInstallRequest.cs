@@ -1,4 +1,3 @@
-using ApplicationCore.Constants;
 using ApplicationCore.Entities;
 using ApplicationCore.Enums;
 using ApplicationCore.Exceptions;

@@ -3,7 +3,6 @@ using ApplicationCore.Entities;
 using ApplicationCore.Exceptions;
 using ApplicationCore.Enums;
 using ApplicationCore.Interfaces;
-using ApplicationCore.Models.Serialization.Notifications;
 using ApplicationCore.Requests;
 using ApplicationCore.Results;
 using ApplicationCore.Specifications;

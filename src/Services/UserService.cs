@@ -1,12 +1,10 @@
 using ApplicationCore.Authorization;
 using ApplicationCore.EventArguments;
 using ApplicationCore.Interfaces;
-using ApplicationCore.Models;
 using ApplicationCore.Requests;
 using ApplicationCore.Entities;
 using ApplicationCore.Exceptions;
 using ApplicationCore.Specifications;
-using ApplicationCore.Models.ResponseModels;
 using Ardalis.Specification;
 using System.Security.Cryptography;
 using System.Security;

@@ -4,7 +4,6 @@ using ApplicationCore.Entities.Email;
 using ApplicationCore.EventArguments;
 using ApplicationCore.Exceptions;
 using ApplicationCore.Interfaces;
-using ApplicationCore.Models;
 using ApplicationCore.Requests;
 using ApplicationCore.Results;
 using ApplicationCore.Specifications;

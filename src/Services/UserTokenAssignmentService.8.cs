@@ -11,7 +11,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.IdentityModel.Tokens;
 using Microsoft.VisualBasic;
 using ApplicationCore.Enums;
-using ApplicationCore.Extensions;
 using ApplicationCore.Results;
 using Token = ApplicationCore.Entities.Token;
 

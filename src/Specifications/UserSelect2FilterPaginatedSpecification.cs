@@ -1,6 +1,5 @@
 using Ardalis.Specification;
 using ApplicationCore.Entities;
-using ApplicationCore.Models.Select2;
 
 namespace ApplicationCore.Specifications;
 
