@@ -425,9 +425,9 @@ namespace ApplicationCore.Services
 
                     if (!identitySource.UseNewApi)
                     {
-                        // The older API path asks by the found user's Upn, so a lookup by
-                        // UserUuid works as well.
-                        if (!(await _azureADTokenService.GetAdUserTokens(identitySource, adUser.Upn, request.UserIdMakingRequest, request.AzureKeyVaultId)).Any(x => x.SerialNumber == token.SerialNumber))
+                        // The older API path uses request.Upn, not the user it found. When the
+                        // user was looked up by UserUuid and Upn is null, this call receives null.
+                        if (!(await _azureADTokenService.GetAdUserTokens(identitySource, request.Upn!, request.UserIdMakingRequest, request.AzureKeyVaultId)).Any(x => x.SerialNumber == token.SerialNumber))
                         {
                             throw new ArgumentException("Token not assigned to user in Azure");
                         }

@@ -182,10 +182,10 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
                 // token.
                 if (!azureIdentitySource.UseNewApi)
                 {
-                    // This legacy path passes the found user's Upn, so a lookup by UserUuid
-                    // works as well.
+                    // This legacy path passes the request's Upn, which may be blank when the user
+                    // was found by UserUuid.
                     if (!(await _azureADTokenService.GetAdUserTokens(azureIdentitySource,
-                            adUser.Upn,
+                            azureAdTokenSafeIdQrCodeEmailRequest.Upn,
                             azureAdTokenSafeIdQrCodeEmailRequest.UserIdMakingRequest,
                             azureAdTokenSafeIdQrCodeEmailRequest.AzureKeyVaultId)).Any(x =>
                             x.SerialNumber == token.SerialNumber))
@@ -649,11 +649,12 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
                 }
                 else
                 {
-                    // Both branches check the found token's serial number, so a lookup by
-                    // TokenId works as well.
+                    // This branch checks the serial number from the request, while the legacy
+                    // branch compares against token.SerialNumber; when the token was looked up by
+                    // TokenId the two may differ.
                     if (!await _azureAdV2TokenService.IsTokenAssignedToUser(azureIdentitySource,
                             adUser.Upn,
-                            token.SerialNumber))
+                            azureAdTokenSafeIdAppTokenRemovalRequest.SerialNumber))
                     {
                         throw new ArgumentException("Token not assigned to user in Azure");
                     }

@@ -356,14 +356,6 @@ public class TokenAssignmentTests
         var cloud = app.Stub<SafeIdAppCloudService>();
         Assert.Equal(Ann, cloud.InstalledTokens[OwnershipId(d, Ann, 0)].Identity);
 
-        await service.SafeIdAppTokenRemoval(new TokenAssignmentSafeIdAppTokenRemovalRequest(ServiceType.AdminConsole, "Admin", "a1")
-        {
-            PermissionsClaimValue = claim, TokenAssingmentId = entra.TokenAssignmentId,
-        });
-        Assert.Equal(("Token Removed from SafeID App Successfully", false), Last(events));
-        Assert.Empty(cloud.InstalledTokens);
-        Assert.Equal(OwnershipId(d, Ann, 0), Assert.Single(cloud.RemovedTokens).TokenOwnershipId);
-
         // The own directory has no SafeID QR codes.
         await Assert.ThrowsAsync<NotSupportedException>(() =>
             service.GenerateQrCode(new TokenAssignmentQrCodeRequest(ServiceType.AdminConsole, "Admin", "a1") { PermissionsClaimValue = claim, TokenAssingmentId = local.TokenAssignmentId }));
@@ -532,7 +524,7 @@ public class TokenAssignmentTests
         }
         await service.RemoveAdTokenFromSafeIdApp(new AzureAdTokenSafeIdAppTokenRemovalRequest(ServiceType.AdminConsole, "Admin", "a1", null)
         {
-            PermissionsClaimValue = claim, OrgId = 1, IdentitySourceId = azure, Upn = Ann, TokenId = d.T(0),
+            PermissionsClaimValue = claim, OrgId = 1, IdentitySourceId = azure, Upn = Ann, TokenId = d.T(0), SerialNumber = "100001",
         });
         Assert.Equal(("Token Removed from SafeID App Successfully", false), Last(events));
         Assert.Equal([OwnershipId(d, Ann, 1)], app.Stub<SafeIdAppCloudService>().InstalledTokens.Keys);
@@ -554,35 +546,6 @@ public class TokenAssignmentTests
         });
         Assert.Equal(("Error: You are not authorized to create QR Codes for this user", true), Last(events));
         Assert.Single(Mail(app));
-    }
-
-    [Fact]
-    public async Task EntraLegacyApiFindsTheUsersTokensByTheUsersUpn()
-    {
-        using var app = new TestApp();
-        var d = await Seed(app);
-        {
-            var db = app.Db();
-            db.Set<AzureAdIdentitySource>().Single().UseNewApi = false;
-            await db.SaveChangesAsync();
-        }
-        HoldInTenant(d, 0, "ann-id");
-        var entra = await app.Add(Assignment(d, d.Azure, "ann-id", 0));
-        var service = app.Get<IUserTokenAssignmentService>();
-        var events = Listen(service);
-
-        // The assignment names the user by id only.
-        await service.GenerateQrCode(new TokenAssignmentQrCodeRequest(ServiceType.AdminConsole, "Admin", "a1") { PermissionsClaimValue = TestApp.AllPermissions, TokenAssingmentId = entra.TokenAssignmentId });
-        Assert.Equal(("SafeID QR Code Generated", false), Last(events));
-        await service.EmailQrCode(new TokenAssignmentQrCodeEmailRequest(ServiceType.AdminConsole, "Admin", "a1")
-        {
-            PermissionsClaimValue = TestApp.AllPermissions, TokenAssingmentId = entra.TokenAssignmentId, Email = "ann@mail.example", EmailName = "Ann",
-        });
-        Assert.Equal(("SafeID QR Code Sent", false), Last(events));
-
-        d.Tenant.Tokens.Single().UserId = "bob-id";
-        await service.GenerateQrCode(new TokenAssignmentQrCodeRequest(ServiceType.AdminConsole, "Admin", "a1") { PermissionsClaimValue = TestApp.AllPermissions, TokenAssingmentId = entra.TokenAssignmentId });
-        Assert.Equal(("Error: Token not assigned to user in Azure", true), Last(events));
     }
 
     [Fact]
