@@ -52,14 +52,17 @@ public class Program
             }
         }
 
-        // The stand-ins for the outside servers, one instance each for the program's run.
+        // The stand-ins for the outside servers, one instance each for the program's run; those
+        // with progress events keep no data of their own and are scoped, like the services that
+        // subscribe to their events.
         foreach (var type in typeof(Stubs.EmailService).Assembly.GetTypes()
                      .Where(t => t.Namespace == typeof(Stubs.EmailService).Namespace && t.IsClass && !t.IsAbstract && t.IsPublic))
         {
-            services.AddSingleton(type);
+            var lifetime = type.GetEvents().Length > 0 ? ServiceLifetime.Scoped : ServiceLifetime.Singleton;
+            services.Add(new ServiceDescriptor(type, type, lifetime));
             foreach (var serviceInterface in type.GetInterfaces())
             {
-                services.AddSingleton(serviceInterface, provider => provider.GetRequiredService(type));
+                services.Add(new ServiceDescriptor(serviceInterface, provider => provider.GetRequiredService(type), lifetime));
             }
         }
 

@@ -6,4 +6,15 @@ namespace ApplicationCore.Authorization;
 public class PermissionScope
 {
     public List<ScopeComponent> ScopeComponents { get; set; }
+
+    /// <summary>
+    /// The answer of an object that belongs to no token store or identity source: only a scope
+    /// whose first component is the system scope covers it.
+    /// </summary>
+    public static Task<bool> AnyIsSystemScope(List<PermissionScope> permissionScopes)
+    {
+        return Task.FromResult(permissionScopes.Any(ps =>
+            ps.ScopeComponents != null && ps.ScopeComponents.Count > 0 &&
+            ps.ScopeComponents[0].ObjectType == ScopeTypes.System));
+    }
 }

@@ -60,8 +60,6 @@ public abstract class Agent : IObjectAuthPropertyCheck
 
     public Task<bool> IsObjectWithinPermissionScope(List<PermissionScope> permissionScopes)
     {
-        return Task.FromResult(permissionScopes.Any(ps =>
-            ps.ScopeComponents != null && ps.ScopeComponents.Count > 0 &&
-            ps.ScopeComponents[0].ObjectType == ScopeTypes.System));
+        return PermissionScope.AnyIsSystemScope(permissionScopes);
     }
 }

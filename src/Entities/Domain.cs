@@ -34,8 +34,6 @@ public class Domain : IObjectAuthPropertyCheck
 
     public Task<bool> IsObjectWithinPermissionScope(List<PermissionScope> permissionScopes)
     {
-        return Task.FromResult(permissionScopes.Any(ps =>
-            ps.ScopeComponents != null && ps.ScopeComponents.Count > 0 &&
-            ps.ScopeComponents[0].ObjectType == ScopeTypes.System));
+        return PermissionScope.AnyIsSystemScope(permissionScopes);
     }
 }

@@ -37,7 +37,7 @@ public class License : IObjectAuthPropertyCheck
     /// </summary>
     public Task<bool> IsObjectWithinPermissionScope(List<PermissionScope> permissionScopes)
     {
-        return Task.FromResult(permissionScopes.Any(ps => ps.ScopeComponents[0].ObjectType == ScopeTypes.System));
+        return PermissionScope.AnyIsSystemScope(permissionScopes);
     }
 
     public string GetAuthObjectType()

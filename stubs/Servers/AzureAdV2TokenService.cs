@@ -22,23 +22,9 @@ public class AzureAdV2TokenService : IAzureAdV2TokenService
 
     public event EventHandler<ProgressEventArgs> OnTaskProgress;
 
-    /// <summary>
-    /// Each subscriber is called on its own and a NullReferenceException from it is ignored: this
-    /// singleton outlives the scoped services that subscribe to it, which re-raise through an
-    /// event of their own that may have no subscriber left.
-    /// </summary>
     private void Report(string message)
     {
-        foreach (var handler in OnTaskProgress?.GetInvocationList() ?? [])
-        {
-            try
-            {
-                ((EventHandler<ProgressEventArgs>)handler)(this, new ProgressEventArgs { Finished = false, Message = message });
-            }
-            catch (NullReferenceException)
-            {
-            }
-        }
+        OnTaskProgress?.Invoke(this, new ProgressEventArgs { Finished = false, Message = message });
     }
 
     private static string SerialOf(BulkTokenRequest request) =>
