@@ -70,7 +70,10 @@ public class EfRepository<T> : IAsyncRepository<T> where T : class
 
     public async Task<bool> AnyAsync(ISpecification<T> spec) => await ApplySpecification(spec, paging: false).AnyAsync();
 
-    private IQueryable<T> ApplySpecification(ISpecification<T> spec, bool paging = true)
+    /// <summary>
+    /// The query the spec describes, for the named repositories to refine further.
+    /// </summary>
+    internal IQueryable<T> ApplySpecification(ISpecification<T> spec, bool paging = true)
     {
         IQueryable<T> query = _dbContext.Set<T>();
         string previousPath = null;

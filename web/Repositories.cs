@@ -1,7 +1,9 @@
+using System.Linq.Expressions;
 using ApplicationCore.Entities;
 using ApplicationCore.Enums;
 using ApplicationCore.Interfaces;
 using ApplicationCore.Requests;
+using ApplicationCore.Specifications;
 using Microsoft.EntityFrameworkCore;
 
 namespace Web;
@@ -9,24 +11,20 @@ namespace Web;
 /// <summary>
 /// OATH OTP tokens and their drift state.
 /// </summary>
-public class OathTokenRepository(SecurityDbContext dbContext) : IOathTokenRepository
+public class OathTokenRepository(SecurityDbContext dbContext) : EfRepository<OathOtpToken>(dbContext), IOathTokenRepository
 {
-    public async Task CreateOathOtpToken(OathOtpToken oathOtpToken)
-    {
-        dbContext.Add(oathOtpToken);
-        await dbContext.SaveChangesAsync();
-    }
+    public async Task CreateOathOtpToken(OathOtpToken oathOtpToken) => await AddAsync(oathOtpToken);
 
-    public async Task<OathOtpToken> GetOathOtpToken(int tokenId) => await dbContext.Set<OathOtpToken>().FindAsync(tokenId);
+    public async Task<OathOtpToken> GetOathOtpToken(int tokenId) => await GetByIdAsync(tokenId);
 
     public async Task<OathOtpToken> GetOathOtpTokenWithTokenProduct(int tokenId) =>
-        await dbContext.Set<OathOtpToken>().Include(x => x.TokenProduct).FirstOrDefaultAsync(x => x.TokenId == tokenId);
+        await _dbContext.Set<OathOtpToken>().Include(x => x.TokenProduct).FirstOrDefaultAsync(x => x.TokenId == tokenId);
 
     public async Task UpdateOathTokenTimeSkewOrCounter(int tokenId, int newTimeSkewOrCounterValue)
     {
         var token = await GetOathOtpToken(tokenId);
         token.TimeSkewOrCounter = newTimeSkewOrCounterValue;
-        await dbContext.SaveChangesAsync();
+        await _dbContext.SaveChangesAsync();
     }
 
     public async Task UpdateOathToken(OathOtpTokenUpdateRequest oathOtpTokenUpdateRequest)
@@ -36,39 +34,34 @@ public class OathTokenRepository(SecurityDbContext dbContext) : IOathTokenReposi
         token.TimeSkewOrCounter = oathOtpTokenUpdateRequest.TimeSkewOrCounter;
         token.TokenStoreId = oathOtpTokenUpdateRequest.TokenStoreId;
         token.AssetNumber = oathOtpTokenUpdateRequest.AssetNumber;
-        await dbContext.SaveChangesAsync();
+        await _dbContext.SaveChangesAsync();
     }
 
     public async Task<List<OathOtpToken>> GetUnassignedOathTokens(int orgId, List<int> tokenProductIds, int identitySourceId,
         int desiredNumber) =>
-        await dbContext.Set<OathOtpToken>()
+        await _dbContext.Set<OathOtpToken>()
             .Where(x => x.OrgId == orgId && tokenProductIds.Contains(x.TokenProductId) &&
                         !x.TokenAssignments.Any(a => a.IdentitySourceId == identitySourceId))
             .OrderBy(x => x.TokenId).Take(desiredNumber).ToListAsync();
 
     public async Task<List<OathOtpToken>> GetOathOtpTokensByIdentitySouceIdAndUserUuid(int identitySourceId, string userUuid) =>
-        await dbContext.Set<OathOtpToken>().Include(x => x.TokenProduct)
-            .Where(x => x.TokenAssignments.Any(a => a.IdentitySourceId == identitySourceId && a.IdentitySourceUserUuid == userUuid))
-            .ToListAsync();
+        await new EfRepository<Token>(_dbContext)
+            .ApplySpecification(new TokenByAtLeastOneAssignmentWithIdentitySourceIdAndUserUuid(identitySourceId, userUuid))
+            .OfType<OathOtpToken>().Include(x => x.TokenProduct).ToListAsync();
 }
 
 /// <summary>
 /// Grid card tokens; a user's tokens come paired with the id of their assignment.
 /// </summary>
-public class GridCardTokenRepository(SecurityDbContext dbContext) : IGridCardTokenRepository
+public class GridCardTokenRepository(SecurityDbContext dbContext) : EfRepository<GridCardToken>(dbContext), IGridCardTokenRepository
 {
     public async Task<List<Tuple<GridCardToken, int>>> GetGridCardTokensByIdentitySouceIdAndUserUuid(int identitySourceId,
         string userUuid) =>
-        (await AssignedTokens<GridCardToken>(dbContext, identitySourceId, userUuid)).Select(x => Tuple.Create(x.Token, x.TokenAssignmentId)).ToList();
+        await TokenAssignmentRepository.AssignedTokens<GridCardToken>(_dbContext, identitySourceId, userUuid);
 
-    public async Task<GridCardToken> CreateGridCardToken(GridCardToken gridCardToken)
-    {
-        dbContext.Add(gridCardToken);
-        await dbContext.SaveChangesAsync();
-        return gridCardToken;
-    }
+    public async Task<GridCardToken> CreateGridCardToken(GridCardToken gridCardToken) => await AddAsync(gridCardToken);
 
-    public async Task<GridCardToken> GetGridCardToken(int tokenId) => await dbContext.Set<GridCardToken>().FindAsync(tokenId);
+    public async Task<GridCardToken> GetGridCardToken(int tokenId) => await GetByIdAsync(tokenId);
 
     public async Task UpdateGridCardToken(int tokenId, int tokenStoreId, string assetNumber, byte width, byte height,
         string secret)
@@ -78,42 +71,22 @@ public class GridCardTokenRepository(SecurityDbContext dbContext) : IGridCardTok
         token.AssetNumber = assetNumber;
         token.Width = width;
         token.Height = height;
-        token.Secret = GridCardSecret(secret, width);
-        await dbContext.SaveChangesAsync();
+        token.Secret = GridCardToken.SecretRows(secret, width, height);
+        await _dbContext.SaveChangesAsync();
     }
-
-    /// <summary>
-    /// The secret comes as the grid's cell values row after row, one character a cell.
-    /// </summary>
-    private static byte[][] GridCardSecret(string secret, byte width) =>
-        secret.Chunk(width).Select(row => row.Select(cell => (byte)cell).ToArray()).ToArray();
-
-    /// <summary>
-    /// Tokens of type T assigned to the user in the identity source, with their assignment ids.
-    /// </summary>
-    internal static async Task<List<(T Token, int TokenAssignmentId)>> AssignedTokens<T>(SecurityDbContext dbContext,
-        int identitySourceId, string userUuid) where T : Token =>
-        (await dbContext.Set<TokenAssignment>().Include(x => x.Token)
-            .Where(x => x.IdentitySourceId == identitySourceId && x.IdentitySourceUserUuid == userUuid && x.Token is T)
-            .ToListAsync()).Select(x => ((T)x.Token, x.TokenAssignmentId)).ToList();
 }
 
 /// <summary>
 /// RFID tokens; a user's tokens come paired with the id of their assignment.
 /// </summary>
-public class RfidTokenRepository(SecurityDbContext dbContext) : IRfidTokenRepository
+public class RfidTokenRepository(SecurityDbContext dbContext) : EfRepository<RfidToken>(dbContext), IRfidTokenRepository
 {
     public async Task<List<Tuple<RfidToken, int>>> GetRfidTokensByIdentitySouceIdAndUserUuid(int identitySourceId, string userUuid) =>
-        (await GridCardTokenRepository.AssignedTokens<RfidToken>(dbContext, identitySourceId, userUuid)).Select(x => Tuple.Create(x.Token, x.TokenAssignmentId)).ToList();
+        await TokenAssignmentRepository.AssignedTokens<RfidToken>(_dbContext, identitySourceId, userUuid);
 
-    public async Task<RfidToken> CreateRfidToken(RfidToken rfidToken)
-    {
-        dbContext.Add(rfidToken);
-        await dbContext.SaveChangesAsync();
-        return rfidToken;
-    }
+    public async Task<RfidToken> CreateRfidToken(RfidToken rfidToken) => await AddAsync(rfidToken);
 
-    public async Task<RfidToken> GetRfidToken(int tokenId) => await dbContext.Set<RfidToken>().FindAsync(tokenId);
+    public async Task<RfidToken> GetRfidToken(int tokenId) => await GetByIdAsync(tokenId);
 
     public async Task UpdateRfidToken(RfidTokenUpdateRequest rfidTokenUpdateRequest)
     {
@@ -121,26 +94,23 @@ public class RfidTokenRepository(SecurityDbContext dbContext) : IRfidTokenReposi
         token.Uid = rfidTokenUpdateRequest.Secret;
         token.TokenStoreId = rfidTokenUpdateRequest.TokenStoreId;
         token.AssetNumber = rfidTokenUpdateRequest.AssetNumber;
-        await dbContext.SaveChangesAsync();
+        await _dbContext.SaveChangesAsync();
     }
 }
 
 /// <summary>
 /// Device fingerprint tokens; a user's token comes paired with the id of its assignment.
 /// </summary>
-public class DeviceFingerprintTokenRepository(SecurityDbContext dbContext) : IDeviceFingerprintTokenRepository
+public class DeviceFingerprintTokenRepository(SecurityDbContext dbContext) : EfRepository<DeviceFingerprintToken>(dbContext),
+    IDeviceFingerprintTokenRepository
 {
-    public async Task<DeviceFingerprintToken> CreateDeviceFingerprintToken(DeviceFingerprintToken deviceFingerprintToken)
-    {
-        dbContext.Add(deviceFingerprintToken);
-        await dbContext.SaveChangesAsync();
-        return deviceFingerprintToken;
-    }
+    public async Task<DeviceFingerprintToken> CreateDeviceFingerprintToken(DeviceFingerprintToken deviceFingerprintToken) =>
+        await AddAsync(deviceFingerprintToken);
 
     public async Task<Tuple<DeviceFingerprintToken, int>> GetDeviceFingerprintTokenByIdentitySouceIdAndUserUuidAndSerialNumber(
         int identitySourceId, string userUuid, string serialNumber) =>
-        (await GridCardTokenRepository.AssignedTokens<DeviceFingerprintToken>(dbContext, identitySourceId, userUuid))
-            .Where(x => x.Token.SerialNumber == serialNumber).Select(x => Tuple.Create(x.Token, x.TokenAssignmentId)).FirstOrDefault();
+        (await TokenAssignmentRepository.AssignedTokens<DeviceFingerprintToken>(_dbContext, identitySourceId, userUuid,
+            x => x.Token.SerialNumber == serialNumber)).FirstOrDefault();
 }
 
 /// <summary>
@@ -207,6 +177,23 @@ public class TokenAssignmentRepository(SecurityDbContext dbContext) : ITokenAssi
     public async Task<List<string>> GetAllUuidsForIdentitySource(int identitySourceId) =>
         await dbContext.Set<TokenAssignment>().Where(x => x.IdentitySourceId == identitySourceId)
             .Select(x => x.IdentitySourceUserUuid).Distinct().ToListAsync();
+
+    /// <summary>
+    /// The user's tokens of type T in the identity source, each paired with its assignment id;
+    /// filter, if given, further narrows the assignments.
+    /// </summary>
+    internal static async Task<List<Tuple<T, int>>> AssignedTokens<T>(SecurityDbContext dbContext, int identitySourceId,
+        string userUuid, Expression<Func<TokenAssignment, bool>> filter = null) where T : Token
+    {
+        var query = new EfRepository<TokenAssignment>(dbContext)
+            .ApplySpecification(new TokenAssignmentByIdentitySourceIdAndUserUuidWithTokenSpecification(identitySourceId, userUuid))
+            .Where(x => x.Token is T);
+        if (filter != null)
+        {
+            query = query.Where(filter);
+        }
+        return (await query.ToListAsync()).Select(x => Tuple.Create((T)x.Token, x.TokenAssignmentId)).ToList();
+    }
 }
 
 /// <summary>

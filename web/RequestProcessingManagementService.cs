@@ -35,9 +35,13 @@ public class RequestProcessingManagementService : IRequestProcessingManagementSe
 
     public Task ResetProcessor(string processorId)
     {
-        if (_processors.TryRemove(processorId, out var processor))
+        if (_processors.TryGetValue(processorId, out var processor))
         {
-            processor.Cancellation.Cancel();
+            lock (processor)
+            {
+                processor.Cancellation.Cancel();
+                processor.Cancellation = new CancellationTokenSource();
+            }
         }
         return Task.CompletedTask;
     }
@@ -69,6 +73,6 @@ public class RequestProcessingManagementService : IRequestProcessingManagementSe
     private class Processor
     {
         public Task Tail = Task.CompletedTask;
-        public readonly CancellationTokenSource Cancellation = new();
+        public CancellationTokenSource Cancellation = new();
     }
 }

@@ -10,11 +10,5 @@ public class FidoToken : Token
         bool assigned, int tokenConditionId, string assetNumber)
         : base(tokenProductId, tokenStoreId, serialNumber, orgId, assigned, tokenConditionId, assetNumber)
     {
-        Secret = secret;
     }
-
-    /// <summary>
-    /// Imported FIDO tokens have none (null).
-    /// </summary>
-    public byte[] Secret { get; set; }
 }

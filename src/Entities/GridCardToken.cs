@@ -21,11 +21,21 @@ public class GridCardToken : Token
 
         Width = width;
         Height = height;
-        Secret = new byte[height][];
+        Secret = SecretRows(secret, width, height);
+    }
+
+    /// <summary>
+    /// Splits the seed string into height rows of width cells, as the constructor describes.
+    /// </summary>
+    public static byte[][] SecretRows(string secret, byte width, byte height)
+    {
+        var rows = new byte[height][];
         for (int row = 0; row < height; row++)
         {
-            Secret[row] = secret.Substring(row * width, width).Select(x => (byte)x).ToArray();
+            rows[row] = secret.Substring(row * width, width).Select(x => (byte)x).ToArray();
         }
+
+        return rows;
     }
 
     public byte Width { get; set; }

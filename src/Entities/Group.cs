@@ -40,9 +40,7 @@ public class Group : IObjectAuthPropertyCheck
         var identitySourceId = IdentitySourceId.ToString();
         var allowed = permissionScopes
             .Where(ps => ps.ScopeComponents.Count == 1)
-            .Any(ps => ps.ScopeComponents[0].ObjectType == ScopeTypes.System ||
-                       (ps.ScopeComponents[0].ObjectType == ScopeTypes.IdentitySource &&
-                        (ps.ScopeComponents[0].ObjectId == "0" || ps.ScopeComponents[0].ObjectId == identitySourceId)));
+            .Any(ps => ps.FirstComponentCovers(ScopeTypes.IdentitySource, identitySourceId));
 
         allowed = allowed || permissionScopes
             .Where(ps => ps.ScopeComponents.Count == 2)

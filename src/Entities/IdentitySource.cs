@@ -63,10 +63,7 @@ public abstract class IdentitySource : IObjectAuthPropertyCheck
     {
         return Task.FromResult(permissionScopes
             .Where(ps => ps.ScopeComponents.Count == 1)
-            .Any(ps => ps.ScopeComponents[0].ObjectType == ScopeTypes.System ||
-                       (ps.ScopeComponents[0].ObjectType == ScopeTypes.IdentitySource &&
-                        (ps.ScopeComponents[0].ObjectId == "0" ||
-                         ps.ScopeComponents[0].ObjectId == IdentitySourceId.ToString()))));
+            .Any(ps => ps.FirstComponentCovers(ScopeTypes.IdentitySource, IdentitySourceId.ToString())));
     }
 
     public string GetAuthObjectId()

@@ -55,10 +55,7 @@ public class OktaUser : IObjectAuthPropertyCheck
     {
         if (permissionScopes
             .Where(x => x.ScopeComponents.Count == 1)
-            .Any(ps => ps.ScopeComponents[0].ObjectType == "*" ||
-                       (ps.ScopeComponents[0].ObjectType == "IDS" &&
-                        (ps.ScopeComponents[0].ObjectId == "0" ||
-                         ps.ScopeComponents[0].ObjectId == IdentitySource.IdentitySourceId.ToString()))))
+            .Any(ps => ps.FirstComponentCovers(ScopeTypes.IdentitySource, IdentitySource.IdentitySourceId.ToString())))
         {
             return true;
         }

@@ -28,10 +28,7 @@ public class SalesForceUser : IObjectAuthPropertyCheck
         var identitySourceId = IdentitySourceId.ToString();
 
         var allowed = permissionScopes.Any(ps =>
-            (ps.ScopeComponents.Count == 1 &&
-             (ps.ScopeComponents[0].ObjectType == "*" ||
-              (ps.ScopeComponents[0].ObjectType == "IDS" &&
-               (ps.ScopeComponents[0].ObjectId == "0" || ps.ScopeComponents[0].ObjectId == identitySourceId)))) ||
+            (ps.ScopeComponents.Count == 1 && ps.FirstComponentCovers(ScopeTypes.IdentitySource, identitySourceId)) ||
             (ps.ScopeComponents.Count == 2 &&
              ps.ScopeComponents[0].ObjectType == "IDS" && ps.ScopeComponents[0].ObjectId == identitySourceId &&
              ps.ScopeComponents[1].ObjectType == "GRP" && ps.ScopeComponents[1].ObjectId == "0"));

@@ -4,8 +4,6 @@ namespace ApplicationCore.Entities;
 /// A session's copy of one workflow step. AuthMethods is a comma-separated list of auth codes;
 /// the first one is the method in use.
 /// </summary>
-public class SessionWorkflowStep
+public class SessionWorkflowStep : AuthenticationWorkflowStepBase
 {
-    public string AuthMethods { get; set; }
-    public int StepOrder { get; set; }
 }

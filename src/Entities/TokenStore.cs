@@ -20,10 +20,7 @@ public class TokenStore : IObjectAuthPropertyCheck
 
     public async Task<bool> IsObjectWithinPermissionScope(List<PermissionScope> permissionScopes)
     {
-        return permissionScopes.Any(ps => ps.ScopeComponents[0].ObjectType == ScopeTypes.System ||
-                                          (ps.ScopeComponents[0].ObjectType == ScopeTypes.TokenStore &&
-                                           (ps.ScopeComponents[0].ObjectId == "0" ||
-                                            ps.ScopeComponents[0].ObjectId == TokenStoreId.ToString())));
+        return permissionScopes.Any(ps => ps.FirstComponentCovers(ScopeTypes.TokenStore, TokenStoreId.ToString()));
     }
 
     public string GetAuthObjectId()

@@ -110,9 +110,7 @@ public class User : IObjectAuthPropertyCheck
     {
         return Task.FromResult(permissionScopes
             .Where(ps => ps.ScopeComponents.Count == 1)
-            .Any(ps => ps.ScopeComponents[0].ObjectType == ScopeTypes.System ||
-                       (ps.ScopeComponents[0].ObjectType == ScopeTypes.IdentitySource &&
-                        (ps.ScopeComponents[0].ObjectId == "0" || ps.ScopeComponents[0].ObjectId == "-1"))));
+            .Any(ps => ps.FirstComponentCovers(ScopeTypes.IdentitySource, "-1")));
     }
 
     public string GetAuthObjectId()

@@ -5,7 +5,4 @@ namespace ApplicationCore.Exceptions;
 /// </summary>
 public class AuthException : Exception
 {
-    public AuthException(string message) : base(message)
-    {
-    }
 }

@@ -5,7 +5,4 @@ namespace ApplicationCore.Exceptions;
 /// </summary>
 public class TooManyRequestsException : Exception
 {
-    public TooManyRequestsException(string message) : base(message)
-    {
-    }
 }

@@ -21,8 +21,8 @@ public interface ILicenseService
     /// <summary>
     /// The two flags pick stored machine ids instead of live ones, for each licence kind.
     /// </summary>
-    Task<bool> DoesOrganisationHaveEnoughLicenses(int orgId, LicenseType licenseType, bool useDbValueForUcMachineId,
-        bool useDbValueForCacMachineId);
+    Task<bool> DoesOrganisationHaveEnoughLicenses(int orgId, LicenseType licenseType, bool useDbValueForUcMachineId = false,
+        bool useDbValueForCacMachineId = false);
 
     Task SendExpirationReminderEmails(LicenseType licenseType);
 

@@ -41,7 +41,7 @@ public class BulkTokenActionResult : Entities.BulkToken
     /// <summary>
     /// Error and warning are mutually exclusive; passing both non-blank throws.
     /// </summary>
-    public BulkTokenActionResult(BulkTokenRequest bulkTokenRequest, string? error, string? warning, bool activationError)
+    public BulkTokenActionResult(BulkTokenRequest bulkTokenRequest, string? error, string? warning, bool activationError = false)
     {
         if (!string.IsNullOrWhiteSpace(error) && !string.IsNullOrWhiteSpace(warning))
         {

@@ -28,7 +28,7 @@ public class AzureAdNotificationProcessingService : IAzureAdNotificationProcessi
     public async Task ProcessUserDeletionNotifications(List<AzureAdChangeNotification<AzureAdResourceDataUser>> azureAdChangeNotifications)
     {
         var azureUsersDeletionProcessingRequestByTenantId = new Dictionary<string, AzureUsersDeletionProcessingRequest>();
-        var identitySourceByTenantId = new Dictionary<string, AzureAdIdentitySource>();
+        var identitySourceByTenantId = new Dictionary<string, AzureAdIdentitySource>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var azureAdChangeNotification in azureAdChangeNotifications)
         {
@@ -66,7 +66,7 @@ public class AzureAdNotificationProcessingService : IAzureAdNotificationProcessi
                     continue;
                 }
 
-                identitySourceByTenantId.Add(azureAdChangeNotification.TenantId, azureAdIdentitySource);
+                identitySourceByTenantId.Add(azureAdIdentitySource.TenantId, azureAdIdentitySource);
             }
 
             if (!azureUsersDeletionProcessingRequestByTenantId.ContainsKey(azureAdIdentitySource.TenantId))

@@ -42,7 +42,7 @@ namespace ApplicationCore.Services
             {
                 // Check Licenses
                 var canAssignToken = await _licenseService.DoesOrganisationHaveEnoughLicenses(salesForceTokenAssignmentRequest.OrgId,
-                    salesForceTokenAssignmentRequest.ServiceType == ServiceType.AdminConsole ? LicenseType.SALESFORCE_TOKEN : LicenseType.SSPR_SALESFORCE_TOKEN, false, false);
+                    salesForceTokenAssignmentRequest.ServiceType == ServiceType.AdminConsole ? LicenseType.SALESFORCE_TOKEN : LicenseType.SSPR_SALESFORCE_TOKEN);
                 if (!canAssignToken)
                 {
                     // A licence shortage ends the process before the try-level error handling

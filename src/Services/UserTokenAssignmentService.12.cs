@@ -28,7 +28,7 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
         // The licence check runs before any lookup. The licence type depends on whether the call
         // comes from the admin console. If it fails, the task finishes with an empty report and
         // nothing is logged per request.
-        if (!await _licenseService.DoesOrganisationHaveEnoughLicenses(salesForceBulkTokenAssignmentRequest.OrgId, salesForceBulkTokenAssignmentRequest.ServiceType == ServiceType.AdminConsole ? LicenseType.SafeIdAdminConsole : LicenseType.SafeIdServices, false, false))
+        if (!await _licenseService.DoesOrganisationHaveEnoughLicenses(salesForceBulkTokenAssignmentRequest.OrgId, salesForceBulkTokenAssignmentRequest.ServiceType == ServiceType.AdminConsole ? LicenseType.SafeIdAdminConsole : LicenseType.SafeIdServices))
         {
             await _activityLogService.Log(salesForceBulkTokenAssignmentRequest.OrgId, salesForceBulkTokenAssignmentRequest.NameOfUserMakingRequest, "", salesForceBulkTokenAssignmentRequest.IdentitySourceId, salesForceBulkTokenAssignmentRequest.ServiceType, "Organisation does not have enough license to perform this action", ErrorType.InsufficientLicensesError, ActivityType.BulkAssignment);
 

@@ -35,7 +35,7 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
         if (!await _licenseService.DoesOrganisationHaveEnoughLicenses(salesForceBulkTokenUnassignmentRequest.OrgId,
                 salesForceBulkTokenUnassignmentRequest.ServiceType == ServiceType.AdminConsole ? 
                 LicenseType.SalesforceAdminUnassignSingle : 
-                LicenseType.SalesforceSelfUnassignSingle, false, false))
+                LicenseType.SalesforceSelfUnassignSingle))
         {
             await _activityLogService.Log(salesForceBulkTokenUnassignmentRequest.OrgId, salesForceBulkTokenUnassignmentRequest.NameOfUserMakingRequest,
                 "", salesForceBulkTokenUnassignmentRequest.IdentitySourceId, salesForceBulkTokenUnassignmentRequest.ServiceType,

@@ -431,7 +431,7 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
         // the Azure type check, so a non-Azure directory with no licences reports a licence error
         // first.
         if (!await _licenseService.DoesOrganisationHaveEnoughLicenses(identitySource.OrgId,
-            request.ServiceType == ServiceType.AdminConsole ? LicenseType.AzureAdDiamondToken : LicenseType.AzureAdPocketToken, false, false))
+            request.ServiceType == ServiceType.AdminConsole ? LicenseType.AzureAdDiamondToken : LicenseType.AzureAdPocketToken))
         {
             throw new LicenseException();
         }
@@ -536,7 +536,7 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
         }
 
         if (!await _licenseService.DoesOrganisationHaveEnoughLicenses(identitySource.OrgId,
-            request.ServiceType == ServiceType.AdminConsole ? LicenseType.AzureAdDiamondToken : LicenseType.AzureAdPocketToken, false, false))
+            request.ServiceType == ServiceType.AdminConsole ? LicenseType.AzureAdDiamondToken : LicenseType.AzureAdPocketToken))
         {
             throw new LicenseException();
         }

@@ -32,7 +32,7 @@ namespace ApplicationCore.Services
                 // licence.
                 var licensesAvailable = await _licenseService.DoesOrganisationHaveEnoughLicenses(
                 azureTokenAssignmentRequest.OrgId,
-                azureTokenAssignmentRequest.ServiceType == ServiceType.AdminConsole ? LicenseType.MyTokenPortalU2FAzureAdSync : LicenseType.MyTokenPortalOathAzureAdSync, false, false);
+                azureTokenAssignmentRequest.ServiceType == ServiceType.AdminConsole ? LicenseType.MyTokenPortalU2FAzureAdSync : LicenseType.MyTokenPortalOathAzureAdSync);
                 if (!licensesAvailable)
                 {
                     // Thrown first so the dedicated catch at the bottom logs it as
@@ -410,7 +410,7 @@ namespace ApplicationCore.Services
             {
                 var licensesAvailable = await _licenseService.DoesOrganisationHaveEnoughLicenses(
                    azureAdTokenUnassignmentRequest.OrgId,
-                   azureAdTokenUnassignmentRequest.ServiceType == ServiceType.AdminConsole ? LicenseType.MyTokenPortalU2FAzureAdSync : LicenseType.MyTokenPortalOathAzureAdSync, false, false);
+                   azureAdTokenUnassignmentRequest.ServiceType == ServiceType.AdminConsole ? LicenseType.MyTokenPortalU2FAzureAdSync : LicenseType.MyTokenPortalOathAzureAdSync);
                 if (!licensesAvailable)
                 {
                     throw new LicenseException();
@@ -454,7 +454,7 @@ namespace ApplicationCore.Services
                     // unassignment still runs using the serial number from the request, and the
                     // token permission check is skipped.
                     azureAdTokenUnassignmentRequest.Token = await _asyncTokenRepository.SingleOrDefaultAsync(
-                        new TokenSpecification(azureAdTokenUnassignmentRequest.OrgId, azureAdTokenUnassignmentRequest.SerialNumber, null, null, null));
+                        new TokenSpecification(azureAdTokenUnassignmentRequest.OrgId, azureAdTokenUnassignmentRequest.SerialNumber));
                 }
 
                 if (azureAdTokenUnassignmentRequest.Token != null)

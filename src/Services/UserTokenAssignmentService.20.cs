@@ -363,7 +363,7 @@ namespace ApplicationCore.Services
                 // Check we have enough licences to perform the request
                 if (!await _licenseService.DoesOrganisationHaveEnoughLicenses(
                         request.OrgId,
-                        request.ServiceType == ServiceType.AdminConsole ? LicenseType.AdminConsoleApiRequest : LicenseType.TokenManagementApiRequest, false, false))
+                        request.ServiceType == ServiceType.AdminConsole ? LicenseType.AdminConsoleApiRequest : LicenseType.TokenManagementApiRequest))
                 {
                     throw new LicenseException();
                 }

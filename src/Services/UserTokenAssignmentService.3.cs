@@ -104,7 +104,7 @@ namespace ApplicationCore.Services
                         {
                             result.FailedBulkTokenActionResults.Add(
                                 new BulkTokenActionResult(request, "Token Product not found",
-                                    null, false));
+                                    null));
                         }
                         else
                         {

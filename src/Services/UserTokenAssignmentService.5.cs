@@ -406,7 +406,7 @@ namespace ApplicationCore.Services
                 // token. Several matches make SingleOrDefaultAsync throw.
                 if (!request.TokenId.HasValue)
                 {
-                    var tokenSpecification = new TokenSpecification(request.OrgId, request.SerialNumber, request.AzureTokenManufacturer, null, null);
+                    var tokenSpecification = new TokenSpecification(request.OrgId, request.SerialNumber, request.AzureTokenManufacturer);
 
                     token = await _asyncTokenRepository.SingleOrDefaultAsync(tokenSpecification);
                 }

@@ -24,7 +24,7 @@ namespace ApplicationCore.Services
 			await _activityLogService.Log(oktaBulkTokenUnassignmentRequest.OrgId, oktaBulkTokenUnassignmentRequest.NameOfUserMakingRequest, "", oktaBulkTokenUnassignmentRequest.IdentitySourceId, oktaBulkTokenUnassignmentRequest.ServiceType, "Bulk Unassignment Started", ErrorType.Success, ActivityType.BulkUnassignment);
 			// The service type decides which licence type is checked: the admin console checks
 			// unprotected OU licences and everything else checks protected identity licences.
-			if (!await _licenseService.DoesOrganisationHaveEnoughLicenses(oktaBulkTokenUnassignmentRequest.OrgId, oktaBulkTokenUnassignmentRequest.ServiceType == ServiceType.AdminConsole ? LicenseType.UnprotectedOU : LicenseType.ProtectedIdentity, false, false))
+			if (!await _licenseService.DoesOrganisationHaveEnoughLicenses(oktaBulkTokenUnassignmentRequest.OrgId, oktaBulkTokenUnassignmentRequest.ServiceType == ServiceType.AdminConsole ? LicenseType.UnprotectedOU : LicenseType.ProtectedIdentity))
 			{
 				await _activityLogService.Log(oktaBulkTokenUnassignmentRequest.OrgId, oktaBulkTokenUnassignmentRequest.NameOfUserMakingRequest, "", oktaBulkTokenUnassignmentRequest.IdentitySourceId, oktaBulkTokenUnassignmentRequest.ServiceType, "Organisation does not have enough license to perform this action", ErrorType.InsufficientLicensesError, ActivityType.BulkUnassignment);
 				// The run stops before any validation, and listeners receive an empty report.

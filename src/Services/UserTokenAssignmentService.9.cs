@@ -161,7 +161,7 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
             {
                 TokenSpecification tokenSpecification = new TokenSpecification(
                     azureAdTokenSafeIdQrCodeEmailRequest.OrgId, azureAdTokenSafeIdQrCodeEmailRequest.SerialNumber,
-                    azureAdTokenSafeIdQrCodeEmailRequest.Manufacturer, null, null);
+                    azureAdTokenSafeIdQrCodeEmailRequest.Manufacturer);
 
                 token = await _asyncTokenRepository.SingleOrDefaultAsync(tokenSpecification);
             }
@@ -428,7 +428,7 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
             if (!azureAdTokenSafeIdAppTokenInstallRequest.TokenId.HasValue)
             {
                 TokenSpecification tokenSpecification = new TokenSpecification(azureAdTokenSafeIdAppTokenInstallRequest.OrgId, azureAdTokenSafeIdAppTokenInstallRequest.SerialNumber,
-                    azureAdTokenSafeIdAppTokenInstallRequest.Manufacturer, null, null);
+                    azureAdTokenSafeIdAppTokenInstallRequest.Manufacturer);
 
                 token = await _asyncTokenRepository.SingleOrDefaultAsync(tokenSpecification);
             }
@@ -620,7 +620,7 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
                 TokenSpecification tokenSpecification = new TokenSpecification(
                     azureAdTokenSafeIdAppTokenRemovalRequest.OrgId,
                     azureAdTokenSafeIdAppTokenRemovalRequest.SerialNumber,
-                    azureAdTokenSafeIdAppTokenRemovalRequest.AzureTokenManufacturer, null, null);
+                    azureAdTokenSafeIdAppTokenRemovalRequest.AzureTokenManufacturer);
 
                 token = await _asyncTokenRepository.SingleOrDefaultAsync(tokenSpecification);
             }

@@ -1,15 +1,19 @@
-using Ardalis.Specification;
 using ApplicationCore.Entities;
 
 namespace ApplicationCore.Specifications
 {
-    public class TokenProductBySkuStringSpecification : Specification<TokenProduct>
+    public class TokenProductBySkuStringSpecification : TokenProductByMaCoAndPrCoAndMoCoSpecification
     {
         /// <summary>
-        /// The SKU string is "manufacturer/model/product" in codes, matched ignoring case like
-        /// TokenProductByMaCoAndPrCoAndMoCoSpecification. A string without three parts throws.
+        /// The SKU string is "manufacturer/model/product" in codes. A string without three parts
+        /// throws.
         /// </summary>
         public TokenProductBySkuStringSpecification(string skuString)
+            : base(SkuPart(skuString, 0), SkuPart(skuString, 2), SkuPart(skuString, 1))
+        {
+        }
+
+        private static string SkuPart(string skuString, int index)
         {
             var parts = skuString.Split("/");
             if (parts.Length != 3)
@@ -17,11 +21,7 @@ namespace ApplicationCore.Specifications
                 throw new ArgumentException("Manufacturer And Sku String malformed");
             }
 
-            var manufacturerCode = parts[0].ToLower();
-            var modelCode = parts[1].ToLower();
-            var productCode = parts[2].ToLower();
-
-            Query.Where(i => i.ManufacturerCode.ToLower() == manufacturerCode && i.ModelCode.ToLower() == modelCode && i.ProductCode.ToLower() == productCode);
+            return parts[index];
         }
     }
 }

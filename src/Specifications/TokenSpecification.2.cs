@@ -10,7 +10,7 @@ namespace ApplicationCore.Specifications
         /// Looks up one token by exact serial number. A null product field is not filtered, but an
         /// empty string must match exactly.
         /// </summary>
-        public TokenSpecification(int orgId, string serialNumber, string? manufacturerName, string? productName, string? modelName)
+        public TokenSpecification(int orgId, string serialNumber, string? manufacturerName = null, string? productName = null, string? modelName = null)
         {
             Query.Where(x => x.TokenStore.OrgId == orgId && x.SerialNumber == serialNumber && 
                  (manufacturerName == null || x.TokenProduct.ManufacturerName == manufacturerName) &&

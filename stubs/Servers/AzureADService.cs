@@ -75,9 +75,7 @@ public class AzureADService : IAzureADService
 
     public Task<AzureAdUser> GetUserFromAzureAD(AzureAdIdentitySource azureAdIdentitySource, string upn)
     {
-        var user = _tenants.For(azureAdIdentitySource).Users
-            .FirstOrDefault(u => string.Equals(u.Upn, upn, StringComparison.OrdinalIgnoreCase));
-        return Task.FromResult(Copy(azureAdIdentitySource, user));
+        return Task.FromResult(Copy(azureAdIdentitySource, _tenants.For(azureAdIdentitySource).FindUserByUpn(upn)));
     }
 
     public Task<AzureAdUser> GetUserFromAzureADByEmail(AzureAdIdentitySource azureAdIdentitySource, string email) => throw new NotImplementedException();
@@ -162,21 +160,8 @@ public class AzureADService : IAzureADService
 
     public Task<bool> DoesTenantHaveP1orP2License(EntraCloudType entraCloudType, string tenantId, string applicationId, string applicationSecret) => throw new NotImplementedException();
 
-    public Task<Dictionary<string, string>> GetUuidByUpnMapByUpns(AzureAdIdentitySource azureAdIdentitySource, List<string> upns)
-    {
-        var tenant = _tenants.For(azureAdIdentitySource);
-        var uuids = new Dictionary<string, string>();
-        foreach (var upn in upns.Where(u => u != null))
-        {
-            var user = tenant.Users.FirstOrDefault(u => string.Equals(u.Upn, upn, StringComparison.OrdinalIgnoreCase));
-            if (user != null)
-            {
-                uuids[upn] = user.Id;
-            }
-        }
-
-        return Task.FromResult(uuids);
-    }
+    public async Task<Dictionary<string, string>> GetUuidByUpnMapByUpns(AzureAdIdentitySource azureAdIdentitySource, List<string> upns) =>
+        (await GetUsersFromAzureAD(azureAdIdentitySource, upns)).ToDictionary(u => u.Key, u => u.Value.Id);
 
     public Task<Dictionary<string, string>> GetUpnByUuidMap(AzureAdIdentitySource azureAdIdentitySource, List<string> uuids) => throw new NotImplementedException();
 
@@ -300,13 +285,7 @@ public class AzureADService : IAzureADService
             Id = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(16)),
             DisplayName = $"{displayName}/{DateTime.UtcNow:yyyy-MM-dd}"
         };
-        if (!tenant.Fido2Methods.TryGetValue(user.Id, out var methods))
-        {
-            methods = new List<AzureFido2AuthenticationMethod>();
-            tenant.Fido2Methods[user.Id] = methods;
-        }
-
-        methods.Add(method);
+        AzureTenants.Tenant.EntryOf(tenant.Fido2Methods, user).Add(method);
         return Task.FromResult(method.Id);
     }
 

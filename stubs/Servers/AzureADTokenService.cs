@@ -3,7 +3,6 @@
 // tenants of AzureTenants, uploading a token the tenant does not hold yet. Bulk calls report
 // progress through OnTaskProgress.
 using ApplicationCore.Entities;
-using ApplicationCore.EventArguments;
 using ApplicationCore.Exceptions;
 using ApplicationCore.Interfaces;
 using ApplicationCore.Requests;
@@ -11,107 +10,30 @@ using ApplicationCore.Results;
 
 namespace Stubs;
 
-public class AzureADTokenService : IAzureADTokenService
+public class AzureADTokenService : AzureTokenServiceBase, IAzureADTokenService
 {
-    private readonly AzureTenants _tenants;
-
-    public AzureADTokenService(AzureTenants tenants)
+    public AzureADTokenService(AzureTenants tenants) : base(tenants)
     {
-        _tenants = tenants;
     }
 
-    public event EventHandler<ProgressEventArgs> OnTaskProgress;
+    protected override AzureAdUser UserOf(AzureTenants.Tenant tenant, BulkTokenRequest request) =>
+        tenant.FindUser(request.Upn);
 
-    private void Report(string message)
-    {
-        OnTaskProgress?.Invoke(this, new ProgressEventArgs { Finished = false, Message = message });
-    }
+    public Task<AzureAdActivateTokenResult> ActivateToken(AzureAdIdentitySource azureAdIdentitySource, string upn, OathOtpToken oathOtpToken, TokenBatch tokenBatch, int? timeSkew, string userIdMakingRequest, int? azureKeyVaultId) =>
+        Activate(azureAdIdentitySource, upn, oathOtpToken, timeSkew);
 
-    private static string SerialOf(BulkTokenRequest request) =>
-        request.OathOtpToken?.SerialNumber ?? request.SerialNumber ?? request.TokenAssignment?.Token?.SerialNumber;
+    public Task<List<BulkTokenActionResult>> ActivateTokens(AzureAdIdentitySource azureAdIdentitySource, List<BulkTokenRequest> bulkTokenRequests, string userIdMakingRequest, int? AzureKeyVaultId) =>
+        ActivateAll(azureAdIdentitySource, bulkTokenRequests);
 
-    private List<BulkTokenActionResult> ForEach(List<BulkTokenRequest> requests, string action,
-        Func<BulkTokenRequest, BulkTokenActionResult> act)
-    {
-        var results = new List<BulkTokenActionResult>();
-        foreach (var request in requests)
-        {
-            results.Add(act(request));
-            Report($"{action} {results.Count} of {requests.Count}");
-        }
+    public Task<List<BulkTokenActionResult>> AssignTokens(AzureAdIdentitySource azureAdIdentitySource, List<BulkTokenRequest> bulkTokenRequests, bool activateTokens, string userIdMakingRequest, int? azureKeyVaultId) =>
+        AssignAll(azureAdIdentitySource, bulkTokenRequests, activateTokens);
 
-        return results;
-    }
-
-    public Task<AzureAdActivateTokenResult> ActivateToken(AzureAdIdentitySource azureAdIdentitySource, string upn, OathOtpToken oathOtpToken, TokenBatch tokenBatch, int? timeSkew, string userIdMakingRequest, int? azureKeyVaultId)
-    {
-        var tenant = _tenants.For(azureAdIdentitySource);
-        var user = tenant.FindUser(upn);
-        Report($"Activating token {oathOtpToken.SerialNumber}");
-        var error = user == null
-            ? $"User {upn} not found"
-            : tenant.ActivateToken(user, oathOtpToken.SerialNumber, oathOtpToken.Secret, timeSkew);
-        return Task.FromResult(new AzureAdActivateTokenResult { Error = error, ActivationError = error != null });
-    }
-
-    public Task<List<BulkTokenActionResult>> ActivateTokens(AzureAdIdentitySource azureAdIdentitySource, List<BulkTokenRequest> bulkTokenRequests, string userIdMakingRequest, int? AzureKeyVaultId)
-    {
-        var tenant = _tenants.For(azureAdIdentitySource);
-        return Task.FromResult(ForEach(bulkTokenRequests, "Activated token", request =>
-        {
-            var user = tenant.FindUser(request.Upn);
-            var error = user == null
-                ? "User not found in Azure"
-                : tenant.ActivateToken(user, SerialOf(request), request.OathOtpToken?.Secret, null);
-            return new BulkTokenActionResult(request, error, null, error != null);
-        }));
-    }
-
-    /// <summary>
-    /// A failed activation leaves the token assigned: the result has the warning and
-    /// ActivationError, but no error.
-    /// </summary>
-    public Task<List<BulkTokenActionResult>> AssignTokens(AzureAdIdentitySource azureAdIdentitySource, List<BulkTokenRequest> bulkTokenRequests, bool activateTokens, string userIdMakingRequest, int? azureKeyVaultId)
-    {
-        var tenant = _tenants.For(azureAdIdentitySource);
-        return Task.FromResult(ForEach(bulkTokenRequests, "Assigned token", request =>
-        {
-            var user = tenant.FindUser(request.Upn);
-            var error = user == null ? "User not found in Azure" : tenant.AssignToken(user, request.OathOtpToken, null);
-            var warning = error == null && activateTokens
-                ? tenant.ActivateToken(user, SerialOf(request), request.OathOtpToken.Secret, null)
-                : null;
-            return new BulkTokenActionResult(request, error, warning, warning != null);
-        }));
-    }
-
-    /// <summary>
-    /// A failed activation leaves the token assigned: Error stays null and ActivationError is set.
-    /// </summary>
-    public Task<AzureAdAssignTokenResult> AssignToken(AzureAdIdentitySource azureAdIdentitySource, string upn, OathOtpToken oathOtpToken, bool activateToken, TokenBatch tokenBatch, int? timeSkew, string userIdMakingRequest, int? azureKeyVaultId)
-    {
-        var tenant = _tenants.For(azureAdIdentitySource);
-        var user = tenant.FindUser(upn);
-        if (user == null)
-        {
-            return Task.FromResult(new AzureAdAssignTokenResult { Error = $"User {upn} not found" });
-        }
-
-        Report($"Uploading token {oathOtpToken.SerialNumber}");
-        var error = tenant.AssignToken(user, oathOtpToken, timeSkew);
-        if (error != null || !activateToken)
-        {
-            return Task.FromResult(new AzureAdAssignTokenResult { Error = error });
-        }
-
-        Report($"Activating token {oathOtpToken.SerialNumber}");
-        var activationError = tenant.ActivateToken(user, oathOtpToken.SerialNumber, oathOtpToken.Secret, timeSkew);
-        return Task.FromResult(new AzureAdAssignTokenResult { ActivationError = activationError != null });
-    }
+    public Task<AzureAdAssignTokenResult> AssignToken(AzureAdIdentitySource azureAdIdentitySource, string upn, OathOtpToken oathOtpToken, bool activateToken, TokenBatch tokenBatch, int? timeSkew, string userIdMakingRequest, int? azureKeyVaultId) =>
+        Assign(azureAdIdentitySource, upn, oathOtpToken, activateToken, timeSkew);
 
     public Task UnassignToken(AzureAdIdentitySource azureADIdentitySource, string upn, string serialNumber, string userIdMakingRequest, int? AzureKeyVaultId)
     {
-        var tenant = _tenants.For(azureADIdentitySource);
+        var tenant = Tenants.For(azureADIdentitySource);
         if (!tenant.UnassignToken(tenant.RequireUser(upn), serialNumber))
         {
             throw new AzureException("ResourceNotFound", $"Token {serialNumber} is not assigned to user {upn}");
@@ -120,25 +42,15 @@ public class AzureADTokenService : IAzureADTokenService
         return Task.CompletedTask;
     }
 
-    public Task<List<BulkTokenActionResult>> UnassignTokens(AzureAdIdentitySource azureADIdentitySource, List<BulkTokenRequest> bulkTokenRequests, string userIdMakingRequest, int? azureKeyVaultId)
-    {
-        var tenant = _tenants.For(azureADIdentitySource);
-        return Task.FromResult(ForEach(bulkTokenRequests, "Unassigned token", request =>
-        {
-            var user = tenant.FindUser(request.Upn);
-            var error = user == null ? "User not found in Azure"
-                : tenant.UnassignToken(user, SerialOf(request)) ? null
-                : "Token not assigned to user in Azure";
-            return new BulkTokenActionResult(request, error, null, false);
-        }));
-    }
+    public Task<List<BulkTokenActionResult>> UnassignTokens(AzureAdIdentitySource azureADIdentitySource, List<BulkTokenRequest> bulkTokenRequests, string userIdMakingRequest, int? azureKeyVaultId) =>
+        UnassignAll(azureADIdentitySource, bulkTokenRequests);
 
     /// <summary>
     /// Empty for a UPN of no user.
     /// </summary>
     public Task<List<AzureToken>> GetAdUserTokens(AzureAdIdentitySource azureADIdentitySource, string upn, string userIdMakingRequest, int? AzureKeyVaultId)
     {
-        var tenant = _tenants.For(azureADIdentitySource);
+        var tenant = Tenants.For(azureADIdentitySource);
         var user = tenant.FindUser(upn);
         return Task.FromResult(user == null
             ? new List<AzureToken>()
@@ -152,45 +64,21 @@ public class AzureADTokenService : IAzureADTokenService
 
     public Task<AzureTokensPage> GetAzureTokens(AzureAdIdentitySource azureAdIdentitySource, string upnFilter, string activationFilter, string userIdMakingRequest, int? AzureKeyVaultId, string skipToken) => throw new NotImplementedException();
 
-    /// <summary>
-    /// UPNs of no user are passed over.
-    /// </summary>
-    public Task BulkUnassignAllUserTokens(AzureAdIdentitySource azureADIdentitySource, List<string> upns, string userIdMakingRequest, int? AzureKeyVaultId)
-    {
-        var tenant = _tenants.For(azureADIdentitySource);
-        var done = 0;
-        foreach (var upn in upns)
-        {
-            var user = tenant.FindUser(upn);
-            foreach (var token in user == null ? [] : tenant.TokensOf(user))
-            {
-                tenant.UnassignToken(user, token.SerialNumber);
-            }
+    public Task BulkUnassignAllUserTokens(AzureAdIdentitySource azureADIdentitySource, List<string> upns, string userIdMakingRequest, int? AzureKeyVaultId) =>
+        UnassignAllTokensOf(azureADIdentitySource, upns);
 
-            Report($"Unassigned the tokens of user {++done} of {upns.Count}");
-        }
-
-        return Task.CompletedTask;
-    }
-
-    /// <summary>
-    /// The tokens that are assigned to a user.
-    /// </summary>
-    public Task<List<AzureDownloadToken>> DownloadTokens(AzureAdIdentitySource azureAdIdentitySource, string userIdMakingRequest, int? azureKeyVaultId)
-    {
-        var tenant = _tenants.For(azureAdIdentitySource);
-        return Task.FromResult(tenant.Tokens.Where(t => t.UserId != null).Select(tenant.ToDownloadToken).ToList());
-    }
+    public Task<List<AzureDownloadToken>> DownloadTokens(AzureAdIdentitySource azureAdIdentitySource, string userIdMakingRequest, int? azureKeyVaultId) =>
+        AssignedTokens(azureAdIdentitySource);
 
     /// <summary>
     /// Takes the token's drift from the request's OathOtpToken.
     /// </summary>
     public Task<List<BulkTokenActionResult>> ResyncTokens(AzureAdIdentitySource azureAdIdentitySource, List<BulkTokenRequest> bulkTokenRequests, string userIdMakingRequest, int? azureKeyVaultId)
     {
-        var tenant = _tenants.For(azureAdIdentitySource);
+        var tenant = Tenants.For(azureAdIdentitySource);
         return Task.FromResult(ForEach(bulkTokenRequests, "Resynced token", request =>
         {
-            var user = tenant.FindUser(request.Upn);
+            var user = UserOf(tenant, request);
             var token = user == null ? null : tenant.TokensOf(user).FirstOrDefault(t => t.SerialNumber == SerialOf(request));
             if (token == null)
             {

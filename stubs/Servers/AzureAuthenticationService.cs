@@ -20,19 +20,29 @@ public class AzureAuthenticationService : IAzureAuthenticationService
         _tenants = tenants;
     }
 
-    private static string PhoneOf(AzureTenants.Tenant tenant, AzureAdUser user, EntraPhoneType phoneType) =>
-        phoneType == EntraPhoneType.Mobile ? user.MobilePhone : tenant.Attribute(user.Id, phoneType.ToString());
+    /// <summary>
+    /// The user and the user's phone number of the type; the error when either is missing.
+    /// </summary>
+    private static (AzureAdUser User, string Phone, string Error) FindPhone(AzureTenants.Tenant tenant, string upn, EntraPhoneType phoneType)
+    {
+        var user = tenant.FindUser(upn);
+        var phone = user == null ? null
+            : phoneType == EntraPhoneType.Mobile ? user.MobilePhone
+            : tenant.Attribute(user.Id, phoneType.ToString());
+        return string.IsNullOrWhiteSpace(phone)
+            ? (user, null, user == null ? $"User {upn} not found" : $"User {upn} has no {phoneType} phone number")
+            : (user, phone, null);
+    }
 
     /// <summary>
     /// Sends a code to the user's phone; returns the session id, or null with the error.
     /// </summary>
     private static (string SessionId, string Error) SendCode(AzureTenants.Tenant tenant, string upn, EntraPhoneType phoneType, string channel)
     {
-        var user = tenant.FindUser(upn);
-        var phone = user == null ? null : PhoneOf(tenant, user, phoneType);
-        if (string.IsNullOrWhiteSpace(phone))
+        var (user, phone, error) = FindPhone(tenant, upn, phoneType);
+        if (error != null)
         {
-            return (null, user == null ? $"User {upn} not found" : $"User {upn} has no {phoneType} phone number");
+            return (null, error);
         }
 
         var sessionId = Guid.NewGuid().ToString();
@@ -44,13 +54,19 @@ public class AzureAuthenticationService : IAzureAuthenticationService
         return (sessionId, null);
     }
 
+    private static AzureTenants.PhoneSession FindSession(AzureTenants.Tenant tenant, string upn, string sessionId, string channel) =>
+        sessionId != null && tenant.PhoneSessions.TryGetValue(sessionId, out var session) && session.Channel == channel &&
+        string.Equals(session.Upn, upn, StringComparison.OrdinalIgnoreCase)
+            ? session
+            : null;
+
     /// <summary>
     /// A code is good once: the session is gone after it is accepted.
     /// </summary>
     private static (bool Accepted, string Error) VerifyCode(AzureTenants.Tenant tenant, string upn, string sessionId, string code, string channel)
     {
-        if (sessionId == null || !tenant.PhoneSessions.TryGetValue(sessionId, out var session) || session.Channel != channel ||
-            !string.Equals(session.Upn, upn, StringComparison.OrdinalIgnoreCase))
+        var session = FindSession(tenant, upn, sessionId, channel);
+        if (session == null)
         {
             return (false, "Session not found");
         }
@@ -100,8 +116,7 @@ public class AzureAuthenticationService : IAzureAuthenticationService
     public Task<EntraPushAuthenticationResult> GetPushResponse(AzureAdIdentitySource azureAdIdentitySource, string userPrincipalName, string sessionId)
     {
         var tenant = _tenants.For(azureAdIdentitySource);
-        if (sessionId == null || !tenant.PhoneSessions.TryGetValue(sessionId, out var session) || session.Channel != "Push" ||
-            !string.Equals(session.Upn, userPrincipalName, StringComparison.OrdinalIgnoreCase))
+        if (FindSession(tenant, userPrincipalName, sessionId, "Push") == null)
         {
             return Task.FromResult(new EntraPushAuthenticationResult { ErrorMessage = "Session not found" });
         }
@@ -139,13 +154,10 @@ public class AzureAuthenticationService : IAzureAuthenticationService
     public Task<EntraTwoWayCallResult> MakeCallAndGetResponse(AzureAdIdentitySource azureAdIdentitySource, string userPrincipalName, EntraPhoneType entraPhoneType)
     {
         var tenant = _tenants.For(azureAdIdentitySource);
-        var user = tenant.FindUser(userPrincipalName);
-        if (user == null || string.IsNullOrWhiteSpace(PhoneOf(tenant, user, entraPhoneType)))
+        var error = FindPhone(tenant, userPrincipalName, entraPhoneType).Error;
+        if (error != null)
         {
-            return Task.FromResult(new EntraTwoWayCallResult
-            {
-                ErrorMessage = user == null ? $"User {userPrincipalName} not found" : $"User {userPrincipalName} has no {entraPhoneType} phone number"
-            });
+            return Task.FromResult(new EntraTwoWayCallResult { ErrorMessage = error });
         }
 
         var answer = Answer(tenant, userPrincipalName);

@@ -98,13 +98,33 @@ public class AzureTenants
         public AzureAdUser FindUser(string idOrUpn) =>
             idOrUpn == null
                 ? null
-                : Users.FirstOrDefault(u => u.Id == idOrUpn) ??
-                  Users.FirstOrDefault(u => string.Equals(u.Upn, idOrUpn, StringComparison.OrdinalIgnoreCase));
+                : Users.FirstOrDefault(u => u.Id == idOrUpn) ?? FindUserByUpn(idOrUpn);
+
+        /// <summary>
+        /// Finds a user by UPN, ignoring case.
+        /// </summary>
+        public AzureAdUser FindUserByUpn(string upn) =>
+            Users.FirstOrDefault(u => string.Equals(u.Upn, upn, StringComparison.OrdinalIgnoreCase));
 
         public string Attribute(string userId, string name) =>
             UserAttributes.TryGetValue(userId, out var attributes) && attributes.TryGetValue(name, out var value)
                 ? value
                 : null;
+
+        /// <summary>
+        /// The user's entry of one of the dictionaries by user id; an empty one is added the
+        /// first time.
+        /// </summary>
+        internal static T EntryOf<T>(Dictionary<string, T> byUserId, AzureAdUser user) where T : new()
+        {
+            if (!byUserId.TryGetValue(user.Id, out var entry))
+            {
+                entry = new T();
+                byUserId[user.Id] = entry;
+            }
+
+            return entry;
+        }
 
         internal AzureAdUser RequireUser(string idOrUpn) =>
             FindUser(idOrUpn) ?? throw new AzureException("Request_ResourceNotFound",

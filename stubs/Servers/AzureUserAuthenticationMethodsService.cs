@@ -24,17 +24,6 @@ public class AzureUserAuthenticationMethodsService : IAzureUserAuthenticationMet
         _azureADService = azureADService;
     }
 
-    private static List<T> MethodsOf<T>(Dictionary<string, List<T>> methodsByUserId, AzureAdUser user)
-    {
-        if (!methodsByUserId.TryGetValue(user.Id, out var methods))
-        {
-            methods = new List<T>();
-            methodsByUserId[user.Id] = methods;
-        }
-
-        return methods;
-    }
-
     private static void Remove<T>(List<T> methods, T method, string authenticationMethodId)
     {
         if (method == null)
@@ -52,7 +41,7 @@ public class AzureUserAuthenticationMethodsService : IAzureUserAuthenticationMet
     public Task<List<AzureFido2AuthenticationMethod>> GetFido2AuthenticationMethods(AzureAdIdentitySource azureAdIdentitySource, string userId)
     {
         var tenant = _tenants.For(azureAdIdentitySource);
-        return Task.FromResult(MethodsOf(tenant.Fido2Methods, tenant.RequireUser(userId)).ToList());
+        return Task.FromResult(AzureTenants.Tenant.EntryOf(tenant.Fido2Methods, tenant.RequireUser(userId)).ToList());
     }
 
     /// <summary>
@@ -129,7 +118,7 @@ public class AzureUserAuthenticationMethodsService : IAzureUserAuthenticationMet
     public Task DeleteFido2AuthenticationMethodNoPermissionCheck(AzureAdIdentitySource identitySource, string azureUserObjectId, string fidoAuthenticationMethodId)
     {
         var tenant = _tenants.For(identitySource);
-        var methods = MethodsOf(tenant.Fido2Methods, tenant.RequireUser(azureUserObjectId));
+        var methods = AzureTenants.Tenant.EntryOf(tenant.Fido2Methods, tenant.RequireUser(azureUserObjectId));
         Remove(methods, methods.FirstOrDefault(m => m.Id == fidoAuthenticationMethodId), fidoAuthenticationMethodId);
         return Task.CompletedTask;
     }
@@ -145,20 +134,20 @@ public class AzureUserAuthenticationMethodsService : IAzureUserAuthenticationMet
             Id = Guid.NewGuid().ToString(),
             SecretKey = Base32Encoding.ToString(RandomNumberGenerator.GetBytes(20))
         };
-        MethodsOf(tenant.SoftwareOathMethods, tenant.RequireUser(upn)).Add(method);
+        AzureTenants.Tenant.EntryOf(tenant.SoftwareOathMethods, tenant.RequireUser(upn)).Add(method);
         return Task.FromResult(method);
     }
 
     public Task<List<AzureSoftwareOathAuthenticationMethod>> GetAzureSoftwareOathAuthenticationMethods(AzureAdIdentitySource azureAdIdentitySource, string userId)
     {
         var tenant = _tenants.For(azureAdIdentitySource);
-        return Task.FromResult(MethodsOf(tenant.SoftwareOathMethods, tenant.RequireUser(userId)).ToList());
+        return Task.FromResult(AzureTenants.Tenant.EntryOf(tenant.SoftwareOathMethods, tenant.RequireUser(userId)).ToList());
     }
 
     public Task DeleteSoftwareOathAuthenticationMethodNoPermissionCheck(AzureAdIdentitySource azureAdIdentitySource, string azureUserId, string authenticationMethodId)
     {
         var tenant = _tenants.For(azureAdIdentitySource);
-        var methods = MethodsOf(tenant.SoftwareOathMethods, tenant.RequireUser(azureUserId));
+        var methods = AzureTenants.Tenant.EntryOf(tenant.SoftwareOathMethods, tenant.RequireUser(azureUserId));
         Remove(methods, methods.FirstOrDefault(m => m.Id == authenticationMethodId), authenticationMethodId);
         return Task.CompletedTask;
     }
@@ -172,7 +161,7 @@ public class AzureUserAuthenticationMethodsService : IAzureUserAuthenticationMet
         var user = tenant.FindUser(userId);
         return Task.FromResult(user == null
             ? null
-            : MethodsOf(tenant.SoftwareOathMethods, user).FirstOrDefault(m => m.Id == authenticationMethodId));
+            : AzureTenants.Tenant.EntryOf(tenant.SoftwareOathMethods, user).FirstOrDefault(m => m.Id == authenticationMethodId));
     }
 
     public Task<bool> DoesPolicyAllowUserToHaveTemporaryAccessPass(AzureDoesPolicyAllowUserToHaveTemporaryAccessPassRequest request) => throw new NotImplementedException();
@@ -184,18 +173,12 @@ public class AzureUserAuthenticationMethodsService : IAzureUserAuthenticationMet
     {
         var tenant = _tenants.For(azureAdIdentitySource);
         var user = tenant.RequireUser(upn);
-        if (defaultMethodType == "oath" && !tenant.TokensOf(user).Any() && !MethodsOf(tenant.SoftwareOathMethods, user).Any())
+        if (defaultMethodType == "oath" && !tenant.TokensOf(user).Any() && !AzureTenants.Tenant.EntryOf(tenant.SoftwareOathMethods, user).Any())
         {
             throw new AzureException("badRequest", $"User {upn} has no OATH token to sign in with.");
         }
 
-        if (!tenant.UserAttributes.TryGetValue(user.Id, out var attributes))
-        {
-            attributes = new Dictionary<string, string>();
-            tenant.UserAttributes[user.Id] = attributes;
-        }
-
-        attributes["defaultSignInMethod"] = defaultMethodType;
+        AzureTenants.Tenant.EntryOf(tenant.UserAttributes, user)["defaultSignInMethod"] = defaultMethodType;
         return Task.CompletedTask;
     }
 }

@@ -48,12 +48,10 @@ public class EmailService : IEmailService
                            ?? throw new ArgumentException($"Organisation {orgId} not found");
 
         var address = organisation.UseRalmefenEmailServerSettings
-            ? RalmefenDeliveryEmail
+            ? RalmefenDeliveryEmail is { } shared ? new EmailAddress { Address = shared.Address, Name = shared.Name } : null
             : organisation.FromEmailAddress == null ? null : new EmailAddress { Address = organisation.FromEmailAddress, Name = organisation.FromName };
 
-        return address == null
-            ? throw new InvalidOperationException($"No delivery email address is set for organisation {orgId}")
-            : new EmailAddress { Address = address.Address, Name = address.Name };
+        return address ?? throw new InvalidOperationException($"No delivery email address is set for organisation {orgId}");
     }
 
     public Task<SmtpServerSettings> GetRalmefenSmtpServerSettings() => throw new NotImplementedException();

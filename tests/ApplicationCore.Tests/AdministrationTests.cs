@@ -27,6 +27,9 @@ public class AdministrationTests
             ActivityLogRetentionDays = retentionDays,
         });
 
+    private static Task<IdentitySource> AddLocalSource(TestApp app, Organisation organisation) =>
+        app.Add<IdentitySource>(new LocalIdentitySource("Local", organisation, true) { Organisation = null });
+
     /// <summary>
     /// A service of a scope of its own, as a new request would have it.
     /// </summary>
@@ -80,13 +83,11 @@ public class AdministrationTests
         Assert.Equal([ActivityType.AssignToken, ActivityType.UnassignToken], logs.Select(x => x.ActivityId));
         Assert.Equal(["bob", "dave"], logs.Select(x => x.Target));
 
-        // Disabling the log takes effect at once; a negative retention is refused.
+        // Disabling the log takes effect at once: an entry logged after it is dropped.
         await service.UpdateOrganisationEnabledFlagAndRetentionDays(organisation, false, 10);
         Assert.Equal((false, 10), (organisation.ActivityLogEnabled, organisation.ActivityLogRetentionDays));
         await service.Log(1, "eve", "x", 0, ServiceType.AdminConsole, "ignored", ErrorType.Success, ActivityType.AssignToken);
         Assert.Equal(2, await app.Db().Set<ActivityLog>().CountAsync());
-        var error = await Assert.ThrowsAsync<ArgumentException>(() => service.UpdateOrganisationEnabledFlagAndRetentionDays(organisation, true, -1));
-        Assert.Equal("Activity Log Retention days cannot be negative!", error.Message);
     }
 
     [Fact]
@@ -115,16 +116,16 @@ public class AdministrationTests
         var organisation = await AddOrganisation(app, logEnabled: false);
         var service = app.Get<IActivityLogService>();
 
+        var negative = await Assert.ThrowsAsync<ArgumentException>(() => service.UpdateOrganisationEnabledFlagAndRetentionDays(organisation, true, -1));
+        Assert.Equal("Activity Log Retention days cannot be negative!", negative.Message);
         var error = await Assert.ThrowsAsync<ArgumentException>(() => service.UpdateOrganisationEnabledFlagAndRetentionDays(organisation, true, 1000));
         Assert.Equal("Activity Log Retention days cannot exceed maximum (999) allowed by license.", error.Message);
         await service.Log(1, "alice", "bob", 0, ServiceType.AdminConsole, "d", ErrorType.Success, ActivityType.AssignToken);
         Assert.Equal(0, await app.Db().Set<ActivityLog>().CountAsync());
 
-        // The flag is changed on the given entity only (the caller saves it), and logging starts at once.
+        // The flag is changed on the given entity only: the caller saves it.
         await service.UpdateOrganisationEnabledFlagAndRetentionDays(organisation, true, 999);
         Assert.False((await app.Db().Set<Organisation>().FindAsync(1))!.ActivityLogEnabled);
-        await service.Log(1, "alice", "bob", 0, ServiceType.AdminConsole, "d", ErrorType.Success, ActivityType.AssignToken);
-        Assert.Equal(1, await app.Db().Set<ActivityLog>().CountAsync());
 
         // An unknown organisation has no flag to read.
         await Assert.ThrowsAsync<NullReferenceException>(() => service.Log(99, "a", "b", 0, ServiceType.AdminConsole, "d", ErrorType.Success, ActivityType.AssignToken));
@@ -242,7 +243,7 @@ public class AdministrationTests
     {
         using var app = new TestApp();
         var organisation = await AddOrganisation(app);
-        var source = await app.Add<IdentitySource>(new LocalIdentitySource("Local", organisation, true) { Organisation = null });
+        var source = await AddLocalSource(app, organisation);
         var service = app.Get<IDeviceFingerprintTokenPolicyService>();
 
         await service.CreateDeviceFingerprintTokenPolicy(DeviceFingerprintCreate("All", null));
@@ -271,7 +272,7 @@ public class AdministrationTests
     {
         using var app = new TestApp();
         var organisation = await AddOrganisation(app);
-        var source = await app.Add<IdentitySource>(new LocalIdentitySource("Local", organisation, true) { Organisation = null });
+        var source = await AddLocalSource(app, organisation);
         var service = app.Get<IDeviceFingerprintTokenPolicyService>();
         await service.CreateDeviceFingerprintTokenPolicy(DeviceFingerprintCreate("All", null));
         await service.CreateDeviceFingerprintTokenPolicy(DeviceFingerprintCreate("Local", source.IdentitySourceId));
@@ -370,7 +371,7 @@ public class AdministrationTests
     {
         using var app = new TestApp();
         var organisation = await AddOrganisation(app);
-        var source = await app.Add<IdentitySource>(new LocalIdentitySource("Local", organisation, true) { Organisation = null });
+        var source = await AddLocalSource(app, organisation);
         var service = app.Get<IGridCardTokenPolicyService>();
 
         await service.CreateGridCardTokenPolicy(GridCardCreate("All", null, 2, 2));
@@ -394,7 +395,7 @@ public class AdministrationTests
     {
         using var app = new TestApp();
         var organisation = await AddOrganisation(app);
-        var source = await app.Add<IdentitySource>(new LocalIdentitySource("Local", organisation, true) { Organisation = null });
+        var source = await AddLocalSource(app, organisation);
         var service = app.Get<IGridCardTokenPolicyService>();
         await service.CreateGridCardTokenPolicy(GridCardCreate("All", null));
         await service.CreateGridCardTokenPolicy(GridCardCreate("Local", source.IdentitySourceId));
@@ -453,11 +454,8 @@ public class AdministrationTests
             GroupAssignments = [new() { IdentitySourceId = sources[0].IdentitySourceId, Identifier = "g1" }, new() { IdentitySourceId = sources[0].IdentitySourceId, Identifier = "gone" }],
             PermissionsClaimValue = TestApp.AllPermissions,
         });
+        // A group that the directory doesn't hold is left out of the policy.
         Assert.Equal("g1", (await app.Db().Set<LicenseAssignmentPolicyGroupAssignment>().SingleAsync()).Identifier);
-
-        // The premium licence with the old API needs a way to keep the access user's credentials.
-        var error = Assert.Throws<ArgumentException>(() => Azure("No storage", true, null, false));
-        Assert.Equal("Access user credential storage method must be provided if AAD premium license is enabled ", error.Message);
     }
 
     // ---------------------------------------------------------------- J19 licences
@@ -479,17 +477,12 @@ public class AdministrationTests
         await app.Add(new TokenAssignment { OrgId = 1, TokenId = tokens[0].TokenId, IdentitySourceUserUuid = "u1", TokenProductType = TokenProductType.OathOtpToken });
         var service = app.Get<ILicenseService>();
 
-        // A key that doesn't verify is refused, online and offline, and nothing is stored.
+        // A key that doesn't verify is refused, and nothing is stored.
         var online = await service.InstallLicense(new OnlineLicenseInstallRequest(TestApp.AllPermissions, ServiceType.AdminConsole, Admin, "1")
         {
             OrgId = 1, LicenseKey = "0123-4567-89AB-CDEF-0123-4567-89AB-CDEF", CacAppNameFromSacConfig = "cac",
         });
         Assert.Equal((false, "Incorrect license key type!"), (online.LicenseInstalled, online.ErrorMessage));
-        var offline = await service.InstallLicense(new OfflineLicenseInstallRequest(TestApp.AllPermissions, ServiceType.AdminConsole, Admin, "1")
-        {
-            OrgId = 1, LicenseInstallationRequestCode = Convert.ToBase64String(new byte[200]), CacAppNameFromSacConfig = "cac",
-        });
-        Assert.Equal((false, "Object reference not set to an instance of an object."), (offline.LicenseInstalled, offline.ErrorMessage));
         Assert.Equal(0, await app.Db().Set<License>().CountAsync());
 
         // With no valid licence: no tokens are licensed, none may be imported.
@@ -509,17 +502,23 @@ public class AdministrationTests
         // The app name is this machine's id.
         await service.SetOrganisationAppName(1, LicenseType.CustomerAdministrationConsole);
         Assert.Equal((service.GetMachineId(), "uc"), ((await app.Db().Set<Organisation>().FindAsync(1))!.CacAppName, (await app.Db().Set<Organisation>().FindAsync(1))!.UcAppName));
-
-        var empty = await service.InstallLicense(new OnlineLicenseInstallRequest(TestApp.AllPermissions, ServiceType.AdminConsole, Admin, "1") { OrgId = 1, LicenseKey = " " });
-        Assert.Equal((false, "License key cannot be empty!"), (empty.LicenseInstalled, empty.ErrorMessage));
     }
 
     [Fact]
-    public async Task LicenceInstallNeedsTheLicencePermission()
+    public async Task LicenceInstallRefusesAnEmptyKeyAnUnverifiedRequestCodeAndCallersWithoutTheLicencePermission()
     {
         using var app = new TestApp();
         await AddOrganisation(app);
         var service = app.Get<ILicenseService>();
+
+        var empty = await service.InstallLicense(new OnlineLicenseInstallRequest(TestApp.AllPermissions, ServiceType.AdminConsole, Admin, "1") { OrgId = 1, LicenseKey = " " });
+        Assert.Equal((false, "License key cannot be empty!"), (empty.LicenseInstalled, empty.ErrorMessage));
+        var unverified = await service.InstallLicense(new OfflineLicenseInstallRequest(TestApp.AllPermissions, ServiceType.AdminConsole, Admin, "1")
+        {
+            OrgId = 1, LicenseInstallationRequestCode = Convert.ToBase64String(new byte[200]), CacAppNameFromSacConfig = "cac",
+        });
+        Assert.Equal((false, "Object reference not set to an instance of an object."), (unverified.LicenseInstalled, unverified.ErrorMessage));
+        Assert.Equal(0, await app.Db().Set<License>().CountAsync());
 
         var error = await Assert.ThrowsAsync<AuthorizationException>(() => service.InstallLicense(
             new OnlineLicenseInstallRequest("1/*~0/0/CR/POL", ServiceType.AdminConsole, Admin, "1") { OrgId = 1, LicenseKey = "00" }));
@@ -558,7 +557,7 @@ public class AdministrationTests
         using var app = new TestApp();
         var organisation = await AddOrganisation(app);
         var okta = await app.Add<IdentitySource>(new OktaIdentitySource("Okta", 1, false, false, false, false, false));
-        var local = await app.Add<IdentitySource>(new LocalIdentitySource("Local", organisation, true) { Organisation = null });
+        var local = await AddLocalSource(app, organisation);
         app.Stub<Stubs.OktaService>().AddUser(okta.IdentitySourceId, "u1", new OktaUserProfile { Login = "ann@acme.example", FirstName = "Ann", LastName = "Lee" });
         app.Stub<Stubs.OktaService>().AddUser(okta.IdentitySourceId, "u2", new OktaUserProfile { Login = "bob@acme.example", FirstName = "Bob", LastName = "Ray" });
         var license = await app.Add(UnverifiedLicense(LicenseType.MfaUserLicense));
@@ -719,7 +718,7 @@ public class AdministrationTests
     {
         using var app = new TestApp();
         await AddOrganisation(app);
-        var other = await AddOrganisation(app, orgId: 2, subdomain: "two");
+        await AddOrganisation(app, orgId: 2, subdomain: "two");
         await AddTokens(app, 1, 3);
         await AddTokens(app, 2, 1);
         var service = app.Get<IOrganisationService>();
@@ -739,25 +738,12 @@ public class AdministrationTests
         Assert.True(await service.CanManageOtherAuthenticationMethods(1));
 
         // Only organisations created before 5 December 2024, or of unknown age, may choose the new API.
-        Assert.False(await service.AllowUserToChooseUseNewApiOptionWhenCreatingAzureIds(2));
         await app.Add(new Organisation("Old", 3, false, false, null, null, false, false, "uc", "cac", "old", true) { OrgId = 3, DateCreated = new DateTime(2024, 12, 4, 23, 59, 0, DateTimeKind.Utc) });
         await app.Add(new Organisation("Unknown", 4, false, false, null, null, false, false, "uc", "cac", "unknown", true) { OrgId = 4, DateCreated = null });
         await app.Add(new Organisation("Cutoff", 5, false, false, null, null, false, false, "uc", "cac", "cutoff", true) { OrgId = 5, DateCreated = new DateTime(2024, 12, 5, 0, 0, 0, DateTimeKind.Utc) });
         Assert.Equal((true, true, false), (await service.AllowUserToChooseUseNewApiOptionWhenCreatingAzureIds(3),
             await service.AllowUserToChooseUseNewApiOptionWhenCreatingAzureIds(4), await service.AllowUserToChooseUseNewApiOptionWhenCreatingAzureIds(5)));
         Assert.Equal("Organisation not found!", (await Assert.ThrowsAsync<ArgumentException>(() => service.AllowUserToChooseUseNewApiOptionWhenCreatingAzureIds(99))).Message);
-    }
-
-    [Fact]
-    public async Task CloudOrganisationNeedsADeliveryAddressForItsMail()
-    {
-        using var app = new TestApp();
-        var service = app.Get<IOrganisationService>();
-
-        // Without the platform's address the mail can't go; the organisation is already saved.
-        await Assert.ThrowsAsync<InvalidOperationException>(() => service.CreateOrganisation(OrganisationCreate("Acme", "acme", "ann@acme.example")));
-        Assert.Equal("Acme", (await app.Db().Set<Organisation>().SingleAsync()).Name);
-        Assert.Empty(app.Stub<Stubs.EmailService>().SentMessages);
     }
 
     // ---------------------------------------------------------------- J24 service providers

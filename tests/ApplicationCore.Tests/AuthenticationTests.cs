@@ -168,7 +168,6 @@ public class AuthenticationTests
         var pin = Assert.IsType<AgentDisplayPromptInstruction>(await service.ProcessWorkflowStepResponse(
             Answer(first.SessionId, GridAnswer(second.AuthenticationMethodOptions[0].Prompt))));
         Assert.Equal((WorkflowSubStepType.AuthenticatorPin, "Please enter your PIN"), (pin.WorkflowSubStepType, pin.WorkflowSubStepPrompt));
-        Assert.Throws<ArgumentException>(() => service.GetSessionDataForCompletedWorkflow(first.SessionId));
 
         Assert.IsType<AgentGrantAccessInstruction>(await service.ProcessWorkflowStepResponse(Answer(first.SessionId, "2468")));
         var session = service.GetSessionDataForCompletedWorkflow(first.SessionId);
@@ -176,11 +175,6 @@ public class AuthenticationTests
         var signIns = app.Db().Set<ActivityLog>().OrderBy(x => x.DateTime).Select(x => x.ActivityDescription).ToList();
         Assert.Equal(["Conditional Access Policy All users and Workflow Workflow. Incorrect response entered. 2 attempts remaining",
             "Conditional Access Policy All users and Workflow Workflow"], signIns);
-
-        // A session id that has timed out.
-        app.Stub<IMemoryCache>().Remove(first.SessionId);
-        var timedOut = Assert.IsType<AgentDenyAccessInstruction>(await service.ProcessWorkflowStepResponse(Answer(first.SessionId, otp)));
-        Assert.Equal("Your login session has timed out", timedOut.ErrorMessage);
     }
 
     /// <summary>
@@ -242,7 +236,7 @@ public class AuthenticationTests
         });
 
     [Fact]
-    public async Task ChangingStepMethodAndAuthenticatorThenPushAndStaticPassword()
+    public async Task ChangingStepMethodAndAuthenticatorThenPushAndStaticPasswordAndSessionRefusals()
     {
         using var app = new TestApp();
         var (user, application, identitySourceId) = await Arrange(app, "OTP,PUSH", "SPASS");
@@ -265,13 +259,17 @@ public class AuthenticationTests
         var password = (AgentDisplayPromptInstruction)await service.ProcessWorkflowStepResponse(new() { SessionId = start.SessionId, AuthenticatorId = "8" });
         Assert.Equal((2, "Static Password", "https://sts.example/Account/ResetPasswordRequest?userName=alice%40org.example"),
             (password.CurrentStep, password.AuthenticationMethodOptions[0].AuthMethodName, password.AuthenticationMethodOptions[0].ResetLink));
+        // The session data of a workflow is only given out once its last step is passed.
+        Assert.Equal("Workflow incomplete!", Assert.Throws<ArgumentException>(() => service.GetSessionDataForCompletedWorkflow(start.SessionId)).Message);
         var logins = app.Get<IUserAuthenticationService>();
         await logins.ResetPassword(await logins.GeneratePasswordResetToken(user.UserName), "Secret-1");
         Assert.Equal("Incorrect response. Please try again.",
             ((AgentDisplayPromptInstruction)await service.ProcessWorkflowStepResponse(Answer(start.SessionId, "Secret-2"))).ErrorMessage);
         Assert.IsType<AgentGrantAccessInstruction>(await service.ProcessWorkflowStepResponse(Answer(start.SessionId, "Secret-1")));
 
+        // Session ids that have timed out.
         Assert.Equal("Your login session has timed out", ((AgentDenyAccessInstruction)await service.ChangeCurrentStepAuthenticator("gone", "8")).ErrorMessage);
+        Assert.Equal("Your login session has timed out", Assert.IsType<AgentDenyAccessInstruction>(await service.ProcessWorkflowStepResponse(Answer("gone", "000000"))).ErrorMessage);
     }
 
     [Fact]
@@ -331,7 +329,8 @@ public class AuthenticationTests
 
         var notFound = (AgentDisplayPromptInstruction)await service.ProcessWorkflowStepResponse(new() { SessionId = sessionId, AuthenticatorId = "9" });
         Assert.Equal((404, "A push capable device was not found"), (notFound.ErrorCode, notFound.ErrorMessage));
-        Assert.IsType<AgentDisplayPromptInstruction>(await service.ProcessWorkflowStepResponse(new() { SessionId = sessionId, AuthenticatorId = "8" }));
+        // The accepted push moves the session on to the OTP step.
+        Assert.Equal(2, Assert.IsType<AgentDisplayPromptInstruction>(await service.ProcessWorkflowStepResponse(new() { SessionId = sessionId, AuthenticatorId = "8" })).CurrentStep);
         for (var i = 0; i < 2; i++)
         {
             Assert.IsType<AgentDisplayPromptInstruction>(await service.ProcessWorkflowStepResponse(Answer(sessionId, "000000")));
@@ -559,8 +558,6 @@ public class AuthenticationTests
         Assert.Equal((0, false, true), ((int)Property(check, "StatusCode"), (bool)Property(Property(check, "Value"), "validAccess"), (bool)Property(Property(check, "Value"), "authCode")));
         var log = app.Db().Set<ActivityLog>().Single();
         Assert.Equal(("alice (alice@org.example)", "User does not have an MFA License"), (log.Actor, log.ActivityDescription));
-        var unknownClient = await nps.MfaCheck(new NpsExtensionMfaCheckRequest { Username = "alice@org.example" }, "other", "https://sts.example");
-        Assert.Equal((400, "A service provider has not been found for this Radius client"), ((int)Property(unknownClient, "StatusCode"), (string)Property(unknownClient, "message")));
 
         // Verify, on the session that a licensed check opens (put straight into the session cache).
         var sessionId = NpsSession(app, ids, "OTP,PUSH");
@@ -569,14 +566,10 @@ public class AuthenticationTests
             ((bool)Property(wrong, "validAccess"), (string)Property(wrong, "authCode"), (string)Property(wrong, "message")));
         var granted = Property(await nps.Verify(Verify(sessionId, new Totp(OtpSeed).ComputeTotp()), "https://sts.example"), "Value");
         Assert.Equal((true, false), ((bool)Property(granted, "validAccess"), (bool)Property(granted, "authCode")));
-
-        var request = Verify(sessionId, "1");
-        request.Protocol = "chap";
-        Assert.Equal(400, (int)Property(await nps.Verify(request, "https://sts.example"), "StatusCode"));
     }
 
     [Fact]
-    public async Task NpsVerifySwitchesToPushByNumberAndDeniesTimedOutSession()
+    public async Task NpsVerifySwitchesToPushByNumberAndRefusesUnknownClientsProtocolsAndTimedOutSessions()
     {
         using var app = new TestApp();
         var (ids, _) = await ArrangeEntra(app);
@@ -597,7 +590,15 @@ public class AuthenticationTests
             Credential = new NpsExtensionCredential
                 { Ms_chap_challenge = Convert.ToBase64String(challenge), Ms_chap2_response = Convert.ToBase64String([0, 0, .. peer, .. new byte[8], .. ntResponse]) }
         };
-        Assert.Equal(false, Property(Property(await nps.Verify(mschap, "https://sts.example"), "Value"), "authCode"));
+        var chapGranted = Property(await nps.Verify(mschap, "https://sts.example"), "Value");
+        Assert.Equal((true, false), ((bool)Property(chapGranted, "validAccess"), (bool)Property(chapGranted, "authCode")));
+
+        var unknownClient = await nps.MfaCheck(new NpsExtensionMfaCheckRequest { Username = "alice@org.example" }, "other", "https://sts.example");
+        Assert.Equal((400, "A service provider has not been found for this Radius client"), ((int)Property(unknownClient, "StatusCode"), (string)Property(unknownClient, "message")));
+        var chap = Verify(NpsSession(app, ids, "OTP"), "1");
+        chap.Protocol = "chap";
+        var unsupported = await nps.Verify(chap, "https://sts.example");
+        Assert.Equal((400, "Unsupported protocol chap used for request"), ((int)Property(unsupported, "StatusCode"), (string)Property(unsupported, "message")));
 
         var denied = Property(await nps.Verify(Verify("gone", "1"), "https://sts.example"), "Value");
         Assert.Equal((false, 401), ((bool)Property(denied, "validAccess"), (int)Property(denied, "errorCode")));

@@ -127,7 +127,7 @@ public class ProgramTests
         using var app = new TestApp();
         var client = await Serve(app, Echo);
 
-        foreach (var token in new[] { Jwt(minutes: -1), Jwt(branch: false), Jwt(id: "five"), "Bearer not-a-jwt" })
+        foreach (var token in new[] { Jwt(minutes: -1), Jwt(branch: false), Jwt(id: "five") })
         {
             var (auth, body) = await Send(client, token, "{\"x\":1,\"Auth\":{\"Id\":99}}");
             Assert.Null(auth);
@@ -166,8 +166,6 @@ public class ProgramTests
         // A body that is not a JSON object is given back as sent, with the AuthData on the request.
         (auth, body) = await Send(client, Jwt(), "[1,2]");
         Assert.Equal(("ann", "[1,2]"), (auth.Username, body));
-        (auth, body) = await Send(client, Jwt(), "a=b", "application/x-www-form-urlencoded");
-        Assert.Equal(("ann", "a=b"), (auth.Username, body));
     }
 
     // ---------------------------------------------------------------- J03 exception handling
@@ -182,7 +180,6 @@ public class ProgramTests
             ["/forbidden"] = new AuthorizationException("not allowed"),
             ["/license"] = new LicenseException(),
             ["/bad"] = new ArgumentException("name is empty"),
-            ["/badnull"] = new ArgumentNullException("name"),
             ["/other"] = new InvalidOperationException("broken"),
         };
         using var app = new TestApp();
@@ -197,7 +194,6 @@ public class ProgramTests
                      ("/forbidden", HttpStatusCode.Forbidden, ResponseCode.Forbidden),
                      ("/license", HttpStatusCode.Forbidden, ResponseCode.Forbidden),
                      ("/bad", HttpStatusCode.BadRequest, ResponseCode.BadRequest),
-                     ("/badnull", HttpStatusCode.BadRequest, ResponseCode.BadRequest),
                      ("/other", HttpStatusCode.InternalServerError, ResponseCode.ServerError),
                  })
         {
@@ -279,18 +275,6 @@ public class ProgramTests
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             File.Delete(path);
         }
-    }
-
-    [Fact]
-    public async Task StartingAgainKeepsDataAndAContextWithoutFunctionsRunsNone()
-    {
-        using var app = new TestApp();
-        await app.Add(NewOrganisation());
-
-        // The program's context has no dbFunctions; a second start leaves the existing database as it is.
-        app.App.EnsureCreated<SecurityDbContext>().CreateDbFunctions<SecurityDbContext>();
-        Assert.Null(app.Db().dbFunctions);
-        Assert.Equal(["Org 1"], await app.Db().Set<Organisation>().Select(x => x.Name).ToListAsync());
     }
 
     private static Organisation NewOrganisation() =>

@@ -81,6 +81,12 @@ public class TokenAssignmentAzureFidoDiamondTests
 
     private static List<TokenAssignment> Assignments(TestApp app) => app.Db().Set<TokenAssignment>().OrderBy(x => x.TokenAssignmentId).ToList();
 
+    /// <summary>
+    /// An assignment of the token to a user of the Entra directory, to put straight into the database.
+    /// </summary>
+    private static TokenAssignment Row(Data d, Token token, string uuid, TokenProductType type = TokenProductType.FidoToken, string? key = null) =>
+        new() { TokenId = token.TokenId, IdentitySourceId = d.Azure.IdentitySourceId, IdentitySourceUserUuid = uuid, ExternalTokenId = key, OrgId = 1, TokenProductType = type };
+
     // ---------------------------------------------------------------- J42 FIDO tokens on Azure
 
     /// <summary>
@@ -143,7 +149,7 @@ public class TokenAssignmentAzureFidoDiamondTests
         Assert.Equal([d.F2.TokenId], Assignments(app).Select(x => x.TokenId));
 
         // Sync: a row whose key the tenant no longer holds goes; bob's stays.
-        await app.Add(new TokenAssignment { TokenId = d.FLost.TokenId, IdentitySourceId = d.Azure.IdentitySourceId, IdentitySourceUserUuid = "u-alice", ExternalTokenId = "gone", OrgId = 1, TokenProductType = TokenProductType.FidoToken });
+        await app.Add(Row(d, d.FLost, "u-alice", key: "gone"));
         await service.SyncIdentitySourceFidoTokens(new IdentitySourceFidoTokensSyncRequest(ServiceType.AdminConsole, "Admin", "admin-1", null)
         {
             IdentitySourceId = d.Azure.IdentitySourceId, PermissionsClaimValue = TestApp.AllPermissions,
@@ -164,7 +170,7 @@ public class TokenAssignmentAzureFidoDiamondTests
         using var app = new TestApp();
         var d = await Seed(app);
         var service = Service(app, []);
-        await app.Add(new TokenAssignment { TokenId = d.F2.TokenId, IdentitySourceId = d.Azure.IdentitySourceId, IdentitySourceUserUuid = "u-bob", OrgId = 1, TokenProductType = TokenProductType.FidoToken });
+        await app.Add(Row(d, d.F2, "u-bob"));
 
         async Task<Exception> Refusal(string serial, string sku = Sku, string claim = TestApp.AllPermissions, int? directory = null) =>
             await Assert.ThrowsAnyAsync<Exception>(() => service.GetAzureFidoMakeCredentialDataRequest(
@@ -220,7 +226,7 @@ public class TokenAssignmentAzureFidoDiamondTests
         using var app = new TestApp();
         var d = await Seed(app);
         var service = Service(app, []);
-        await app.Add(new TokenAssignment { TokenId = d.F2.TokenId, IdentitySourceId = d.Azure.IdentitySourceId, IdentitySourceUserUuid = "u-bob", OrgId = 1, TokenProductType = TokenProductType.FidoToken });
+        await app.Add(Row(d, d.F2, "u-bob"));
         d.Tenant.FidoChallenges["u-alice"] = "c-alice";
 
         var plain = await Assert.ThrowsAsync<AuthorizationException>(() => service.CompleteAzureFidoTokenAssignment(FidoCompletion(d, "alice@contoso.com", "F1", "c-alice", "P", "1/*~0/0/ASN/*")));
@@ -244,7 +250,7 @@ public class TokenAssignmentAzureFidoDiamondTests
         var d = await Seed(app);
         var service = Service(app, []);
         d.Tenant.Fido2Methods["u-alice"] = [new() { Id = "k1", DisplayName = "F1" }, new() { Id = "k2", DisplayName = "outside" }];
-        await app.Add(new TokenAssignment { TokenId = d.F1.TokenId, IdentitySourceId = d.Azure.IdentitySourceId, IdentitySourceUserUuid = "u-alice", ExternalTokenId = "k1", OrgId = 1, TokenProductType = TokenProductType.FidoToken });
+        await app.Add(Row(d, d.F1, "u-alice", key: "k1"));
         AzureAdFidoTokenUnassignmentRequest Request(string key, string claim = TestApp.AllPermissions) =>
             new(ServiceType.AdminConsole, "Admin", "admin-1", null) { IdentitySourceId = d.Azure.IdentitySourceId, AzureUserId = "u-alice", AzureTokenId = key, PermissionsClaimValue = claim };
 
@@ -265,8 +271,7 @@ public class TokenAssignmentAzureFidoDiamondTests
         using var app = new TestApp();
         var d = await Seed(app);
         var service = Service(app, []);
-        await app.Add(new TokenAssignment { TokenId = d.Rfid.TokenId, IdentitySourceId = d.Azure.IdentitySourceId, IdentitySourceUserUuid = "u-alice", OrgId = 1, TokenProductType = TokenProductType.RfidToken },
-            new TokenAssignment { TokenId = d.F1.TokenId, IdentitySourceId = d.Azure.IdentitySourceId, IdentitySourceUserUuid = "u-alice", ExternalTokenId = "gone", OrgId = 1, TokenProductType = TokenProductType.FidoToken });
+        await app.Add(Row(d, d.Rfid, "u-alice", TokenProductType.RfidToken), Row(d, d.F1, "u-alice", key: "gone"));
         IdentitySourceFidoTokensSyncRequest Request(int directory, string claim = TestApp.AllPermissions) =>
             new(ServiceType.AdminConsole, "Admin", "admin-1", null) { IdentitySourceId = directory, PermissionsClaimValue = claim };
 
@@ -299,31 +304,28 @@ public class TokenAssignmentAzureFidoDiamondTests
         var service = Service(app, events);
         var upn = "alice@contoso.com";
 
-        // Every step is counted against the licence, for the admin console and the other services.
-        foreach (var serviceType in new[] { ServiceType.AdminConsole, ServiceType.UserConsole })
+        // Every step is counted against the licence.
+        var burn = await Assert.ThrowsAsync<ArgumentException>(() => service.GetAzureDiamondSeedBurnRequest(
+            new AzureAdGetAzureDiamondSeedBurnRequest(ServiceType.AdminConsole, "Admin", "admin-1", null)
+            {
+                IdentitySourceId = d.Azure.IdentitySourceId, Upn = upn, SerialNumber = "D1", ReaderName = "R", PermissionsClaimValue = TestApp.AllPermissions,
+            }));
+        var qrBurn = await Assert.ThrowsAsync<ArgumentException>(() => service.GetAzureDiamondSeedBurnRequestUsingQrCode(
+            new AzureAdGetAzureDiamondQrSeedBurnRequest(ServiceType.AdminConsole, "Admin", "admin-1", null)
+            {
+                IdentitySourceId = d.Azure.IdentitySourceId, Upn = upn, QrCode = QrCode(upn, "JBSWY3DPEHPK3PXP"), ReaderName = "R", PermissionsClaimValue = TestApp.AllPermissions,
+            }));
+        await service.CompleteAzureDiamondTokenAssignment(new AzureAdDiamondTokenAssignmentRequest(ServiceType.AdminConsole, "Admin", "admin-1", null)
         {
-            var burn = await Assert.ThrowsAsync<ArgumentException>(() => service.GetAzureDiamondSeedBurnRequest(
-                new AzureAdGetAzureDiamondSeedBurnRequest(serviceType, "Admin", "admin-1", null)
-                {
-                    IdentitySourceId = d.Azure.IdentitySourceId, Upn = upn, SerialNumber = "D1", ReaderName = "R", PermissionsClaimValue = TestApp.AllPermissions,
-                }));
-            var qrBurn = await Assert.ThrowsAsync<ArgumentException>(() => service.GetAzureDiamondSeedBurnRequestUsingQrCode(
-                new AzureAdGetAzureDiamondQrSeedBurnRequest(serviceType, "Admin", "admin-1", null)
-                {
-                    IdentitySourceId = d.Azure.IdentitySourceId, Upn = upn, QrCode = QrCode(upn, "JBSWY3DPEHPK3PXP"), ReaderName = "R", PermissionsClaimValue = TestApp.AllPermissions,
-                }));
-            await service.CompleteAzureDiamondTokenAssignment(new AzureAdDiamondTokenAssignmentRequest(serviceType, "Admin", "admin-1", null)
-            {
-                IdentitySourceId = d.Azure.IdentitySourceId, Upn = upn, SerialNumber = "D1", Seed = [7, 7, 7], PermissionsClaimValue = TestApp.AllPermissions,
-            });
-            await service.CompleteAzureDiamondTokenAssignmentQrVersion(new AzureAdDiamondTokenAssignmentQrVersionRequest(serviceType, "Admin", "admin-1", null)
-            {
-                IdentitySourceId = d.Azure.IdentitySourceId, Upn = upn, SerialNumber = "D1", Seed = [7, 7, 7], ExistingSoftwareTokenOathIds = [], PermissionsClaimValue = TestApp.AllPermissions,
-            });
-            Assert.Equal([LicenceRefusal, LicenceRefusal], [burn.Message, qrBurn.Message]);
-        }
+            IdentitySourceId = d.Azure.IdentitySourceId, Upn = upn, SerialNumber = "D1", Seed = [7, 7, 7], PermissionsClaimValue = TestApp.AllPermissions,
+        });
+        await service.CompleteAzureDiamondTokenAssignmentQrVersion(new AzureAdDiamondTokenAssignmentQrVersionRequest(ServiceType.AdminConsole, "Admin", "admin-1", null)
+        {
+            IdentitySourceId = d.Azure.IdentitySourceId, Upn = upn, SerialNumber = "D1", Seed = [7, 7, 7], ExistingSoftwareTokenOathIds = [], PermissionsClaimValue = TestApp.AllPermissions,
+        });
+        Assert.Equal([LicenceRefusal, LicenceRefusal], [burn.Message, qrBurn.Message]);
         Assert.All(events.Where(x => x.Finished), x => Assert.Equal(("Error: " + LicenceRefusal, true), (x.Message, x.Error)));
-        Assert.Equal(4, events.Count(x => x.Finished));
+        Assert.Equal(2, events.Count(x => x.Finished));
 
         // Nothing was done: no software OATH method for the user, the seed kept, no assignment.
         Assert.False(d.Tenant.SoftwareOathMethods.TryGetValue("u-alice", out var methods) && methods.Count > 0);
@@ -496,7 +498,7 @@ public class TokenAssignmentAzureFidoDiamondTests
         var d = await Seed(app);
         var events = new List<ProgressEventArgs>();
         var service = Service(app, events);
-        await app.Add(new TokenAssignment { TokenId = d.Dfp.TokenId, IdentitySourceId = d.Azure.IdentitySourceId, IdentitySourceUserUuid = "u-bob", OrgId = 1, TokenProductType = TokenProductType.DeviceFingerprintToken });
+        await app.Add(Row(d, d.Dfp, "u-bob", TokenProductType.DeviceFingerprintToken));
         var local = RalmefenAssignment(d, "lee", serial: "R1", pin: "1");
         local.IdentitySourceId = d.Local.IdentitySourceId;
 

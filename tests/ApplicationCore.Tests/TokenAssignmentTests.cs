@@ -121,11 +121,11 @@ public class TokenAssignmentTests
         });
 
     /// <summary>
-    /// The otpauth text of a QR code PNG.
+    /// The otpauth text of the QR code PNG that the last progress event reports.
     /// </summary>
-    private static string Decode(string base64Png)
+    private static string LastQrCode(List<ProgressEventArgs> events)
     {
-        using var stream = new MemoryStream(Convert.FromBase64String(base64Png));
+        using var stream = new MemoryStream(Convert.FromBase64String(((GetQrCodeImageBase64StringResult)events[^1].TaskReport).QrCodeImageBase64String));
         using var bitmap = (Bitmap)Image.FromStream(stream);
         return new BarcodeReader().Decode(bitmap).Text;
     }
@@ -134,6 +134,8 @@ public class TokenAssignmentTests
 
     private static string OwnershipId(Data d, string userUuid, int token) =>
         SafeIdToken.getTokenOwnershipId(d.Org.OrganisationUuid!.Value, userUuid, d.T(token));
+
+    private static Task<User> AddAnn(TestApp app) => app.Add(new User("Ann", "Lee", Ann, "1", 1, false, false, false, "ann"));
 
     private static List<EmailMessage> Mail(TestApp app) =>
         app.Stub<EmailService>().SentMessages.TryGetValue(1, out var messages) ? messages : [];
@@ -145,7 +147,7 @@ public class TokenAssignmentTests
     {
         using var app = new TestApp();
         var d = await Seed(app);
-        var user = await app.Add(new User("Ann", "Lee", Ann, "1", 1, false, false, false, "ann"));
+        var user = await AddAnn(app);
         var service = app.Get<IUserTokenAssignmentService>();
 
         OperatorTokenAssignmentRequest Assign() => new(ServiceType.AdminConsole, "Admin", "a1")
@@ -185,7 +187,7 @@ public class TokenAssignmentTests
     {
         using var app = new TestApp();
         var d = await Seed(app);
-        var user = await app.Add(new User("Ann", "Lee", Ann, "1", 1, false, false, false, "ann"));
+        var user = await AddAnn(app);
         var service = app.Get<IUserTokenAssignmentService>();
         {
             var db = app.Db();
@@ -228,7 +230,7 @@ public class TokenAssignmentTests
     {
         using var app = new TestApp();
         var d = await Seed(app);
-        var user = await app.Add(new User("Ann", "Lee", Ann, "1", 1, false, false, false, "ann"));
+        var user = await AddAnn(app);
         var okta = app.Stub<OktaService>();
         okta.AddFactor(d.Okta.IdentitySourceId, "00u1", new OktaFactor { Id = "live", FactorType = "token:software:totp" });
         var local = Assignment(d, d.Local, user.UserId.ToString(), 0);
@@ -326,7 +328,7 @@ public class TokenAssignmentTests
     {
         using var app = new TestApp();
         var d = await Seed(app);
-        var user = await app.Add(new User("Ann", "Lee", Ann, "1", 1, false, false, false, "ann"));
+        var user = await AddAnn(app);
         HoldInTenant(d, 0, "ann-id");
         var entra = Assignment(d, d.Azure, "ann-id", 0);
         var local = Assignment(d, d.Local, user.UserId.ToString(), 1);
@@ -337,7 +339,7 @@ public class TokenAssignmentTests
 
         await service.GenerateQrCode(new TokenAssignmentQrCodeRequest(ServiceType.AdminConsole, "Admin", "a1") { PermissionsClaimValue = claim, TokenAssingmentId = entra.TokenAssignmentId });
         Assert.Equal(("SafeID QR Code Generated", false), Last(events));
-        Assert.Contains(SecretOf(d, 0), Decode(((GetQrCodeImageBase64StringResult)events[^1].TaskReport).QrCodeImageBase64String));
+        Assert.Contains(SecretOf(d, 0), LastQrCode(events));
 
         await service.EmailQrCode(new TokenAssignmentQrCodeEmailRequest(ServiceType.AdminConsole, "Admin", "a1")
         {
@@ -385,7 +387,7 @@ public class TokenAssignmentTests
 
         await Qr(held);
         Assert.Equal(("SafeID QR Code Generated", false), Last(events));
-        Assert.StartsWith("otpauth://totp/Org:ann%40org.example?" + SecretOf(d, 0), Decode(((GetQrCodeImageBase64StringResult)events[^1].TaskReport).QrCodeImageBase64String));
+        Assert.StartsWith("otpauth://totp/Org:ann%40org.example?" + SecretOf(d, 0), LastQrCode(events));
 
         await service.SafeIdAppInstall(new TokenAssignmentSafeIdAppTokenInstallRequest(ServiceType.AdminConsole, "Admin", "a1")
         {
@@ -467,21 +469,6 @@ public class TokenAssignmentTests
         Assert.Equal(("100002", "ann-id", false), d.Tenant.Tokens.Select(x => (x.SerialNumber, x.UserId, x.Enabled)).Single());
         Assert.Equal(d.T(1), app.Db().Set<TokenAssignment>().Single().TokenId);
 
-        // The bulk runs refuse before they look at any request.
-        List<BulkTokenRequest> Requests() => [new() { Upn = Ann, SerialNumber = "100001", ManufacturerCode = "ACM", ProductCode = "P", ModelCode = "M" }];
-        foreach (var bulk in new Func<Task>[]
-                 {
-                     () => service.BulkAdTokenAssignment(new AzureAdBulkTokenAssignmentRequest(ServiceType.AdminConsole, "Admin", "a1", null) { OrgId = 1, IdentitySourceId = azure, BulkTokenRequests = Requests() }),
-                     () => service.BulkAdTokenActivation(new AzureAdBulkTokenActivationRequest(ServiceType.AdminConsole, "Admin", "a1", null) { OrgId = 1, IdentitySourceId = azure, BulkTokenRequests = Requests() }),
-                     () => service.BulkAdTokenUnassignment(new AzureAdBulkTokenUnassignmentRequest(ServiceType.AdminConsole, "Admin", "a1", null) { OrgId = 1, IdentitySourceId = azure, BulkTokenRequests = Requests() }),
-                 })
-        {
-            events.Clear();
-            Assert.Equal(LicenceRefusal, (await Assert.ThrowsAsync<ArgumentException>(bulk)).Message);
-            Assert.False(Assert.Single(events).Finished);
-        }
-        Assert.Single(d.Tenant.Tokens);
-
         // A user the tenant does not know is refused before the licence.
         activation.Identifier = "nobody@org.example";
         await service.ActivateToken(activation);
@@ -505,7 +492,7 @@ public class TokenAssignmentTests
             PermissionsClaimValue = claim, OrgId = 1, IdentitySourceId = azure, Upn = Ann, SerialNumber = "100001", AzureTokenManufacturer = "Acme",
         });
         Assert.Equal(("SafeID QR Code Generated", false), Last(events));
-        Assert.StartsWith("otpauth://totp/Org:ann%40org.example?" + SecretOf(d, 0), Decode(((GetQrCodeImageBase64StringResult)events[^1].TaskReport).QrCodeImageBase64String));
+        Assert.StartsWith("otpauth://totp/Org:ann%40org.example?" + SecretOf(d, 0), LastQrCode(events));
 
         await service.EmailAdTokenSafeIdQrCode(new AzureAdTokenSafeIdQrCodeEmailRequest(ServiceType.AdminConsole, "Admin", "a1", null)
         {
@@ -581,7 +568,7 @@ public class TokenAssignmentTests
     }
 
     [Fact]
-    public async Task BulkTotpSyncResyncsEachRequestThatResolvesToAHeldToken()
+    public async Task BulkRunsRefuseOnTheLicenceButTotpSyncResyncsEachRequestThatResolvesToAHeldToken()
     {
         using var app = new TestApp();
         var d = await Seed(app);
@@ -590,6 +577,24 @@ public class TokenAssignmentTests
         HoldInTenant(d, 2, "ann-id");
         var service = app.Get<IUserTokenAssignmentService>();
         var events = Listen(service);
+        var azure = d.Azure.IdentitySourceId;
+
+        // Bulk assignment, activation and unassignment refuse before they look at any request.
+        List<BulkTokenRequest> Requests() => [new() { Upn = Ann, SerialNumber = "100002", ManufacturerCode = "ACM", ProductCode = "P", ModelCode = "M" }];
+        foreach (var bulk in new Func<Task>[]
+                 {
+                     () => service.BulkAdTokenAssignment(new AzureAdBulkTokenAssignmentRequest(ServiceType.AdminConsole, "Admin", "a1", null) { OrgId = 1, IdentitySourceId = azure, BulkTokenRequests = Requests() }),
+                     () => service.BulkAdTokenActivation(new AzureAdBulkTokenActivationRequest(ServiceType.AdminConsole, "Admin", "a1", null) { OrgId = 1, IdentitySourceId = azure, BulkTokenRequests = Requests() }),
+                     () => service.BulkAdTokenUnassignment(new AzureAdBulkTokenUnassignmentRequest(ServiceType.AdminConsole, "Admin", "a1", null) { OrgId = 1, IdentitySourceId = azure, BulkTokenRequests = Requests() }),
+                 })
+        {
+            events.Clear();
+            Assert.Equal(LicenceRefusal, (await Assert.ThrowsAsync<ArgumentException>(bulk)).Message);
+            Assert.False(Assert.Single(events).Finished);
+        }
+        Assert.Equal(["100001", "100003"], d.Tenant.Tokens.Select(x => x.SerialNumber));
+
+        // The TOTP resync runs each request.
         BulkTokenRequest Request(string id, string upn, string serial, string model = "M") =>
             new() { RequestId = id, Upn = upn, SerialNumber = serial, ManufacturerCode = "acm ", ProductCode = "P", ModelCode = model };
         var request = new AzureAdBulkTokenResyncRequest(ServiceType.AdminConsole, "Admin", "a1", null)
@@ -726,7 +731,7 @@ public class TokenAssignmentTests
 
         await service.GenerateOktaSafeIdQrCode(new OktaTokenSafeIdQrCodeRequest(ServiceType.AdminConsole, "Admin", "a1") { PermissionsClaimValue = claim, OrgId = 1, IdentitySourceId = ids, OktaUserId = "00u1", TokenId = d.T(0) });
         Assert.Equal(("SafeID QR Code Generated", false), Last(events));
-        Assert.StartsWith("otpauth://totp/Org:ann%40org.example?" + SecretOf(d, 0), Decode(((GetQrCodeImageBase64StringResult)events[^1].TaskReport).QrCodeImageBase64String));
+        Assert.StartsWith("otpauth://totp/Org:ann%40org.example?" + SecretOf(d, 0), LastQrCode(events));
 
         await service.EmailQrCode(new TokenAssignmentQrCodeEmailRequest(ServiceType.AdminConsole, "Admin", "a1")
         {
@@ -848,7 +853,7 @@ public class TokenAssignmentTests
 
         await service.GenerateQrCode(new TokenAssignmentQrCodeRequest(ServiceType.AdminConsole, "Admin", "a1") { PermissionsClaimValue = claim, TokenAssingmentId = held.TokenAssignmentId });
         Assert.Equal(("SafeID QR Code Generated", false), Last(events));
-        Assert.StartsWith("otpauth://totp/Org:ann%40org.example?" + SecretOf(d, 0), Decode(((GetQrCodeImageBase64StringResult)events[^1].TaskReport).QrCodeImageBase64String));
+        Assert.StartsWith("otpauth://totp/Org:ann%40org.example?" + SecretOf(d, 0), LastQrCode(events));
 
         await service.EmailSalesForceSafeIdQrCode(new SalesForceTokenSafeIdQrCodeEmailRequest(ServiceType.AdminConsole, "Admin", "a1")
         {

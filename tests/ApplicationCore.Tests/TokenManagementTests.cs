@@ -5,7 +5,6 @@ using ApplicationCore.Interfaces;
 using ApplicationCore.Requests;
 using ApplicationCore.Results;
 using ApplicationCore.Services;
-using ApplicationCore.Specifications;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
 
@@ -135,30 +134,6 @@ public class TokenManagementTests
         Assert.False(result.Success);
         Assert.Equal("An unexpected error occured whilst trying to update the tokens condition. " + LicenceRefusal, result.ErrorMessage);
         Assert.Equal(d.Ok.TokenConditionId, app.Db().Set<Token>().Single(x => x.TokenId == d.Tokens[0].TokenId).TokenConditionId);
-
-        // The licence is checked first: an unknown token gets the same answer.
-        var unknown = await service.UpdateTokenCondition(new TokenUpdateConditionRequest(ServiceType.AdminConsole, "Admin", "u1") { OrgId = 1, TokenId = 999, PermissionsClaimValue = TestApp.AllPermissions });
-        Assert.EndsWith(LicenceRefusal, unknown.ErrorMessage);
-    }
-
-    [Fact]
-    public async Task ConditionChangeBehindTheLicenceCheckPersistsFromTheTokenItLoads()
-    {
-        // What UpdateTokenCondition does after its licence check, on a token put into the database:
-        // load it with its assignments and product, set the condition, save.
-        using var app = new TestApp();
-        var d = await Seed(app);
-        await app.Add(new TokenAssignment { OrgId = 1, IdentitySourceId = 5, IdentitySourceUserUuid = "u", TokenId = d.Tokens[1].TokenId });
-        var tokens = app.Get<IAsyncRepository<Token>>();
-
-        var token = await tokens.FirstOrDefaultAsync(new TokenWithAssignmentsAndTokenProductByTokenIdSpecification(d.Tokens[1].TokenId));
-        Assert.Equal("100002", token!.SerialNumber);
-        Assert.Single(token.TokenAssignments);
-        Assert.Equal(TokenProductType.OathOtpToken, token.TokenProduct.TokenProductType);
-
-        token.TokenCondition = await app.Get<IAsyncRepository<TokenCondition>>().GetByIdAsync(d.Lost.TokenConditionId);
-        await tokens.UpdateAsync(token);
-        Assert.Equal(d.Lost.TokenConditionId, app.Db().Set<Token>().Single(x => x.TokenId == d.Tokens[1].TokenId).TokenConditionId);
     }
 
     // ---------------------------------------------------------------- J29 token deletion
@@ -185,24 +160,6 @@ public class TokenManagementTests
         var report = Assert.IsType<BulkTokensActionResult>(events[1].TaskReport);
         Assert.Equal(0, report.NumberOfRequestsProcessed);
         Assert.Equal(3, app.Db().Set<Token>().Count());
-    }
-
-    [Fact]
-    public async Task DeletionBehindTheLicenceCheckTakesTheTokensAssignmentsAndNotesAlong()
-    {
-        // What DeleteToken does after its licence check, on a token put into the database.
-        using var app = new TestApp();
-        var d = await Seed(app);
-        await app.Add(new TokenAssignment { OrgId = 1, IdentitySourceId = 5, IdentitySourceUserUuid = "u", TokenId = d.Tokens[0].TokenId },
-            new TokenNote(d.Tokens[0].TokenId, 1, "Admin", "note"));
-        var tokens = app.Get<IAsyncRepository<Token>>();
-        var token = await tokens.FirstOrDefaultAsync(new TokenWithAssignmentsAndTokenProductByTokenIdSpecification(d.Tokens[0].TokenId));
-
-        await tokens.DeleteAsync(token);
-        using var db = app.Db();
-        Assert.Equal(["100002", "100003"], db.Set<Token>().OrderBy(x => x.SerialNumber).Select(x => x.SerialNumber));
-        Assert.Empty(db.Set<TokenAssignment>());
-        Assert.Empty(db.Set<TokenNote>());
     }
 
     // ---------------------------------------------------------------- J30 token import

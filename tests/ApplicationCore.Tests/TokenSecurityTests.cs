@@ -159,11 +159,11 @@ public class TokenSecurityTests
         var afterResync = StoredSkew(app, token.TokenId);
         var twoOtps = await service.VerifyTwoOtpsAndResyncToken(token, product, Otp(-8), Otp(-7));
 
-        Assert.Equal((true, 0), (right.Item1, right.Item2));
-        Assert.Equal((false, null), (wrong.Item1, wrong.Item2));
-        Assert.Equal((true, 150), (resync.Item1, resync.Item2));
+        Assert.Equal((true, 0), ToPair(right));
+        Assert.Equal((false, null), ToPair(wrong));
+        Assert.Equal((true, 150), ToPair(resync));
         Assert.Equal(5, afterResync);
-        Assert.Equal((true, -210), (twoOtps.Item1, twoOtps.Item2));
+        Assert.Equal((true, -210), ToPair(twoOtps));
         Assert.Equal(-7, StoredSkew(app, token.TokenId));
     }
 
@@ -412,7 +412,8 @@ public class TokenSecurityTests
 
         // A length below the sum of the minimums gives the minimums.
         Assert.Equal(8, service.GenerateRandomPassword(4, "222232").Length);
-        Assert.ThrowsAny<Exception>(() => service.GenerateRandomPassword(12, "2222"));
+        // A complexity of fewer than six digits is read past its end.
+        Assert.Throws<IndexOutOfRangeException>(() => service.GenerateRandomPassword(12, "2222"));
     }
 
     // ---------------------------------------------------------------- J25

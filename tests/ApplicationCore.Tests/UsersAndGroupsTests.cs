@@ -77,6 +77,23 @@ public class UsersAndGroupsTests
         return (salt, new Rfc2898DeriveBytes(clientState, salt, 50, HashAlgorithmName.SHA512).GetBytes(32));
     }
 
+    private static Group GroupOf(int identitySourceId, string externalId, string name, params Role[] roles) =>
+        new() { OrgId = 1, IdentitySourceId = identitySourceId, ExternalId = externalId, Name = name, Roles = roles.ToList() };
+
+    /// <summary>
+    /// The monitor of the group's membership under the directory's subscription id, with the
+    /// client state kept as the services keep it, if one is given.
+    /// </summary>
+    private static GroupMembershipUpdateSubscription Subscription(Group group, string subscriptionId, string clientState = null)
+    {
+        var secret = clientState == null ? default : Secret(clientState);
+        return new()
+        {
+            GroupId = group.GroupId, IdentitySourceId = group.IdentitySourceId, OrgId = 1, GroupIdentifier = group.ExternalId,
+            IdentitySourceSubscriptionIdentifier = subscriptionId, IdentitySourceSubscriptionSecretSalt = secret.Salt, IdentitySourceSubscriptionSecretHash = secret.Hash,
+        };
+    }
+
     private static RequestProcessingManagementService Queue(TestApp app) =>
         (RequestProcessingManagementService)app.Get<IRequestProcessingManagementService>();
 
@@ -133,9 +150,8 @@ public class UsersAndGroupsTests
         using var app = new TestApp();
         await AddOrganisation(app);
         var source = await app.Add(Azure());
-        var group = await app.Add(new Group { OrgId = 1, IdentitySourceId = source.IdentitySourceId, ExternalId = "g1", Name = "Staff" });
-        var (salt, hash) = Secret("group-state");
-        await app.Add(new GroupMembershipUpdateSubscription { GroupId = group.GroupId, IdentitySourceId = source.IdentitySourceId, OrgId = 1, GroupIdentifier = "g1", IdentitySourceSubscriptionIdentifier = "sub-g1", IdentitySourceSubscriptionSecretSalt = salt, IdentitySourceSubscriptionSecretHash = hash });
+        var group = await app.Add(GroupOf(source.IdentitySourceId, "g1", "Staff"));
+        await app.Add(Subscription(group, "sub-g1", "group-state"));
         var tokens = await AddTokens(app, "T1");
         await app.Add(Assignment(source, "u1", tokens[0]));
         var tenant = app.Stub<AzureTenants>().For(source.IdentitySourceId);
@@ -170,17 +186,12 @@ public class UsersAndGroupsTests
         using var app = new TestApp();
         await AddOrganisation(app);
         var source = await app.Add(Azure());
-        var group = await app.Add(new Group { OrgId = 1, IdentitySourceId = source.IdentitySourceId, ExternalId = "g1", Name = "Staff" });
+        var group = await app.Add(GroupOf(source.IdentitySourceId, "g1", "Staff"));
         var (userSalt, userHash) = Secret("user-state");
-        var (groupSalt, groupHash) = Secret("group-state");
         var db = app.Db();
         var stored = await db.Set<AzureAdIdentitySource>().SingleAsync();
         stored.UserSubscription = new IdentitySourceUserSubscription { SubscriptionIdentifier = "sub-users", SubscriptionSecretSalt = userSalt, SubscriptionSecretHash = userHash };
-        db.Add(new GroupMembershipUpdateSubscription
-        {
-            GroupId = group.GroupId, IdentitySourceId = source.IdentitySourceId, OrgId = 1, GroupIdentifier = "g1",
-            IdentitySourceSubscriptionIdentifier = "sub-group", IdentitySourceSubscriptionSecretSalt = groupSalt, IdentitySourceSubscriptionSecretHash = groupHash,
-        });
+        db.Add(Subscription(group, "sub-group", "group-state"));
         await db.SaveChangesAsync();
         var past = DateTime.UtcNow.AddHours(-1);
         var tenant = app.Stub<AzureTenants>().For(source.IdentitySourceId);
@@ -213,9 +224,9 @@ public class UsersAndGroupsTests
         tenant.Users.AddRange([AzureUser("u1", "u1@contoso.example"), AzureUser("u2", "u2@contoso.example")]);
         tenant.Groups.AddRange([new AzureAdGroup { Id = "g1", DisplayName = "Staff" }, new AzureAdGroup { Id = "g2", DisplayName = "Sales" }]);
         tenant.GroupMembers["g1"] = ["u1", "u2"];
-        var staff = await app.Add(new Group { OrgId = 1, IdentitySourceId = source.IdentitySourceId, ExternalId = "g1", Name = "Staff" });
-        var sales = await app.Add(new Group { OrgId = 1, IdentitySourceId = source.IdentitySourceId, ExternalId = "g2", Name = "Sales" });
-        await app.Add(new GroupMembershipUpdateSubscription { GroupId = sales.GroupId, IdentitySourceId = source.IdentitySourceId, OrgId = 1, GroupIdentifier = "g2", IdentitySourceSubscriptionIdentifier = "sub-g2" });
+        var staff = await app.Add(GroupOf(source.IdentitySourceId, "g1", "Staff"));
+        var sales = await app.Add(GroupOf(source.IdentitySourceId, "g2", "Sales"));
+        await app.Add(Subscription(sales, "sub-g2"));
         tenant.Subscriptions.Add(new AzureTenants.Subscription { Id = "sub-g2", Resource = "groups/g2/members" });
         var service = app.Get<IGroupMembershipService>();
         var progress = new List<ProgressEventArgs>();
@@ -264,9 +275,8 @@ public class UsersAndGroupsTests
         tenant.GroupMembers["g3"] = ["g1"];
         Role readers = Role("Readers", "RD", "UP"), deleters = Role("Deleters", "DE"), spare = Role("Spare", "AS");
         await app.Add(readers, deleters, spare);
-        var g1 = await app.Add(new Group { OrgId = 1, IdentitySourceId = source.IdentitySourceId, ExternalId = "g1", Name = "G1", Roles = [] });
-        var g2 = await app.Add(new Group { OrgId = 1, IdentitySourceId = source.IdentitySourceId, ExternalId = "g2", Name = "G2", Roles = [] },
-            new Group { OrgId = 1, IdentitySourceId = source.IdentitySourceId, ExternalId = "g3", Name = "G3", Roles = [] });
+        var g1 = await app.Add(GroupOf(source.IdentitySourceId, "g1", "G1"));
+        var g2 = await app.Add(GroupOf(source.IdentitySourceId, "g2", "G2"), GroupOf(source.IdentitySourceId, "g3", "G3"));
         var service = app.Get<IGroupService>();
         GroupRoleAssignmentRequest Assign(int groupId, int roleId, string claim = TestApp.AllPermissions) =>
             new(ServiceType.AdminConsole, Admin, "1") { GroupId = groupId, RoleId = roleId, PermissionsClaimValue = claim };
@@ -305,8 +315,7 @@ public class UsersAndGroupsTests
         stub.AddGroup(id, "og1", "Admins", "00u1");
         stub.AddGroup(id, "og2", "Sales");
         stub.AddGroup(id, "og3", "Helpdesk", "00u1");
-        await app.Add(new Group { OrgId = 1, IdentitySourceId = id, ExternalId = "og1", Name = "Admins", Roles = [Role("Readers", "RD")] },
-            new Group { OrgId = 1, IdentitySourceId = id, ExternalId = "og2", Name = "Sales", Roles = [Role("Deleters", "DE")] });
+        await app.Add(GroupOf(id, "og1", "Admins", Role("Readers", "RD")), GroupOf(id, "og2", "Sales", Role("Deleters", "DE")));
         var service = app.Get<IGroupService>();
         ImportGroupRequest Import(string groupId, string claim) =>
             new(ServiceType.AdminConsole, Admin, "1") { IdentitySourceId = id, GroupExternalId = groupId, PermissionsClaimValue = claim };
