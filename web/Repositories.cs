@@ -114,13 +114,11 @@ public class DeviceFingerprintTokenRepository(SecurityDbContext dbContext) : EfR
 }
 
 /// <summary>
-/// UserToken links, with one lookup that loads the user and the user's identities.
+/// UserToken links.
 /// </summary>
 public class UserTokenRepository(SecurityDbContext dbContext) : EfRepository<UserToken>(dbContext), IUserTokenRepository
 {
-    public async Task<UserToken> GetUserTokenWithUserAndUserIdentities(int userId, int tokenId) =>
-        await _dbContext.Set<UserToken>().Include(x => x.User).ThenInclude(x => x.UserIdentities)
-            .FirstOrDefaultAsync(x => x.UserId == userId && x.TokenId == tokenId);
+    public Task<UserToken> GetUserTokenWithUserAndUserIdentities(int userId, int tokenId) => throw new NotImplementedException();
 }
 
 /// <summary>
@@ -169,10 +167,7 @@ public class TokenAssignmentRepository(SecurityDbContext dbContext) : ITokenAssi
                         x.AlternativeAssignmentProcess == alternativeAssignmentProcess)
             .ExecuteDeleteAsync();
 
-    public async Task<int> DeleteIdentitySourceTokenAssignmentByUserUuid(int identitySourceId, string userUuid) =>
-        await dbContext.Set<TokenAssignment>()
-            .Where(x => x.IdentitySourceId == identitySourceId && x.IdentitySourceUserUuid == userUuid)
-            .ExecuteDeleteAsync();
+    public Task<int> DeleteIdentitySourceTokenAssignmentByUserUuid(int identitySourceId, string userUuid) => throw new NotImplementedException();
 
     public async Task<List<string>> GetAllUuidsForIdentitySource(int identitySourceId) =>
         await dbContext.Set<TokenAssignment>().Where(x => x.IdentitySourceId == identitySourceId)

@@ -1,5 +1,7 @@
 using ApplicationCore.Authorization;
 using ApplicationCore.Common.Data;
+using ApplicationCore.Common.Extensions;
+using ApplicationCore.Common.Interfaces;
 using ApplicationCore.Entities;
 using Microsoft.EntityFrameworkCore;
 
@@ -79,5 +81,15 @@ public class SecurityDbContext : BaseDBContext
         modelBuilder.Entity<LicenseAssignmentPolicy>().HasMany(x => x.Licenses).WithMany();
         modelBuilder.Entity<IdentitySource>().HasOne(x => x.UserSubscription).WithOne().HasForeignKey<IdentitySource>("IdentitySourceUserSubscriptionId");
         modelBuilder.Entity<AzureKeyVault>().HasOne(x => x.OpendIdIdentityProvider).WithMany().HasForeignKey(x => x.IdentityProviderId);
+        modelBuilder.Entity<UserLogin>().HasOne<User>().WithMany().HasForeignKey(x => x.UserId).OnDelete(DeleteBehavior.Cascade);
+        modelBuilder.Entity<LicenseAssignmentPolicy>().HasMany(x => x.GroupAssignments).WithOne().IsRequired();
+
+        // The services compare names, UPNs and domains regardless of case, as the database does.
+        foreach (var property in modelBuilder.Model.GetEntityTypes().SelectMany(x => x.GetDeclaredProperties()).Where(x => x.ClrType == typeof(string)))
+        {
+            property.SetCollation("NOCASE");
+        }
+
+        modelBuilder.DbSeed(new List<IDBSeeder> { new DeviceFingerprintKeyPairSeeder() });
     }
 }

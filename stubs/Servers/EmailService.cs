@@ -1,10 +1,11 @@
 // Stand-in for the mail server: keeps every message it is asked to send, per organisation, in
 // SentMessages for tests to read. GetDeliveryEmail answers from the organisation's mail settings
-// (its own From address, or the platform's, RalmefenDeliveryEmail, which a test sets).
+// (its own From address, or the platform's, RalmefenDeliveryEmail, from the program's settings).
 using ApplicationCore.Entities;
 using ApplicationCore.Entities.Email;
 using ApplicationCore.Interfaces;
 using ApplicationCore.Requests;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Stubs;
@@ -13,9 +14,10 @@ public class EmailService : IEmailService
 {
     private readonly IServiceProvider _serviceProvider;
 
-    public EmailService(IServiceProvider serviceProvider)
+    public EmailService(IServiceProvider serviceProvider, IConfiguration configuration)
     {
         _serviceProvider = serviceProvider;
+        RalmefenDeliveryEmail = configuration.GetSection(nameof(RalmefenDeliveryEmail)).Get<EmailAddress>();
     }
 
     public Dictionary<int, List<EmailMessage>> SentMessages { get; } = new();
@@ -23,7 +25,7 @@ public class EmailService : IEmailService
     /// <summary>
     /// The From address of the platform's own mail server, used by organisations that send through it.
     /// </summary>
-    public EmailAddress RalmefenDeliveryEmail { get; set; }
+    public EmailAddress RalmefenDeliveryEmail { get; }
 
     public Task Send(EmailMessage emailMessage, int orgId)
     {

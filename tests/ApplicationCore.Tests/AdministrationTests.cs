@@ -641,8 +641,13 @@ public class AdministrationTests
                 AssignedLicenseIds = licenseIds.ToList(), GroupAssignments = [], PermissionsClaimValue = TestApp.AllPermissions,
             };
 
-        // The licence list is replaced; the all-users-all-licences policy keeps its place.
+        // The licence list is replaced, and the group list cleared; the all-users-all-licences policy keeps its place.
+        var db = app.Db();
+        (await db.Set<LicenseAssignmentPolicy>().Include(x => x.GroupAssignments).SingleAsync(x => x.PolicyId == policies[1].PolicyId))
+            .GroupAssignments.Add(new() { IdentitySourceId = okta.IdentitySourceId, Identifier = "g1" });
+        await db.SaveChangesAsync();
         await service.UpdateLicenseAssignmentPolicy(Update(policies[1].PolicyId, true, false, second.LicenseId));
+        Assert.Empty(await app.Db().Set<LicenseAssignmentPolicyGroupAssignment>().ToListAsync());
         await service.UpdateLicenseAssignmentPolicy(Update(policies[0].PolicyId, true, true));
         var updated = await app.Db().Set<LicenseAssignmentPolicy>().Include(x => x.Licenses).SingleAsync(x => x.PolicyId == policies[1].PolicyId);
         Assert.Equal(("Changed", PolicyStatus.Disabled, second.LicenseId), (updated.Name, updated.Status, Assert.Single(updated.Licenses).LicenseId));
@@ -665,7 +670,6 @@ public class AdministrationTests
     {
         using var app = new TestApp();
         var mail = app.Stub<Stubs.EmailService>();
-        mail.RalmefenDeliveryEmail = new EmailAddress { Address = "delivery@platform.example", Name = "Platform" };
         var service = app.Get<IOrganisationService>();
 
         await service.CreateOrganisation(OrganisationCreate("Acme", "acme", "ann@acme.example"));
@@ -703,8 +707,8 @@ public class AdministrationTests
         {
             var message = Assert.Single(mail.SentMessages[organisations[i].OrgId]);
             Assert.Equal(organisations[i].Users[0].Email, Assert.Single(message.ToAddresses).Address);
-            Assert.Equal("delivery@platform.example", Assert.Single(message.BccAddresses).Address);
-            Assert.Contains("https://cac.example/Account/ResetPassword?token=" + logins[i].PasswordResetToken, message.Content);
+            Assert.Equal(("noreply@localhost", "Security"), (Assert.Single(message.BccAddresses).Address, message.BccAddresses[0].Name));
+            Assert.Contains("http://localhost:5000/Account/ResetPassword?token=" + logins[i].PasswordResetToken, message.Content);
             Assert.Contains($"admin@{organisations[i].SafeIdSubdomain}.idservice.example", message.Content);
         }
 

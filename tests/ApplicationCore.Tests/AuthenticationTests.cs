@@ -343,7 +343,8 @@ public class AuthenticationTests
 
     /// <summary>
     /// RFID and device fingerprint products, a pre-imported RFID card R1, policies that allow
-    /// self-registration, the device fingerprint key pair, and authorisation codes for the user.
+    /// self-registration, and authorisation codes for the user; with the program's device
+    /// fingerprint key pair.
     /// </summary>
     private static async Task<(RfidTokenProduct Product, RSA Rsa)> AddSelfRegistrationData(TestApp app, int identitySourceId, string uuid,
         bool activationRequired = false, bool pinRequired = false)
@@ -352,12 +353,12 @@ public class AuthenticationTests
         var store = await app.Add(new TokenStore { OrgId = 1, DefaultStore = true });
         var rfidProduct = await app.Add(new RfidTokenProduct { DisplayName = "RFID" });
         await app.Add(new DeviceFingerprintTokenProduct { DisplayName = "DFP" });
-        var rsa = RSA.Create(2048);
+        var rsa = RSA.Create();
+        rsa.ImportRSAPrivateKey(app.Db().Set<SystemKeyPair>().Single(x => x.SystemKeyPairType == SystemKeyPairType.DeviceFingerprint).PrivateKey, out _);
         await app.Add(new RfidToken(rfidProduct.TokenProductId, store.TokenStoreId, "R1", [1, 2, 3, 4], 1, condition.TokenConditionId),
             new RfidTokenPolicy(1, "RFID", "", PolicyStatus.Enabled) { SelfRegistrationAllowed = true, ActivationRequired = activationRequired, PinRequired = pinRequired },
             new DeviceFingerprintTokenPolicy(1, "DFP", "", PolicyStatus.Enabled, pinRequired) { SelfRegistrationAllowed = true },
             new TokenActivationPolicy(1, "Activation", "", PolicyStatus.Enabled) { SendActivationCodeAfterSelfRegister = true, ContactInformationForActivation = "Ask" },
-            new SystemKeyPair { SystemKeyPairType = SystemKeyPairType.DeviceFingerprint, PrivateKey = rsa.ExportRSAPrivateKey() },
             AuthorisationCode(identitySourceId, uuid, "R2", "RCODE"),
             AuthorisationCode(identitySourceId, uuid, "D1", "DCODE"));
         return (rfidProduct, rsa);

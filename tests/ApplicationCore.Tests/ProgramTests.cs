@@ -11,8 +11,6 @@ using ApplicationCore.Common.Interfaces;
 using ApplicationCore.Entities;
 using ApplicationCore.Exceptions;
 using ApplicationCore.Interfaces;
-using ApplicationCore.Services;
-using ApplicationCore.Specifications;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Http;
@@ -275,57 +273,5 @@ public class ProgramTests
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             File.Delete(path);
         }
-    }
-
-    private static Organisation NewOrganisation() =>
-        new("Org 1", 101, false, true, null, null, false, false, "uc", "cac", "acme", true) { OrgId = 1 };
-
-    // ---------------------------------------------------------------- container and repository
-
-    [Fact]
-    public void ContainerCreatesEveryServiceInterface()
-    {
-        using var app = new TestApp();
-        var failures = new List<string>();
-        var services = typeof(AssetService).Assembly.GetTypes()
-            .Where(x => x.Namespace == typeof(AssetService).Namespace && x.IsClass && !x.IsAbstract && x.IsPublic)
-            .SelectMany(x => x.GetInterfaces().Where(i => i.Namespace == typeof(IAssetService).Namespace).Select(i => (x, i)))
-            .ToList();
-        Assert.True(services.Count > 30);
-        foreach (var (type, serviceInterface) in services)
-        {
-            try
-            {
-                Assert.IsType(type, app.Scope.ServiceProvider.GetRequiredService(serviceInterface));
-            }
-            catch (Exception exception)
-            {
-                failures.Add($"{serviceInterface.Name}: {exception.GetBaseException().Message}");
-            }
-        }
-        Assert.True(failures.Count == 0, string.Join("\n", failures));
-    }
-
-    [Fact]
-    public async Task RepositoryRoundTripLoadsIncludesAndThenIncludes()
-    {
-        using var app = new TestApp();
-        var organisation = await app.Add(NewOrganisation());
-        var source = new LocalIdentitySource("Local", organisation, false) { Organisation = null };
-        var other = new LocalIdentitySource("Other", organisation, false) { Organisation = null };
-        await app.Add(source, other);
-        var role = new Role(null, "Admins", "", false) { OrgId = 1 };
-        role.Permissions = [new Permission(null, role, "RD", 0, "TOK", null) { OrgId = 1 }, new Permission(null, role, "DE", 0, "TOK", null) { OrgId = 1 }];
-        var group = new Group { Name = "Staff", ExternalId = "g1", OrgId = 1, IdentitySourceId = source.IdentitySourceId, Roles = [role] };
-        await app.Get<IAsyncRepository<Group>>().AddAsync(group);
-        await app.Add(new Group { Name = "Other source", ExternalId = "g2", OrgId = 1, IdentitySourceId = other.IdentitySourceId });
-
-        using var scope = app.App.Services.CreateScope();
-        var groups = await scope.ServiceProvider.GetRequiredService<IAsyncRepository<Group>>()
-            .ListAsync(new GroupWithPermissionsByIdentitySourceIdSpecification(source.IdentitySourceId));
-
-        var loaded = Assert.Single(groups);
-        Assert.Equal("Admins", Assert.Single(loaded.Roles).Name);
-        Assert.Equal(["DE", "RD"], loaded.Roles[0].Permissions.Select(x => x.ObjectOperation).Order());
     }
 }

@@ -27,7 +27,6 @@ public sealed class TestApp : IDisposable
         {
             ["ConnectionStrings:Security"] = $"Data Source={_databasePath}",
             ["Jwt:Secret"] = JwtSecret,
-            ["CacUrl"] = "https://cac.example",
         });
         Scope = App.Services.CreateScope();
     }

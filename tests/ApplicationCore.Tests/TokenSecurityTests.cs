@@ -707,7 +707,7 @@ public class TokenSecurityTests
             new TokenAuthorisationCode { OrgId = 1, IdentitySourceId = 5, UserUuid = "u-1", SerialNumber = "OLD", Code = "2222", ExpiryDate = DateTime.UtcNow.AddHours(-1) });
 
         Assert.False(await service.VerifyTokenAuthorisationCode(5, "u-1", "OLD", "2222"));
-        Assert.False(await service.VerifyTokenAuthorisationCode(5, "U-1", "LIVE", "1111"));
+        Assert.False(await service.VerifyTokenAuthorisationCode(5, "u-2", "LIVE", "1111"));
         Assert.False(await service.VerifyTokenAuthorisationCode(5, "u-1", "LIVE", null));
 
         // An unexpired code: the requirement mails nothing, a send mails the same code.

@@ -353,6 +353,9 @@ public class UsersAndGroupsTests
         var mail = Assert.Single(app.Stub<EmailService>().SentMessages[1]);
         Assert.Equal("alice@mail.example", Assert.Single(mail.ToAddresses).Address);
         Assert.Contains($"https://console.example/Account/ResetPassword?token={login.PasswordResetToken}", mail.Content);
+        var logins = app.Get<IUserAuthenticationService>();
+        await logins.ResetPassword(login.PasswordResetToken, "Alice-Pass1");
+        Assert.True(await logins.ValidateUserPassword(login.UserName, "Alice-Pass1"));
 
         // Dave, who had no user name, is given one and gets his mail then; Alice is deleted.
         var dave = await app.Add(LocalUser("Dave"));
@@ -362,6 +365,7 @@ public class UsersAndGroupsTests
             UserDisabled = true, RequestOriginDomainAndPathBase = "console.example", PermissionsClaimValue = TestApp.AllPermissions,
         });
         await service.DeleteUser(new UserDeletionRequest(ServiceType.AdminConsole, Admin, "1") { UserId = aliceId, PermissionsClaimValue = TestApp.AllPermissions });
+        Assert.False(await logins.ValidateUserPassword(login.UserName, "Alice-Pass1"));
         var db = app.Db();
         Assert.Equal(["Bob", "David"], await db.Set<User>().OrderBy(x => x.UserId).Select(x => x.FirstName).ToListAsync());
         var david = await db.Set<User>().SingleAsync(x => x.UserId == dave.UserId);
@@ -561,7 +565,7 @@ public class UsersAndGroupsTests
         // Alice (Entra, by UPN) and Bob (Okta, by UUID) are made users from their directories;
         // Carol is a local user.
         await service.AssignRoleToUserByUpn(new(ServiceType.AdminConsole, Admin, "1") { IdentitySourceId = d.Azure.IdentitySourceId, Upn = "alice@contoso.example", RoleId = first.RoleId, PermissionsClaimValue = claim });
-        await service.AssignRoleToUserByUpn(new(ServiceType.AdminConsole, Admin, "1") { IdentitySourceId = d.Azure.IdentitySourceId, Upn = "alice@contoso.example", RoleId = second.RoleId, PermissionsClaimValue = claim });
+        await service.AssignRoleToUserByUpn(new(ServiceType.AdminConsole, Admin, "1") { IdentitySourceId = d.Azure.IdentitySourceId, Upn = "ALICE@contoso.example", RoleId = second.RoleId, PermissionsClaimValue = claim });
         await service.AssignRoleToUserByUuid(new(ServiceType.AdminConsole, Admin, "1") { IdentitySourceId = d.Okta.IdentitySourceId, Uuid = "00u1", RoleId = first.RoleId, PermissionsClaimValue = claim });
         await service.AssignRoleToUserByUserId(new(ServiceType.AdminConsole, Admin, "1") { OrgId = 1, UserId = carol.UserId, RoleId = second.RoleId, PermissionsClaimValue = claim });
 
