@@ -21,6 +21,6 @@ namespace ApplicationCore.Requests
         public List<ServiceProviderAttribute> ServiceProviderAttributes { get; set; }
         public string IdentitySourceIdentifier { get; set; }
         public string UserIdentifier { get; set; }
-        public dynamic? AgentSessionData { get; set; }
+        public object? AgentSessionData { get; set; }
     }
 }

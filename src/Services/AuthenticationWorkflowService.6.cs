@@ -1,6 +1,5 @@
 using ApplicationCore.Entities;
 using ApplicationCore.Enums;
-using ApplicationCore.Exceptions;
 using ApplicationCore.Helpers;
 using ApplicationCore.Interfaces;
 using ApplicationCore.Requests;

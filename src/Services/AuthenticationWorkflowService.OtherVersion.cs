@@ -1050,5 +1050,238 @@ namespace ApplicationCore.Services
             // All work above is already awaited; Task.FromResult only wraps the finished list.
             return await Task.FromResult(options);
         }
+
+        // The other ProcessWorkflowStepResponse, moved verbatim from AuthenticationWorkflowService.cs.
+    public async Task<AgentInstruction> ProcessWorkflowStepResponse(
+        ProcessWorkflowStepResponseRequest processWorkflowStepResponseRequest)
+    {
+        if (!_memoryCache.TryGetValue(processWorkflowStepResponseRequest.SessionId, out SessionData? sessionData) ||
+            sessionData == null)
+        {
+            return new AgentDenyAccessInstruction(null, "Your login session has timed out");
+        }
+
+        int currentStepIndex = sessionData.CurrentStep - 1;
+        AgentInstruction output;
+        var response = processWorkflowStepResponseRequest.WorkflowStepResponse;
+        var currentSessionWorkflowStep = sessionData.SessionWorkflowSteps[currentStepIndex];
+
+        switch (response)
+        {
+            case GrantAccessResponse:
+                var agentGrantAccessInstruction =
+                    new AgentGrantAccessInstruction(sessionData.ServiceProviderType);
+                output = agentGrantAccessInstruction;
+                _memoryCache.Remove(processWorkflowStepResponseRequest.SessionId);
+                break;
+            case DenyAccessResponse denyAccessResponse:
+                await _activityLogService.Log(sessionData.ServiceProviderOrgId, sessionData.DisplayName,
+                    sessionData.ServiceProviderName, sessionData.IdentitySourceId, sessionData.ServiceType,
+                    "Authentication stopped by external agent. " + denyAccessResponse.DenyAccessReason,
+                    ErrorType.AccessDenied, ActivityType.SignIn);
+                var agentDenyAccessInstruction =
+                    new AgentDenyAccessInstruction(processWorkflowStepResponseRequest.ServiceProviderType,
+                        denyAccessResponse.DenyAccessReason);
+                output = agentDenyAccessInstruction;
+                _memoryCache.Remove(processWorkflowStepResponseRequest.SessionId);
+                break;
+            default:
+                string? responseAuthCodeForServer = null;
+
+                if (response is AuthCodeResponse authCodeResponse)
+                {
+                    responseAuthCodeForServer = authCodeResponse.AuthCode;
+                    var userAuthenticator = await _userLookupService.GetUserAuthenticator(sessionData.AuthenticationUser
+                            .IdentitySourceId,
+                        sessionData.AuthenticationUser.Uuid, authCodeResponse.AuthCode,
+                        authCodeResponse.AuthenticatorId);
+                    if (userAuthenticator == null)
+                    {
+                        var updatedSessionData =
+                            await SetNextAuthMethodOrFailAuthenticationAndReturnNextAuthMethodInstruction(sessionData,
+                                "No user authenticators exist for Auth Code / Authenticator ID");
+                        output = await CreateAgentInstructionForCurrentStepAuthMethod(updatedSessionData);
+                    }
+                    else
+                    {
+                        currentSessionWorkflowStep.CurrentAuthenticatorId = userAuthenticator.AuthenticatorId;
+                        _memoryCache.Set(sessionData.SessionId, sessionData, DateTimeOffset.UtcNow.AddMinutes(20));
+                        output = await CreateAgentInstructionForCurrentStepAuthMethod(sessionData);
+                    }
+                }
+                else if (response is PinCodeResponse userNumberedPinCodeResponse)
+                {
+                    string device2DAuthCode = AuthCodeConstants.DeviceCode;
+                    bool softTokenUserHasDevice = await _userLookupService.SoftTokenUserHasDevice(
+                        sessionData.AuthenticationUser.IdentitySourceId, sessionData.AuthenticationUser.Uuid,
+                        device2DAuthCode);
+                    bool? pinCheck;
+                    PinPolicy? pinPolicy = null;
+
+                    if (softTokenUserHasDevice)
+                    {
+                        var deviceId = currentSessionWorkflowStep.CurrentAuthenticatorId;
+                        if (deviceId == null)
+                        {
+                            throw new ArgumentException("Device ID not set in session!");
+                        }
+
+                        var tokenPinUpdateRequest = new TokenPinUpdateRequest()
+                        {
+                            UpdateType = TokenPinUpdateType.Validate,
+                            EncryptedPinForUpdate = userNumberedPinCodeResponse.Pin,
+                            EncryptedCurrentPin = null,
+                            EncryptedNewPin = null,
+                            DeviceId = deviceId,
+                        };
+                        var tokenPinUpdateResult = await _userTokenAssignmentService.TokenPinUpdate(
+                            sessionData.AuthenticationUser.OrgId, sessionData.AuthenticationUser.IdentitySourceId,
+                            sessionData.AuthenticationUser.Uuid, tokenPinUpdateRequest);
+                        pinCheck = tokenPinUpdateResult.TokenPinUpdateResultPurpose == TokenPinUpdateResultPurpose.Validate &&
+                                   tokenPinUpdateResult.TokenPinUpdateResultType == TokenPinUpdateResultType.Success;
+                    }
+                    else
+                    {
+                        pinCheck = null;
+                    }
+
+                    string responseAuthCode = null!;
+                    if (pinCheck == null)
+                    {
+                        throw new ArgumentException("No device or PIN policy on user!");
+                    }
+                    else if (pinCheck == false)
+                    {
+                        responseAuthCode = AuthCodeConstants.PinCode;
+                        pinPolicy = (await _asyncPinPolicyRepository.FirstOrDefaultAsync(
+                            new PinPolicyWithFailedPinCountByOrgIdAndUuidAndAuthCodeSpecification(
+                                sessionData.AuthenticationUser.OrgId, sessionData.AuthenticationUser.Uuid,
+                                AuthCodeConstants.PinCode)))!;
+                        await _asyncPinPolicyRepository.UpdateAsync(pinPolicy);
+                    }
+                    else if (pinCheck == true)
+                    {
+                        responseAuthCode = AuthCodeConstants.DeviceCode;
+                    }
+
+                    var userAuthenticator = await _userLookupService.GetUserAuthenticator(sessionData.AuthenticationUser
+                            .IdentitySourceId,
+                        sessionData.AuthenticationUser.Uuid, responseAuthCode, null);
+                    if (userAuthenticator == null)
+                    {
+                        var updatedSessionData =
+                            await SetNextAuthMethodOrFailAuthenticationAndReturnNextAuthMethodInstruction(sessionData,
+                                "No user authenticators exist for Auth Code / Authenticator ID");
+                        output = await CreateAgentInstructionForCurrentStepAuthMethod(updatedSessionData, true,
+                            pinPolicy?.FailedValidationPinCount);
+                    }
+                    else
+                    {
+                        currentSessionWorkflowStep.CurrentAuthenticatorId = userAuthenticator.AuthenticatorId;
+                        _memoryCache.Set(sessionData.SessionId, sessionData, DateTimeOffset.UtcNow.AddMinutes(20));
+                        output = await CreateAgentInstructionForCurrentStepAuthMethod(sessionData, pinCheck: pinCheck,
+                            failedPinCount: pinPolicy?.FailedValidationPinCount);
+                    }
+                }
+                else if (response is PinNumberedCodeResponse)
+                {
+                    output = await CreateAgentInstructionForCurrentStepAuthMethod(sessionData);
+                }
+                else if (response is SoftTokenActivationResponse softTokenActivationResponse)
+                {
+                    var deviceResponseContents = JwtTokenHelper.Read<ApplicationCore.Models.TokenRequests.DeviceResponseContents>(
+                        softTokenActivationResponse.DeviceResponseContent);
+                    var tokenActivationRequest = new TokenActivationRequest
+                    {
+                        EncryptedActivationCode = deviceResponseContents.ActivationCode,
+                        EncryptedActivationPin = deviceResponseContents.Pin,
+                        DeviceId = deviceResponseContents.DeviceId,
+                    };
+                    var tokenActivationResult = await _userTokenAssignmentService.TokenActivationMobile(
+                        sessionData.AuthenticationUser.OrgId, sessionData.AuthenticationUser.IdentitySourceId,
+                        sessionData.AuthenticationUser.Uuid, tokenActivationRequest);
+                    bool activationSuccess = tokenActivationResult.TokenActivationResultType ==
+                                             TokenActivationResultType.Success;
+                    if (activationSuccess)
+                    {
+                        var userAuthenticator = await _userLookupService.GetUserAuthenticator(
+                            sessionData.AuthenticationUser
+                                .IdentitySourceId,
+                            sessionData.AuthenticationUser.Uuid, AuthCodeConstants.DeviceCode,
+                            deviceResponseContents!.DeviceId);
+                        currentSessionWorkflowStep.CurrentAuthenticatorId =
+                            userAuthenticator!.AuthenticatorId;
+                        _memoryCache.Set(sessionData.SessionId, sessionData, DateTimeOffset.UtcNow.AddMinutes(20));
+                        output = await CreateAgentInstructionForCurrentStepAuthMethod(sessionData);
+                    }
+                    else
+                    {
+                        var updatedSessionData =
+                            await SetNextAuthMethodOrFailAuthenticationAndReturnNextAuthMethodInstruction(
+                                sessionData, TokenActivationResultType.ActivationCodeInvalid.ToString());
+                        output = await CreateAgentInstructionForCurrentStepAuthMethod(updatedSessionData);
+                    }
+                }
+                else if (response is TryAgainResponse tryAgainResponse)
+                {
+                    var errorMessage = "";
+                    errorMessage = tryAgainResponse.StatusText switch
+                    {
+                        "SOFT_TOKEN_ACTIVATION_OUT_OF_SYNC" =>
+                            "Your soft token may be out of sync with the server. Please contact your organisation administrator for support.",
+                        "INVALID_ACTIVATION_CODE" =>
+                            "The activation has failed as the activation code is invalid. Please check your security assistant and try again.",
+                        _ => tryAgainResponse.StatusText
+                    };
+                    return new AgentDisplayInformationInstruction(sessionData.ServiceProviderType,
+                        processWorkflowStepResponseRequest.SessionId, errorMessage, true);
+                }
+                else if (response is RetryAttemptResponse retryAttemptResponse)
+                {   
+                    var updatedSessionData =
+                        await SetNextAuthMethodOrFailAuthenticationAndReturnNextAuthMethodInstruction(sessionData,
+                            retryAttemptResponse.StatusText);
+                    output = await CreateAgentInstructionForCurrentStepAuthMethod(updatedSessionData);
+                }
+                else if (response is GenerateTransactionVerificationURLResponse)
+                {
+                    throw new InvalidOperationException("Instruction for this response type not managed in this service");
+                }
+                else if (response is UserCancelResponse userCancelResponse)
+                {
+                    await _activityLogService.Log(sessionData.ServiceProviderOrgId, sessionData.DisplayName,
+                    sessionData.ServiceProviderName, sessionData.IdentitySourceId, sessionData.ServiceType,
+                    "Authentication cancelled by user. " + userCancelResponse.CancelAuthReason,
+                    ErrorType.AccessDenied, ActivityType.SignIn);
+                    var agentDenyAccessInstruction =
+                        new AgentDenyAccessInstruction(processWorkflowStepResponseRequest.ServiceProviderType,
+                            userCancelResponse.CancelAuthReason);
+                    output = agentDenyAccessInstruction;
+                    _memoryCache.Remove(processWorkflowStepResponseRequest.SessionId);
+                }
+                else
+                {
+                    throw new ArgumentException("Only Grant Access, Deny Access, Try Again and auth code or PIN responses are handled by this service method");
+                }
+
+                bool logActivity = processWorkflowStepResponseRequest.ServiceType != ServiceType.ActivateSoftToken;
+                if (sessionData.ServiceType == ServiceType.SoftTokenSystemAuthentication)
+                {
+                    logActivity = true;
+                }
+                if (logActivity)
+                {
+                    await _activityLogService.Log(sessionData.ServiceProviderOrgId, sessionData.DisplayName,
+                        sessionData.ServiceProviderName, sessionData.IdentitySourceId, sessionData.ServiceType,
+                        "Awaiting response for Authcode " + sessionData.SessionWorkflowSteps[currentStepIndex].AuthMethods +
+                        (responseAuthCodeForServer == null ? "" : " responding with " + responseAuthCodeForServer),
+                        ErrorType.Success, ActivityType.SignIn);
+                }
+
+                break;
+        }
+
+        return output;
+    }
     }
 }

@@ -1,6 +1,5 @@
 using ApplicationCore.Authorization;
 using ApplicationCore.Entities;
-using ApplicationCore.Exceptions;
 using ApplicationCore.Enums;
 using ApplicationCore.Interfaces;
 using ApplicationCore.Requests;
@@ -143,7 +142,7 @@ public partial class AuthenticationWorkflowService : IAuthenticationWorkflowServ
                     conditionalAccessResult.AuthenticationWorkflow.AuthenticationWorkflowSteps.First(x =>
                         x.StepOrder == 1);
                 int stepIndex = 0;
-                SessionData sessionData = CreateSessionData(conditionalAccessResult.ConditionalAccessPolicyName!,
+                var sessionData = CreateSessionData(conditionalAccessResult.ConditionalAccessPolicyName!,
                     conditionalAccessResult.WorkflowName!, request.ServiceType,
                     request.ApplicationId, request.ApplicationName, request.Username, user,
                     conditionalAccessResult.AuthenticationWorkflow.AuthenticationWorkflowSteps, (byte)(stepIndex + 1),
@@ -324,7 +323,7 @@ public partial class AuthenticationWorkflowService : IAuthenticationWorkflowServ
     public async Task CreateAuthenticationWorkflow(AuthenticationWorkflowCreateRequest request)
     {
         if (!PermissionsHelper.CanUserCreateTopLevelResourceOrInstallLicense(
-                request.PermissionsClaimValue, request.OrgId, "AWF"))
+                request.PermissionsClaimValue, request.OrgId, "UP"))
         {
             throw new AuthorizationException("You are not authorized to create Authentication Workflows!");
         }

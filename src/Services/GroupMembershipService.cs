@@ -2,7 +2,6 @@ using ApplicationCore.Authorization;
 using ApplicationCore.Entities;
 using ApplicationCore.Entities.Email;
 using ApplicationCore.Enums;
-using ApplicationCore.Exceptions;
 using ApplicationCore.EventArguments;
 using ApplicationCore.Interfaces;
 using ApplicationCore.Requests;

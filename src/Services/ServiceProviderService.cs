@@ -1,6 +1,5 @@
 using ApplicationCore.Authorization;
 using ApplicationCore.Entities;
-using ApplicationCore.Exceptions;
 using ApplicationCore.Enums;
 using ApplicationCore.Interfaces;
 using ApplicationCore.Requests;

@@ -7,7 +7,6 @@ using ApplicationCore.Authorization;
 using ApplicationCore.Entities;
 using ApplicationCore.Entities.Email;
 using ApplicationCore.Enums;
-using ApplicationCore.Exceptions;
 using ApplicationCore.Helpers;
 using ApplicationCore.Interfaces;
 using ApplicationCore.Requests;

@@ -3,7 +3,6 @@ using ApplicationCore.EventArguments;
 using ApplicationCore.Interfaces;
 using ApplicationCore.Requests;
 using ApplicationCore.Entities;
-using ApplicationCore.Exceptions;
 using ApplicationCore.Specifications;
 using Ardalis.Specification;
 using System.Security.Cryptography;

@@ -3,7 +3,6 @@ using ApplicationCore.Entities;
 using ApplicationCore.Entities.Email;
 using ApplicationCore.Enums;
 using ApplicationCore.EventArguments;
-using ApplicationCore.Exceptions;
 using ApplicationCore.Interfaces;
 using ApplicationCore.Requests;
 using ApplicationCore.Results;

@@ -2,7 +2,6 @@ using ApplicationCore.Authorization;
 using ApplicationCore.Entities;
 using ApplicationCore.Entities.Email;
 using ApplicationCore.EventArguments;
-using ApplicationCore.Exceptions;
 using ApplicationCore.Interfaces;
 using ApplicationCore.Requests;
 using ApplicationCore.Specifications;

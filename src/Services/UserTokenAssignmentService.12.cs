@@ -1,7 +1,6 @@
 using ApplicationCore.Authorization;
 using ApplicationCore.Enums;
 using ApplicationCore.EventArguments;
-using ApplicationCore.Exceptions;
 using ApplicationCore.Interfaces;
 using ApplicationCore.Requests;
 using ApplicationCore.Results;

@@ -4,7 +4,6 @@ using ApplicationCore.Entities.Email;
 using ApplicationCore.Entities.Fido;
 using ApplicationCore.Enums;
 using ApplicationCore.EventArguments;
-using ApplicationCore.Exceptions;
 using ApplicationCore.Interfaces;
 using ApplicationCore.Requests;
 using ApplicationCore.Specifications;

@@ -1,7 +1,6 @@
 using Ardalis.Specification;
 using ApplicationCore.Authorization;
 using ApplicationCore.Entities;
-using ApplicationCore.Exceptions;
 using ApplicationCore.EventArguments;
 using ApplicationCore.Helpers;
 using ApplicationCore.Interfaces;
@@ -667,7 +666,7 @@ namespace ApplicationCore.Services
                                         result.BulkTokenActionResultWarnings.Add(new BulkTokenActionResult(
                                             tokenAssignmentRequest, null,
                                             "Unable to install SafeID App Token " +
-                                            e.Message, false
+                                            e.Message
                                         ));
                                     }
                                 }
@@ -675,7 +674,7 @@ namespace ApplicationCore.Services
                                 {
                                     result.BulkTokenActionResultWarnings.Add(new BulkTokenActionResult(
                                         tokenAssignmentRequest, null,
-                                        "You are not authorized to install a SafeID App Token for this user", false
+                                        "You are not authorized to install a SafeID App Token for this user"
                                     ));
                                 }
                             }
@@ -694,7 +693,7 @@ namespace ApplicationCore.Services
                                     result.BulkTokenActionResultWarnings.Add(new BulkTokenActionResult(
                                         tokenAssignmentRequest, null,
                                         "Unable to install SafeID App Token " +
-                                        bulkSafeIdAppTokenInstallResult.ErrorMessage, false
+                                        bulkSafeIdAppTokenInstallResult.ErrorMessage
                                     ));
                                     _logger.LogDebug("Warning: " +
                                                      bulkSafeIdAppTokenInstallResult.ErrorMessage);
@@ -716,7 +715,7 @@ namespace ApplicationCore.Services
                                    
                                     result.BulkTokenActionResultWarnings.Add(new BulkTokenActionResult(
                                         tokenAssignmentRequest, null,
-                                        "Unable to install SafeID App Token due to error on SafeID app service", false
+                                        "Unable to install SafeID App Token due to error on SafeID app service"
                                     ));
                                 }
 

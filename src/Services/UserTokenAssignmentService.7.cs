@@ -2,7 +2,6 @@ namespace ApplicationCore.Services;
 
 using ApplicationCore.Authorization;
 using ApplicationCore.Entities;
-using ApplicationCore.Exceptions;
 using ApplicationCore.Enums;
 using ApplicationCore.EventArguments;
 using ApplicationCore.Interfaces;

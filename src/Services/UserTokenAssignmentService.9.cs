@@ -1,7 +1,6 @@
 using ApplicationCore.Authorization;
 using ApplicationCore.Entities;
 using ApplicationCore.Entities.AzureAuthenticationMethods;
-using ApplicationCore.Exceptions;
 using ApplicationCore.Entities.Email;
 using ApplicationCore.EventArguments;
 using ApplicationCore.Interfaces;
