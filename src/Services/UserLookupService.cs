@@ -69,7 +69,7 @@ namespace ApplicationCore.Services
                                 {
                                     authenticationUser = new AuthenticationUser
                                     {
-                                        DisplayName = oktaUser.Profile.FirstName ?? "NO DATA" + oktaUser.Profile.LastName,
+                                        DisplayName = (oktaUser.Profile.FirstName ?? "NO DATA") + " " + oktaUser.Profile.LastName,
                                         Email = oktaUser.Profile.Email,
                                         IdentitySourceId = oktaIdentitySource.IdentitySourceId,
                                         Upn = oktaUser.Profile.Login,
@@ -90,7 +90,7 @@ namespace ApplicationCore.Services
                                 {
                                     authenticationUser = new AuthenticationUser
                                     {
-                                        DisplayName = salesForceUserLookupResult.SalesForceUser.FirstName ?? "NO DATA"+ salesForceUserLookupResult.SalesForceUser.LastName,
+                                        DisplayName = (salesForceUserLookupResult.SalesForceUser.FirstName ?? "NO DATA") + " " + salesForceUserLookupResult.SalesForceUser.LastName,
                                         Email = salesForceUserLookupResult.SalesForceUser.Email,
                                         IdentitySourceId = salesForceIdentitySource.IdentitySourceId,
                                         Upn = salesForceUserLookupResult.SalesForceUser.Username,

@@ -510,8 +510,8 @@ public class UsersAndGroupsTests
         var bob = await service.UserLookup(d.ApplicationId, "bob@okta.example", []);
         var carol = await service.UserLookup(d.ApplicationId, "carol@sf.example", []);
         Assert.Equal(("u1", "alice@contoso.example", IdentitySourceType.Entra, d.Azure.IdentitySourceId), (alice.Uuid, alice.Upn, alice.IdentitySourceType, alice.IdentitySourceId));
-        Assert.Equal(("00u1", "bob@okta.example", IdentitySourceType.Okta, d.Okta.IdentitySourceId, "bob@mail.example", "Brown"), (bob.Uuid, bob.Upn, bob.IdentitySourceType, bob.IdentitySourceId, bob.Email, bob.LastName));
-        Assert.Equal(("005x", IdentitySourceType.SalesForce, 1, "NO DATA", "Cole"), (carol.Uuid, carol.IdentitySourceType, carol.OrgId, carol.FirstName, carol.LastName));
+        Assert.Equal(("00u1", "bob@okta.example", IdentitySourceType.Okta, d.Okta.IdentitySourceId, "bob@mail.example", "Brown", "Bob Brown"), (bob.Uuid, bob.Upn, bob.IdentitySourceType, bob.IdentitySourceId, bob.Email, bob.LastName, bob.DisplayName));
+        Assert.Equal(("005x", IdentitySourceType.SalesForce, 1, "NO DATA", "Cole", "NO DATA Cole"), (carol.Uuid, carol.IdentitySourceType, carol.OrgId, carol.FirstName, carol.LastName, carol.DisplayName));
 
         // A name without a domain is an on-premises account name of an Entra directory.
         Assert.Equal("u1", (await service.UserLookup(d.ApplicationId, "alice", [])).Uuid);
