@@ -1,4 +1,5 @@
 using ApplicationCore.Authorization;
+using ApplicationCore.Authorization.ObjectOperations;
 using ApplicationCore.Entities;
 using Xunit;
 
@@ -16,6 +17,9 @@ public class PermissionsTests
 
         // A claim of another organisation.
         Assert.False(await PermissionsHelper.CanUserOperateResource("2/*~0/0/*/*", Token, "RD"));
+
+        // The four policy operations.
+        Assert.Equal(4, ((System.Collections.IList)PolicyOperations.GetPolicyOperationList()).Count);
     }
 
     [Fact]

@@ -30,7 +30,7 @@ namespace ApplicationCore.Authorization.ObjectOperations
         /// </summary>
         public static object GetPolicyOperationList()
         {
-            return typeof(DomainOperations).GetFields()
+            return typeof(PolicyOperations).GetFields()
                 .Where(x => x.FieldType == typeof(string))
                 .Select(field => new
                 {
