@@ -425,9 +425,9 @@ namespace ApplicationCore.Services
 
                     if (!identitySource.UseNewApi)
                     {
-                        // The older API path uses request.Upn, not the user it found. When the
-                        // user was looked up by UserUuid and Upn is null, this call receives null.
-                        if (!(await _azureADTokenService.GetAdUserTokens(identitySource, request.Upn!, request.UserIdMakingRequest, request.AzureKeyVaultId)).Any(x => x.SerialNumber == token.SerialNumber))
+                        // The older API path asks by the found user's Upn, so a lookup by
+                        // UserUuid works as well.
+                        if (!(await _azureADTokenService.GetAdUserTokens(identitySource, adUser.Upn, request.UserIdMakingRequest, request.AzureKeyVaultId)).Any(x => x.SerialNumber == token.SerialNumber))
                         {
                             throw new ArgumentException("Token not assigned to user in Azure");
                         }
@@ -442,9 +442,8 @@ namespace ApplicationCore.Services
 
                     OnTaskProgress!(this, new ProgressEventArgs() { Finished = false, Message = "Generating SafeID QR Code" });
 
-                    // request.Upn is passed twice, once as the user name and once as the label.
-                    // When the user came from UserUuid it may be null, and adUser.Upn is not used.
-                    var safeIdResult = _safeIdService.GetQrCodeImageBase64String(oathToken, (OathOtpTokenProduct)oathToken.TokenProduct, organisation, request.Upn!, otpTokenPolicy, request.Upn!);
+                    // The found user's Upn is passed twice, as the user name and as the label.
+                    var safeIdResult = _safeIdService.GetQrCodeImageBase64String(oathToken, (OathOtpTokenProduct)oathToken.TokenProduct, organisation, adUser.Upn, otpTokenPolicy, adUser.Upn);
 
                     OnTaskProgress!(this, new ProgressEventArgs() { Finished = true, Message = "SafeID QR Code Generated", TaskReport = safeIdResult });
                 }

@@ -181,10 +181,10 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
                 // token.
                 if (!azureIdentitySource.UseNewApi)
                 {
-                    // This legacy path passes the request's Upn, which may be blank when the user
-                    // was found by UserUuid.
+                    // This legacy path passes the found user's Upn, so a lookup by UserUuid
+                    // works as well.
                     if (!(await _azureADTokenService.GetAdUserTokens(azureIdentitySource,
-                            azureAdTokenSafeIdQrCodeEmailRequest.Upn,
+                            adUser.Upn,
                             azureAdTokenSafeIdQrCodeEmailRequest.UserIdMakingRequest,
                             azureAdTokenSafeIdQrCodeEmailRequest.AzureKeyVaultId)).Any(x =>
                             x.SerialNumber == token.SerialNumber))
@@ -204,12 +204,11 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
 
                 OnTaskProgress.Invoke(this, new ProgressEventArgs { Finished = false, Message = "Sending QR Code" });
 
-                // The Upn from the request is passed for both user fields, so when the user was
-                // resolved by UserUuid these may be blank.
+                // The found user's Upn is passed for both user fields.
                 await _safeIdService.SendQrCode(oathToken, (OathOtpTokenProduct)oathToken.TokenProduct,
                     organisation,
                     new EmailAddress { Address = azureAdTokenSafeIdQrCodeEmailRequest.Email, Name = azureAdTokenSafeIdQrCodeEmailRequest.EmailName }, oktaTokenPolicies,
-                    azureAdTokenSafeIdQrCodeEmailRequest.Upn, azureAdTokenSafeIdQrCodeEmailRequest.Upn);
+                    adUser.Upn, adUser.Upn);
 
                 OnTaskProgress.Invoke(this,
                     new ProgressEventArgs { Finished = true, Message = "SafeID QR Code Sent" });

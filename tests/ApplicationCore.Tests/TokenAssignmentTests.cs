@@ -339,7 +339,7 @@ public class TokenAssignmentTests
 
         await service.GenerateQrCode(new TokenAssignmentQrCodeRequest(ServiceType.AdminConsole, "Admin", "a1") { PermissionsClaimValue = claim, TokenAssingmentId = entra.TokenAssignmentId });
         Assert.Equal(("SafeID QR Code Generated", false), Last(events));
-        Assert.Contains(SecretOf(d, 0), LastQrCode(events));
+        Assert.StartsWith("otpauth://totp/Org:ann%40org.example?" + SecretOf(d, 0), LastQrCode(events));
 
         await service.EmailQrCode(new TokenAssignmentQrCodeEmailRequest(ServiceType.AdminConsole, "Admin", "a1")
         {
@@ -533,6 +533,25 @@ public class TokenAssignmentTests
         });
         Assert.Equal(("Error: You are not authorized to create QR Codes for this user", true), Last(events));
         Assert.Single(Mail(app));
+    }
+
+    [Fact]
+    public async Task EntraOlderApiQrCodeByUserIdNamesTheFoundUser()
+    {
+        using var app = new TestApp();
+        var d = await Seed(app);
+        var db = app.Db();
+        db.Set<AzureAdIdentitySource>().Single().UseNewApi = false;
+        await db.SaveChangesAsync();
+        HoldInTenant(d, 0, "ann-id");
+        var service = app.Get<IUserTokenAssignmentService>();
+        var events = Listen(service);
+
+        await service.GenerateAdTokenSafeIdQrCode(new AzureAdTokenSafeIdQrCodeRequest(ServiceType.AdminConsole, "Admin", "a1", null)
+        {
+            PermissionsClaimValue = TestApp.AllPermissions, OrgId = 1, IdentitySourceId = d.Azure.IdentitySourceId, UserUuid = "ann-id", TokenId = d.T(0),
+        });
+        Assert.StartsWith("otpauth://totp/Org:ann%40org.example?" + SecretOf(d, 0), LastQrCode(events));
     }
 
     [Fact]
