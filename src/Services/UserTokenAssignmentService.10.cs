@@ -471,12 +471,11 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
                 salesForceTokenUnassignmentRequest.IdentitySourceId, salesForceTokenUnassignmentRequest.ServiceType, $"Token {salesForceTokenUnassignmentRequest.SalesForceTokenId} was not unassigned from user {salesForceTokenUnassignmentRequest.SalesForceUserId}. {ex.Message}",
                 GetErrorTypeFromException(ex), ActivityType.UnassignToken);
 
-            // Unlike the other handlers in this class, this failure message does not set Error, so
-            // listeners see it as a finished step without the error flag.
             OnTaskProgress.Invoke(this, new ProgressEventArgs
             {
                 Finished = true,
-                Message = $"Error: {ex.Message}"
+                Message = $"Error: {ex.Message}",
+                Error = true
             });
         }
     }

@@ -835,7 +835,7 @@ public class TokenAssignmentTests
         {
             PermissionsClaimValue = TestApp.AllPermissions, OrgId = 1, IdentitySourceId = ids, SalesForceUserId = "005A", SalesForceTokenId = "0Ht1",
         });
-        Assert.Equal(("Error: " + LicenceRefusal, false), Last(events));
+        Assert.Equal(("Error: " + LicenceRefusal, true), Last(events));
         List<BulkTokenRequest> Requests() => [new() { Upn = Ann, SerialNumber = "100002", ManufacturerCode = "ACM", ProductCode = "P", ModelCode = "M" }];
         Assert.Equal(LicenceRefusal, (await Assert.ThrowsAsync<ArgumentException>(() => service.BulkSalesForceTokenAssignment(
             new SalesForceBulkTokenAssignmentRequest(ServiceType.AdminConsole, "Admin", "a1") { OrgId = 1, IdentitySourceId = ids, BulkTokenRequests = Requests() }))).Message);
