@@ -145,7 +145,7 @@ namespace ApplicationCore.Services
                 // If any of the policies are blocked, return a blocked assessment
                 return new ConditionalAccessResult
                 {
-                    ConditionalAccessPolicyName = policiesToApply.Select(x => x.Name).First(),
+                    ConditionalAccessPolicyName = policiesToApply.First(x => x.Status == PolicyStatus.Enabled && x.Assessment == ConditionalAccessPolicyAssessment.Blocked).Name,
                     Assessment = ConditionalAccessPolicyAssessment.Blocked
                 };
             }

@@ -443,6 +443,8 @@ public class AuthenticationTests
         var (ids, application) = await ArrangeEntra(app);
         await AddPolicy(app, application, "Everyone", ConditionalAccessPolicyAssessment.MfaNotRequired, allUsers: true);
         await AddPolicy(app, application, "Group", ConditionalAccessPolicyAssessment.MfaRequired, Workflow("Two steps", 2), group: "g1", identitySourceId: ids);
+        // Bob is blocked under the blocking policy, not the one collected before it.
+        await AddPolicy(app, application, "Bob allowed", ConditionalAccessPolicyAssessment.MfaNotRequired, user: "u-bob", identitySourceId: ids);
         await AddPolicy(app, application, "Bob", ConditionalAccessPolicyAssessment.Blocked, user: "u-bob", identitySourceId: ids);
 
         var alice = await Assess(app, ids, application, "alice");
