@@ -134,11 +134,10 @@ public class WebWorkflowUICustomisationService : IWebWorkflowUICustomisationServ
             throw new AuthorizationException("You do not have the permissions required to update this Web Workflow UI Customisation");
         }
 
-        // Uses the request's OrgId rather than the stored design's, so the lookup follows whatever
-        // organisation the request names.
+        // Uses the stored design's OrgId, the organisation that the permission check verified.
         if (request.AllApplications && request.Enabled)  // Only one customisation can be set 'AllApplications' to 'true', and this 'AllApplications' customisation must be enabled
         {
-            var allApplicationsCustomisation = await _asyncWebWorkflowUICustomisationRepository.FirstOrDefaultAsync(new WebWorkflowUITopLevelCustomisationByOrgId(request.OrgId));
+            var allApplicationsCustomisation = await _asyncWebWorkflowUICustomisationRepository.FirstOrDefaultAsync(new WebWorkflowUITopLevelCustomisationByOrgId(webWorkflowUICustomisation.OrgId));
             // The design being updated may already be the all-applications one, so matching itself
             // is not a conflict.
             if (allApplicationsCustomisation != null && allApplicationsCustomisation.WebWorkflowUICustomisationId != webWorkflowUICustomisation.WebWorkflowUICustomisationId)
@@ -179,8 +178,8 @@ public class WebWorkflowUICustomisationService : IWebWorkflowUICustomisationServ
                     throw new ArgumentException($"Application with ID {applicationId} not found");
                 }
 
-                // Compared against the request's OrgId, as in the all-applications check above.
-                if (applicationWithWebWorkflowUICustomisation.OrgId != request.OrgId)
+                // Compared against the design's OrgId, as in the all-applications check above.
+                if (applicationWithWebWorkflowUICustomisation.OrgId != webWorkflowUICustomisation.OrgId)
                 {
                     throw new AuthorizationException("You are not authorized to assign a Web Workflow UI Customisation to one or more of the selected Applications");
                 }

@@ -857,6 +857,10 @@ public class AdministrationTests
         var designs = await app.Db().Set<WebWorkflowUICustomisation>().ToDictionaryAsync(x => x.Name, x => x.WebWorkflowUICustomisationId);
         await service.UpdateWebWorkflowUICustomisation(CustomisationUpdate(designs["Portal look"], "Portal look", true, false, appIds[0]));
         await Assert.ThrowsAsync<AuthorizationException>(() => service.UpdateWebWorkflowUICustomisation(CustomisationUpdate(designs["Draft"], "Draft", true, false, appIds[0])));
+        // The application of the organisation that the request names, not the design's.
+        var foreign = CustomisationUpdate(designs["Portal look"], "Portal look", true, false, otherApp.ApplicationId);
+        foreign.OrgId = 2;
+        await Assert.ThrowsAsync<AuthorizationException>(() => service.UpdateWebWorkflowUICustomisation(foreign));
         Assert.Equal("Web Workflow UI Customisation not found!",
             (await Assert.ThrowsAsync<ArgumentException>(() => service.UpdateWebWorkflowUICustomisation(CustomisationUpdate(999, "x", true, true)))).Message);
 
