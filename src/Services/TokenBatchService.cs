@@ -69,7 +69,7 @@ public class TokenBatchService : ITokenBatchService
         }
 
         //check batch naming
-        if (await _asyncTokenBatchRepository.AnyAsync(new TokenBatchByNameSpecification(batchName)))
+        if (await _asyncTokenBatchRepository.AnyAsync(new TokenBatchByNameSpecification(batchName.Trim())))
         {
             throw new ArgumentException("An existing batch has been found with the same name");
         }
@@ -151,7 +151,7 @@ public class TokenBatchService : ITokenBatchService
         //check batch naming
         if (tokenBatch.BatchName.ToLower() != batchName.ToLower().Trim())
         {
-            if (await _asyncTokenBatchRepository.AnyAsync(new TokenBatchByNameSpecification(batchName)))
+            if (await _asyncTokenBatchRepository.AnyAsync(new TokenBatchByNameSpecification(batchName.Trim())))
             {
                 throw new ArgumentException("An existing batch has been found with the same name");
             }

@@ -90,6 +90,7 @@ public class TokenManagementTests
         Assert.Equal("Token Product not found", await Refusal("B2", 999, "300000-300001"));
         Assert.Equal("Serial number(s) in range not valid for the selected product", await Refusal("B2", p, "3000-3001"));
         Assert.Equal("An existing batch has been found with the same name", await Refusal("b1", p, "300000-300001"));
+        Assert.Equal("An existing batch has been found with the same name", await Refusal(" B1 ", p, "300000-300001"));
         Assert.Equal("An existing batch, B1, overlaps with the range provided for this new batch.", await Refusal("B2", p, "100099-100200"));
         Assert.Single(app.Db().Set<TokenBatch>());
     }
