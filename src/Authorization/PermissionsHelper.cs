@@ -78,8 +78,15 @@ namespace ApplicationCore.Authorization
             // A claim qualifies at system scope, at the exact scope, or at the wildcard id 0 of
             // the same scope type.
             return claims
-                .Any(x => (x.StartsWith($"{requestOrgId}/{ScopeTypes.System}~0") || x.StartsWith($"{requestOrgId}/{scopeType}~{scopeId}") || x.StartsWith($"{requestOrgId}/{scopeType}~0"))
+                .Any(x => (x.StartsWith($"{requestOrgId}/{ScopeTypes.System}~0") || StartsWithWholeScope(x, $"{requestOrgId}/{scopeType}~{scopeId}") || x.StartsWith($"{requestOrgId}/{scopeType}~0"))
                         && (x.EndsWith("/*/*") || x.EndsWith("/*/" + objectType) || x.EndsWith("/" + resourceOperation + "/" + objectType)));
+        }
+
+        // True when the claim starts with the prefix and the scope id does not continue with more digits.
+        private static bool StartsWithWholeScope(string claim, string prefix)
+        {
+            return claim.StartsWith(prefix)
+                && (claim.Length == prefix.Length || !char.IsDigit(claim[prefix.Length]));
         }
 
         /// <summary>
