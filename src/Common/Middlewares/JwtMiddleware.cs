@@ -114,10 +114,11 @@ namespace ApplicationCore.Common.Middlewares
                 // attach user to context on successful jwt validation
                 context.Items["AuthData"] = authData;
                 var request = context.Request;              
+                // Buffering lets the original bytes be rewound when the body is not rewritten.
+                request.EnableBuffering();
                 var stream = request.Body;
-                // The body is read without buffering, so every path below must assign a new
-                // request.Body.
-                var originalContent = await new StreamReader(stream).ReadToEndAsync();
+                // The body is read with buffering, so every path below assigns request.Body.
+                var originalContent = await new StreamReader(stream, leaveOpen: true).ReadToEndAsync();
 
                 bool notModified = true;
                 try
@@ -147,11 +148,10 @@ namespace ApplicationCore.Common.Middlewares
                 {
                 }
 
-                // Non-object or unparseable bodies are restored from the text already read.
+                // Non-object or unparseable bodies are rewound to their original bytes.
                 if (notModified)
                 {
-                    var requestData = Encoding.UTF8.GetBytes(originalContent);
-                    stream = new MemoryStream(requestData);
+                    stream.Position = 0;
                 }
                 request.Body = stream;
             }
