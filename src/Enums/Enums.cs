@@ -480,7 +480,7 @@ namespace ApplicationCore.Enums
 
         [Display(Name = "User not found")]
         [Attributes.Error("User not found with the provided username", ErrorSeverity.Error)]
-        UserNotfound = 8,
+        UserNotfound = 9,
     }
     /// <summary>
     /// Value 4 is not used.
