@@ -17,6 +17,7 @@ public class OidcAuthorisationResult
         this.SessionId = sessionId;
         this.CurrentStep = currentStep;
         this.TotalNumberOfSteps = totalNumberOfSteps;
+        this.CurrentAuthenticatorId = currentAuthenticatorId;
     }
 
     /// <summary>
