@@ -68,6 +68,11 @@ public class AzureAdNotificationProcessingService : IAzureAdNotificationProcessi
 
                 identitySourceByTenantId.Add(azureAdIdentitySource.TenantId, azureAdIdentitySource);
             }
+            else if (!VerifyClientSecret(azureAdIdentitySource.UserSubscription!.SubscriptionSecretSalt,
+                    azureAdIdentitySource.UserSubscription!.SubscriptionSecretHash, azureAdChangeNotification.ClientState))
+            {
+                continue;
+            }
 
             if (!azureUsersDeletionProcessingRequestByTenantId.ContainsKey(azureAdIdentitySource.TenantId))
             {
