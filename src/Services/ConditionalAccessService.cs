@@ -306,7 +306,7 @@ namespace ApplicationCore.Services
                     {
                         // For local identity sources the identifier is a numeric user id. A
                         // non-numeric value makes int.Parse throw a FormatException.
-                        if ((await _asyncUserRepository.GetByIdAsync(int.Parse(userAssignment.Identifier))).OrgId != policy.OrgId)
+                        if ((await _asyncUserRepository.GetByIdAsync(int.Parse(userAssignment.Identifier)))?.OrgId != policy.OrgId)
                         {
                             throw new AuthorizationException("You are not authorized to assign a policy to one or more selected Users");
                         }
@@ -475,7 +475,7 @@ namespace ApplicationCore.Services
                     {
                         // The local identifier must parse as an int user id. Its user has to
                         // belong to the requesting organisation.
-                        if ((await _asyncUserRepository.GetByIdAsync(int.Parse(userAssignment.Identifier))).OrgId != request.OrgId)
+                        if ((await _asyncUserRepository.GetByIdAsync(int.Parse(userAssignment.Identifier)))?.OrgId != request.OrgId)
                         {
                             throw new AuthorizationException("You are not authorized to assign a policy to one or more selected Users");
                         }
