@@ -142,7 +142,7 @@ public class OathTokenOtpVerificationService : IOathTokenOtpVerificationService
     }
     
     /// <summary>
-    /// Requires two codes that both fall within 35 steps and are at most one step apart. This
+    /// Requires two codes that both fall within 35 steps and are exactly one step apart. This
     /// confirms the match as consecutive codes rather than a chance collision across the wide
     /// window.
     /// </summary>
@@ -158,7 +158,7 @@ public class OathTokenOtpVerificationService : IOathTokenOtpVerificationService
         // 35 time steps plus/minus to current time
         if (totp.VerifyTotp(otp1ToVerify, out var timeStepMatched1, new VerificationWindow(35, 35)) && 
             totp.VerifyTotp(otp2ToVerify, out var timeStepMatched2, new VerificationWindow(35, 35)) &&
-            Math.Abs(timeStepMatched1 - timeStepMatched2) <= 1)
+            Math.Abs(timeStepMatched1 - timeStepMatched2) == 1)
         {
             // The later of the two matched steps is taken as the token's current position.
             var timeStepMatched = timeStepMatched1 > timeStepMatched2 ? timeStepMatched1 : timeStepMatched2;
