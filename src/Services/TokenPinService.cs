@@ -72,22 +72,22 @@ namespace ApplicationCore.Services
             {
                 case AzureAdIdentitySource ais:
                     var azureAdUser = await _azureADService.GetUserFromAzureById(ais, tokenAssignment.IdentitySourceUserUuid);
-                    upn = azureAdUser.Upn;
+                    upn = azureAdUser?.Upn;
                     objectForPermissionsCheck = azureAdUser;
                     break;
                 case LocalIdentitySource:
                     var user = await _asyncUserRepository.GetByIdAsync(int.Parse(tokenAssignment.IdentitySourceUserUuid));
-                    upn = user.UserName;
+                    upn = user?.UserName;
                     objectForPermissionsCheck = user;
                     break;
                 case OktaIdentitySource ois:
                     var oktaUser = await _oktaService.GetOktaUser(ois, tokenAssignment.IdentitySourceUserUuid);
-                    upn = oktaUser.Profile.Login;
+                    upn = oktaUser?.Profile.Login;
                     objectForPermissionsCheck = oktaUser;
                     break;
                 case SalesForceIdentitySource sis:
                     var salesForceUser = await _salesForceService.GetSalesForceUser(sis, tokenAssignment.IdentitySourceUserUuid);
-                    upn = salesForceUser.Username;
+                    upn = salesForceUser?.Username;
                     objectForPermissionsCheck = salesForceUser;
                     break;
                 default:
