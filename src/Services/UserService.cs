@@ -56,7 +56,7 @@ namespace ApplicationCore.Services
             }
 
             var subDomain = await _userAuthenticationService.GetOrganisationSafeIdSubdomain(createUserRequest.OrgId);
-            var userNameWithDomain = $"{createUserRequest.Username}@{subDomain}.tokenservice.example";
+            var userNameWithDomain = string.IsNullOrWhiteSpace(createUserRequest.Username) ? null : $"{createUserRequest.Username}@{subDomain}.tokenservice.example";
 
             var createdUser = new User(
                 createUserRequest.FirstName,
