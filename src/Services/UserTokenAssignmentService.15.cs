@@ -114,7 +114,7 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
                                 // With group routing active, a user outside every filtered group
                                 // goes to the unfiltered directory. If there is none, the token is
                                 // skipped altogether.
-                                if (identitySourceIdByUpn.Count > 0)
+                                if (identitySourcesIdsRequiringTokenAssignmentCleardown != null)
                                 {
                                     if (identitySourceIdByUpn.TryGetValue(azureToken.Upn, out int identitySourceIdForGroup))
                                     {
