@@ -85,6 +85,19 @@ namespace ApplicationCore.Services
                     throw new ArgumentException("This token cannot be assigned as its current condition is set to " +
                                                 token.TokenCondition.Name);
 
+                // Directories that allow one user per token reject a second assignment of the same
+                // token. This count runs before the seed update and any Azure assignment.
+                if (identitySource.OneUserPerIdentitySourceToken)
+                {
+                    //check not already assigned
+                    var count = await _asyncTokenAssignmentRepository.CountAsync(
+                        new TokenAssignmentByIdentitySourceIdAndTokenIdSpecification(
+                            identitySource.IdentitySourceId, token.TokenId));
+
+                    if (count > 0)
+                        throw new AuthorizationException("Token already assigned!");
+                }
+
                 // The new seed is stored and the time skew or counter reset to 0 before any
                 // directory call. This means the token data handed to Azure further down already
                 // carries the requested secret.
@@ -133,19 +146,6 @@ namespace ApplicationCore.Services
                     // Activation was requested but failed in Azure. The assignment still succeeds,
                     // but it is recorded as not activated.
                     if (request.ActivateToken) activated = !result.ActivationError;
-                }
-
-                // Directories that allow one user per token reject a second assignment of the same
-                // token. This count runs after the Azure assignment has already happened.
-                if (identitySource.OneUserPerIdentitySourceToken)
-                {
-                    //check not already assigned
-                    var count = await _asyncTokenAssignmentRepository.CountAsync(
-                        new TokenAssignmentByIdentitySourceIdAndTokenIdSpecification(
-                            identitySource.IdentitySourceId, token.TokenId));
-
-                    if (count > 0)
-                        throw new AuthorizationException("Token already assigned!");
                 }
 
                 // A failure to save the record is only logged. The method carries on and still
@@ -660,7 +660,7 @@ namespace ApplicationCore.Services
                     $"Token {request.SoftwareOathTokenAuthenticationMethodId} was not uassigned from user {request.AzureUserId}. {ex.Message}",
                     GetErrorTypeFromException(ex), ActivityType.UnassignToken);
                 OnTaskProgress(this,
-                    new ProgressEventArgs { Finished = true, Message = "Error: " + ex.Message });
+                    new ProgressEventArgs { Finished = true, Message = "Error: " + ex.Message, Error = true });
             }
         }
 
