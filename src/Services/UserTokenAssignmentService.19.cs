@@ -31,10 +31,11 @@ namespace ApplicationCore.Services
             string userIdMakingRequest,
             int? azureKeyVaultId)
         {
+            var tokenAssignmentsUnassgined = new List<TokenAssignment>();
+            var unassignmentLoopFinished = false;
             try
             {
                 var atLeastOneError = false;
-                var tokenAssignmentsUnassgined = new List<TokenAssignment>();
 
                 // Assignments are collected and removed only after the loop, because removing from
                 // token.TokenAssignments while enumerating it would invalidate the enumerator.
@@ -175,6 +176,7 @@ namespace ApplicationCore.Services
                     }
                 }
 
+                unassignmentLoopFinished = true;
                 foreach (var tokenAssignment in tokenAssignmentsUnassgined)
                 {
                     token.TokenAssignments.Remove(tokenAssignment);
@@ -199,6 +201,24 @@ namespace ApplicationCore.Services
             }
             catch (Exception e)
             {
+                // Assignments already removed remotely before the error are still dropped locally.
+                if (!unassignmentLoopFinished && tokenAssignmentsUnassgined.Count > 0)
+                {
+                    foreach (var unassigned in tokenAssignmentsUnassgined)
+                    {
+                        token.TokenAssignments.Remove(unassigned);
+                    }
+
+                    try
+                    {
+                        await _asyncTokenRepository.UpdateAsync(token);
+                    }
+                    catch (Exception)
+                    {
+                        // The original error is returned below.
+                    }
+                }
+
                 return new RemoveAllTokenAssignmentsFromTokenResult
                 {
                     Success = false,
