@@ -201,19 +201,32 @@ namespace ApplicationCore.Services
                 if (identitySource.UseNewApi == false)
                 {
                     // Forwards the inner service's progress events to this service's subscribers.
-                    // The handler is never removed, so each call adds another subscription to the
-                    // shared service.
+                    // The handler is removed once the call completes.
                     EventHandler<ProgressEventArgs> targetEventHandler = (o, e) => { this.OnTaskProgress(this, e); };
                     _azureADTokenService.OnTaskProgress += targetEventHandler;
 
-                    azureAdAssignTokenResult = await _azureADTokenService.AssignToken(identitySource, azureTokenAssignmentRequest.Upn, oathToken, azureTokenAssignmentRequest.ActivateToken, tokenBatch, azureTokenAssignmentRequest.TimeSkew, azureTokenAssignmentRequest.UserIdMakingRequest, azureTokenAssignmentRequest.AzureKeyVaultId);
+                    try
+                    {
+                        azureAdAssignTokenResult = await _azureADTokenService.AssignToken(identitySource, azureTokenAssignmentRequest.Upn, oathToken, azureTokenAssignmentRequest.ActivateToken, tokenBatch, azureTokenAssignmentRequest.TimeSkew, azureTokenAssignmentRequest.UserIdMakingRequest, azureTokenAssignmentRequest.AzureKeyVaultId);
+                    }
+                    finally
+                    {
+                        _azureADTokenService.OnTaskProgress -= targetEventHandler;
+                    }
                 }
                 else
                 {
                     EventHandler<ProgressEventArgs> targetEventHandler = (o, e) => { this.OnTaskProgress(this, e); };
                     _azureAdV2TokenService.OnTaskProgress += targetEventHandler;
 
-                    azureAdAssignTokenResult = await _azureAdV2TokenService.AssignToken(identitySource, adUser.Id, oathToken, azureTokenAssignmentRequest.ActivateToken, tokenBatch, azureTokenAssignmentRequest.TimeSkew);
+                    try
+                    {
+                        azureAdAssignTokenResult = await _azureAdV2TokenService.AssignToken(identitySource, adUser.Id, oathToken, azureTokenAssignmentRequest.ActivateToken, tokenBatch, azureTokenAssignmentRequest.TimeSkew);
+                    }
+                    finally
+                    {
+                        _azureAdV2TokenService.OnTaskProgress -= targetEventHandler;
+                    }
                 }
 
                 // A reported error aborts before any database record is written, so the local
