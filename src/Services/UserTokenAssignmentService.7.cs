@@ -83,12 +83,12 @@ public partial class UserTokenAssignmentService
         }
 
         //Get all tokens with duplicate upns and replace List of bulk tokens with duplicates
-        var upnsThatAreDuplicated = oktaBulkTokenAssignmentRequest.BulkTokenRequests.GroupBy(x => x.Upn).Where(g => g.Count() > 1).Select(x => x.Key).ToList();
+        var upnsThatAreDuplicated = oktaBulkTokenAssignmentRequest.BulkTokenRequests.GroupBy(x => x.Upn, StringComparer.OrdinalIgnoreCase).Where(g => g.Count() > 1).Select(x => x.Key).ToList();
 
         // Requests that have already failed are skipped, so each RequestId gets at most one
         // failure entry. Every request sharing a duplicated UPN fails, including the first one.
-        // The UPN grouping here is case-sensitive.
-        foreach (var request in oktaBulkTokenAssignmentRequest.BulkTokenRequests.Where(x => upnsThatAreDuplicated.Contains(x.Upn) && !result.FailedBulkTokenActionResults.Any(n => n.RequestId == x.RequestId)))
+        // The UPN grouping here is case-insensitive.
+        foreach (var request in oktaBulkTokenAssignmentRequest.BulkTokenRequests.Where(x => upnsThatAreDuplicated.Contains(x.Upn, StringComparer.OrdinalIgnoreCase) && !result.FailedBulkTokenActionResults.Any(n => n.RequestId == x.RequestId)))
         {
             var bulkTokenActionResult = new BulkTokenActionResult
             {
