@@ -74,13 +74,13 @@ namespace ApplicationCore.Services
 				}
 			}
 
-			var upnsThatAreDuplicated = oktaBulkTokenUnassignmentRequest.BulkTokenRequests.GroupBy(x => x.Upn)
+			var upnsThatAreDuplicated = oktaBulkTokenUnassignmentRequest.BulkTokenRequests.GroupBy(x => x.Upn, StringComparer.OrdinalIgnoreCase)
 													  .Where(g => g.Count() > 1)
 													  .Select(x => x.Key).ToList();
 
 			// Every request sharing a UPN fails, not just the extra ones. Requests already failed
 			// for an unknown product are skipped so that no request gets two failure entries.
-			foreach (var duplicateRequest in oktaBulkTokenUnassignmentRequest.BulkTokenRequests.Where(x => upnsThatAreDuplicated.Contains(x.Upn) && !finalResult.FailedBulkTokenActionResults.Any(n => n.RequestId == x.RequestId)))
+			foreach (var duplicateRequest in oktaBulkTokenUnassignmentRequest.BulkTokenRequests.Where(x => upnsThatAreDuplicated.Contains(x.Upn, StringComparer.OrdinalIgnoreCase) && !finalResult.FailedBulkTokenActionResults.Any(n => n.RequestId == x.RequestId)))
 			{
 				var failedResult = new BulkTokenActionResult
 				{
