@@ -410,8 +410,8 @@ namespace ApplicationCore.Services
                             await _asyncTokenRepository
                                 .SingleAsync(new TokenByOrgIdAndAssetNumberWithProductSpecification(request.OrgId,
                                     request.AssetNumber));
-                        // Only the asset-number lookup checks the product type. The other two
-                        // lookups assume an OATH token.
+                        // The asset-number lookup loads the product and checks its type here. The
+                        // other two lookups are checked after the switch.
                         if (token.TokenProduct.TokenProductType != TokenProductType.OathOtpToken)
                         {
                             throw new ArgumentException(("Token found is not an OATH token"));
@@ -420,6 +420,12 @@ namespace ApplicationCore.Services
                         break;
                     default:
                         throw new ArgumentException("Unknown token identifier type");
+                }
+
+                var tokenProduct = await _asyncTokenProductRepository.GetByIdAsync(token.TokenProductId);
+                if (tokenProduct == null || tokenProduct.TokenProductType != TokenProductType.OathOtpToken)
+                {
+                    throw new ArgumentException("Token found is not an OATH token");
                 }
 
                 if (!(await PermissionsHelper.CanUserOperateResource(request.PermissionsClaimValue, token, "ASN")))
@@ -470,8 +476,19 @@ namespace ApplicationCore.Services
                 }
             }
 
-            // A row is always added. Nothing here looks for an existing assignment of this token,
-            // so repeated calls add duplicate rows.
+            // An existing assignment of this token to the user is reused, so repeated calls do
+            // not add duplicate rows.
+            var existingAssignment =
+                await _asyncTokenAssignmentRepository.FirstOrDefaultAsync(
+                    new TokenAssignmentByIdentitySourceIdAndUserUuidAndTokenIdSpecification(token.TokenId,
+                        localIdentitySource.IdentitySourceId, user.UserId.ToString()));
+
+            if (existingAssignment != null)
+            {
+                existingAssignment.Activated = true;
+                await _asyncTokenAssignmentRepository.UpdateAsync(existingAssignment);
+            }
+            else
             await _asyncTokenAssignmentRepository.AddAsync(new TokenAssignment()
             {
                 TokenId = token.TokenId,
