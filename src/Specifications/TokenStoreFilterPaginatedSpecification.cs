@@ -11,6 +11,7 @@ namespace ApplicationCore.Specifications
         public TokenStoreFilterPaginatedSpecification(int skip, int take, int orgId)
         {
             Query.Where(i => i.OrgId == orgId)
+                 .OrderBy(i => i.TokenStoreId)
                  .Skip(skip)
                  .Take(take);
         }
