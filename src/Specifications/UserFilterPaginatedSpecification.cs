@@ -25,6 +25,7 @@ public class UserFilterPaginatedSpecification : Specification<User>
                 .ThenInclude(x => x.Tokens)
                 .ThenInclude(x => x.TokenProduct);
         // Paging applies after the filter; skip 20, take 10 returns the third page of ten.
+        Query.OrderBy(x => x.Email);
         Query.Skip(skip).Take(take);
         
     }
@@ -38,6 +39,7 @@ public class UserFilterPaginatedSpecification : Specification<User>
                         && !x.LiveView
                         && (string.IsNullOrWhiteSpace(emailAddress) || x.Email.ToUpper().Contains(emailAddress.ToUpper()))
                         && (string.IsNullOrWhiteSpace(name) || x.FirstName.ToUpper().Contains(name.ToUpper()) || x.LastName.ToUpper().Contains(name.ToUpper())));
+        Query.OrderBy(x => x.Email);
         Query.Include(x => x.Tokens)
                 .ThenInclude(x => x.TokenProduct);
         Query.Include(x => x.Roles);
