@@ -15,7 +15,7 @@ public class UserSelect2FilterPaginatedSpecification : Specification<User>
 
         string firstNameValue = term;
         string lastNameValue = term;
-        string[] values = term.Split(' ');
+        string[] values = term.Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
         if (values.Length > 1)
         {
             firstNameValue = values[0];
@@ -23,6 +23,7 @@ public class UserSelect2FilterPaginatedSpecification : Specification<User>
         }
         // Users with no user name never match, even with an empty term.
         Query.Where(x => x.OrgId == orgId && !string.IsNullOrWhiteSpace(x.UserName) && (string.IsNullOrWhiteSpace(term) || x.UserName.ToUpper().Contains(term.ToUpper())|| x.FirstName.ToUpper().Contains(firstNameValue.ToUpper()) || x.LastName.ToUpper().Contains(lastNameValue.ToUpper())));
+        Query.OrderBy(x => x.Email);
         Query.Skip(skip).Take(take);
     }
 }
