@@ -30,6 +30,10 @@ public class PermissionsTests
         Assert.False(await PermissionsHelper.CanUserOperateResource("1/TKS~8/0/RD/TOK", Token, "RD"));
         Assert.False(await PermissionsHelper.CanUserOperateResource("1/TKS~7/0/RD/TOK", Token, "DE"));
         Assert.False(await PermissionsHelper.CanUserOperateResource(" ", Token, "RD"));
+
+        // A claim for store 12 does not cover store 1.
+        Assert.True(PermissionsHelper.CanUserPotentiallyOperateResource("1/TKS~1/0/RD/TOK", 1, "TOK", "RD", "TKS~1"));
+        Assert.False(PermissionsHelper.CanUserPotentiallyOperateResource("1/TKS~12/0/RD/TOK", 1, "TOK", "RD", "TKS~1"));
     }
 
     [Fact]

@@ -166,6 +166,18 @@ public class ProgramTests
         Assert.Equal(("ann", "[1,2]"), (auth.Username, body));
     }
 
+    [Fact]
+    public async Task ValidTokenPassesBinaryBodiesByteForByte()
+    {
+        using var app = new TestApp();
+        var client = await Serve(app, context => context.Request.Body.CopyToAsync(context.Response.Body));
+        var bytes = new byte[] { 0xFF, 0xD8, 0x00, 0x80, 0x7B };
+        var request = new HttpRequestMessage(HttpMethod.Post, "/upload") { Content = new ByteArrayContent(bytes) };
+        request.Headers.TryAddWithoutValidation("Authorization", Jwt());
+
+        Assert.Equal(bytes, await (await client.SendAsync(request)).Content.ReadAsByteArrayAsync());
+    }
+
     // ---------------------------------------------------------------- J03 exception handling
 
     [Fact]

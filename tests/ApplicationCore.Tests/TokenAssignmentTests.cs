@@ -164,6 +164,8 @@ public class TokenAssignmentTests
         var byAsset = Assign();
         byAsset.TokenIdentifierType = TokenIdentifierType.AssetNumber;
         byAsset.AssetNumber = "A3";
+        // The second assignment of the same token keeps its one row, which the unassignment frees.
+        await service.AssignTokenToUser(byId);
         await service.AssignTokenToUser(byId);
         await service.AssignTokenToUser(bySerial);
         await service.AssignTokenToUser(byAsset);

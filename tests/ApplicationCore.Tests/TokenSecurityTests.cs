@@ -195,6 +195,7 @@ public class TokenSecurityTests
 
         Assert.False((await service.VerifyOtpAndResyncToken(token, product, Otp(36))).Item1);
         Assert.False((await service.VerifyTwoOtpsAndResyncToken(token, product, Otp(3), Otp(5))).Item1);
+        Assert.False((await service.VerifyTwoOtpsAndResyncToken(token, product, Otp(3), Otp(3))).Item1);
         Assert.Equal(0, StoredSkew(app, token.TokenId));
 
         // The two codes may come in either order; the later step is stored.

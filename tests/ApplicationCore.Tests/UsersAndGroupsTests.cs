@@ -124,13 +124,15 @@ public class UsersAndGroupsTests
         var subscription = Assert.Single(tenant.Subscriptions);
         tenant.Users.RemoveAll(u => u.Id.StartsWith("gone"));
 
-        // The first notification carries a wrong client state and is dropped; the other two are
-        // queued as one request of the tenant and processed by UserService.ProcessUsersDeletion.
+        // The first and the last notification carry a wrong client state and are dropped; the
+        // other two are queued as one request of the tenant and processed by
+        // UserService.ProcessUsersDeletion.
         await app.Get<IAzureAdNotificationProcessingService>().ProcessUserDeletionNotifications(
         [
             UserDeleted(subscription.Id, "wrong", "keep"),
             UserDeleted(subscription.Id, subscription.ClientState, "gone1"),
             UserDeleted(subscription.Id, subscription.ClientState, "gone2"),
+            UserDeleted(subscription.Id, "wrong", "keep"),
         ]);
         await Queue(app).WaitForProcessor($"AUDPR{source.IdentitySourceId}");
 
@@ -367,7 +369,8 @@ public class UsersAndGroupsTests
         await service.DeleteUser(new UserDeletionRequest(ServiceType.AdminConsole, Admin, "1") { UserId = aliceId, PermissionsClaimValue = TestApp.AllPermissions });
         Assert.False(await logins.ValidateUserPassword(login.UserName, "Alice-Pass1"));
         var db = app.Db();
-        Assert.Equal(["Bob", "David"], await db.Set<User>().OrderBy(x => x.UserId).Select(x => x.FirstName).ToListAsync());
+        Assert.Equal([("Bob", null), ("David", "dave@acme.tokenservice.example")],
+            (await db.Set<User>().OrderBy(x => x.UserId).ToListAsync()).Select(x => (x.FirstName, x.UserName)));
         var david = await db.Set<User>().SingleAsync(x => x.UserId == dave.UserId);
         Assert.Equal(("david@mail.example", "dave@acme.tokenservice.example", true), (david.Email, david.UserName, david.UserDisabled));
         var daveLogin = await db.Set<UserLogin>().SingleAsync(x => x.UserId == dave.UserId);
