@@ -1,4 +1,5 @@
-// Another version's primary constructor and fields, moved verbatim from .7.cs; out of the build.
+// Another version's primary constructor and fields, moved verbatim from
+// UserTokenAssignmentService.OktaBulkAssignment.cs; out of the build.
 public partial class UserTokenAssignmentService(
     IAsyncRepository<ActivityLog> asyncActivityLogRepository,
     IAsyncRepository<IdentitySource> asyncIdentitySourceRepository,
