@@ -15,8 +15,9 @@ using System.Threading;
 using System;
 
 // Methods of another version of AuthenticationWorkflowService, moved here from
-// AuthenticationWorkflowService.5.cs and .3.cs. They use fields, services and types that no other
-// file of this version has, nothing calls them, and .6's ProcessWorkflowStepResponse and .4's
+// AuthenticationWorkflowService.RfidAndDeviceFingerprintResponses.cs and .SessionData.cs. They use
+// fields, services and types that no other file of this version has, nothing calls them, and
+// .WorkflowStepResponse.cs's ProcessWorkflowStepResponse and .AuthenticationMethodOptions.cs's
 // GetAuthenticationMethodOptions do their work; so this file stays out of the build
 // (src/ApplicationCore.csproj, Compile Remove) and the README names it.
 namespace ApplicationCore.Services

@@ -1,7 +1,0 @@
-using ApplicationCore.Interfaces;
-
-namespace ApplicationCore.Services;
-
-public partial class AuthenticationWorkflowService : IAuthenticationWorkflowService
-{
-}
