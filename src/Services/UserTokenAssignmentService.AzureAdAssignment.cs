@@ -52,7 +52,7 @@ namespace ApplicationCore.Services
                     var otpTokenPolicySpec = new OtpTokenPolicyByOrgIdSpecification(organisation.OrgId);
                     // FirstAsync throws if the organisation has no OTP token policy, which reaches
                     // the outer catch before any token lookup happens.
-                    otpTokenPolicy = (OtpTokenPolicy)await _asyncOtpTokenPolicyRepository.FirstAsync(otpTokenPolicySpec);
+                    otpTokenPolicy = await _asyncOtpTokenPolicyRepository.FirstAsync(otpTokenPolicySpec);
 
                     // An email address and name are needed whenever a QR code is emailed, and also
                     // for an app-only install when the policy encrypts QR codes. They are

@@ -38,7 +38,7 @@ public class ProgramTests
     /// </summary>
     private static async Task<HttpClient> Serve(TestApp app, RequestDelegate endpoint)
     {
-        ((IApplicationBuilder)app.App).Run(endpoint);
+        app.App.Run(endpoint);
         var server = new TestServer(app.App.Services);
         await ((IServer)server).StartAsync(new Pipeline(((IApplicationBuilder)app.App).Build()), CancellationToken.None);
         return server.CreateClient();
