@@ -383,11 +383,11 @@ public partial class UserTokenAssignmentService : IUserTokenAssignmentService
                             AlternativeAssignmentProcess = false
                         });
                     }
-                    catch (Exception one)
+                    catch (Exception e)
                     {
                         // A failed database save is only logged. The request still counts as
                         // successful, and QR or app install still goes ahead.
-                        _logger.LogError(one, "An error occured whilst saving Token Assignment to the db");
+                        _logger.LogError(e, "An error occured whilst saving Token Assignment to the db");
                     }
 
                     // With no install type, nothing more is queued for this request.
