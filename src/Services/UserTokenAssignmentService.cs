@@ -410,18 +410,12 @@ namespace ApplicationCore.Services
                             await _asyncTokenRepository
                                 .SingleAsync(new TokenByOrgIdAndAssetNumberWithProductSpecification(request.OrgId,
                                     request.AssetNumber));
-                        // The asset-number lookup loads the product and checks its type here. The
-                        // other two lookups are checked after the switch.
-                        if (token.TokenProduct.TokenProductType != TokenProductType.OathOtpToken)
-                        {
-                            throw new ArgumentException(("Token found is not an OATH token"));
-                        }
-
                         break;
                     default:
                         throw new ArgumentException("Unknown token identifier type");
                 }
 
+                // Whichever lookup found the token, its product must be an OATH one.
                 var tokenProduct = await _asyncTokenProductRepository.GetByIdAsync(token.TokenProductId);
                 if (tokenProduct == null || tokenProduct.TokenProductType != TokenProductType.OathOtpToken)
                 {
