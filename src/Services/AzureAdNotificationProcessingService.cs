@@ -34,9 +34,9 @@ public class AzureAdNotificationProcessingService : IAzureAdNotificationProcessi
         {
             if (!identitySourceByTenantId.TryGetValue(azureAdChangeNotification.TenantId, out var azureAdIdentitySource))
             {
-                // A tenant is looked up at most once per batch, and only a source that passed
-                // every check is cached. A tenant with no source, no user subscription or a bad
-                // secret is looked up again for each of its notifications.
+                // A tenant is looked up at most once per batch, and only a source with a user
+                // subscription is cached. A tenant with no source or no user subscription is
+                // looked up again for each of its notifications.
                 azureAdIdentitySource = await _asyncAzureAdIdentitySourceRepository.FirstOrDefaultAsync(new AzureIdentitySourceWithUserSubscriptionByTenantIdSpecification(azureAdChangeNotification.TenantId));
 
                 if (azureAdIdentitySource == null)
@@ -58,17 +58,14 @@ public class AzureAdNotificationProcessingService : IAzureAdNotificationProcessi
 
                     continue;
                 }
-                else if (!VerifyClientSecret(azureAdIdentitySource.UserSubscription!.SubscriptionSecretSalt,
-                        azureAdIdentitySource.UserSubscription!.SubscriptionSecretHash, azureAdChangeNotification.ClientState))
-                {
-                    // A notification whose client state does not match the stored hash is dropped
-                    // without queuing anything.
-                    continue;
-                }
 
                 identitySourceByTenantId.Add(azureAdIdentitySource.TenantId, azureAdIdentitySource);
             }
-            else if (!VerifyClientSecret(azureAdIdentitySource.UserSubscription!.SubscriptionSecretSalt,
+
+            // Every notification's client state is checked against the stored hash, whether or
+            // not its source was cached; one that does not match is dropped without queuing
+            // anything.
+            if (!VerifyClientSecret(azureAdIdentitySource.UserSubscription!.SubscriptionSecretSalt,
                     azureAdIdentitySource.UserSubscription!.SubscriptionSecretHash, azureAdChangeNotification.ClientState))
             {
                 continue;
