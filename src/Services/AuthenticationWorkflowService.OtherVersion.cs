@@ -669,7 +669,7 @@ namespace ApplicationCore.Services
                     //get assignemnt
                     var activeTokenAssignment = await _tokenAssignmentRepository.GetLastActiveTokenAssignmentForTokenPolicyOrNullAsync(authenticationUser.Id, tokenPolicies.First().Id);
                     var challengePosition = Mod(BitConverter.ToInt32(Convert.FromHexString(_keyedHashAlgorithm.HashUtf8StringToBytesAndWriteToHex(DateTime.UtcNow.ToShortDateString()))), activeTokenAssignment!.GridCardToken.TotalPositions);
-                    var requestedValue = activeTokenAssignment.GridCardToken.Cards.ElementAt(challengePosition / activeTokenAssignment.GridCardToken.TotalPositions);
+                    var requestedValue = activeTokenAssignment.GridCardToken.Cards.ElementAt(challengePosition);
                     
                     var isCorrect = (string)response == _keyedHashAlgorithm.HashUtf8StringToBytesAndWriteToHex(requestedValue);
                     switch (isCorrect)

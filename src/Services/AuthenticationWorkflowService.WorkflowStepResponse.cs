@@ -82,7 +82,7 @@ public partial class AuthenticationWorkflowService: IAuthenticationWorkflowServi
             switch (validAuthenticationMethodsForCurrentStep[0]) //Here we are only considering the first authentication method for the current step
             {
                 case "SPASS":
-                    if (string.IsNullOrWhiteSpace((string)processWorkflowStepResponseRequest.Response) && sessionData.ServiceProviderType==ServiceProviderType.Eam)
+                    if (string.IsNullOrWhiteSpace(processWorkflowStepResponseRequest.Response as string) && sessionData.ServiceProviderType==ServiceProviderType.Eam)
                     {
                         return new AgentDisplayPromptInstruction(sessionData.ServiceProviderType, sessionData.SessionId, sessionData.SessionWorkflowSteps[sessionData.CurrentStep - 1], await GetAuthenticationMethodOptions(sessionData), sessionData.CurrentStep, sessionData.SessionWorkflowSteps.Count, null, null, null, sessionData.CurrentAuthenticatorId, "Password cannot be blank!");
                     }

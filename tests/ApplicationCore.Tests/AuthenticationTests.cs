@@ -595,6 +595,10 @@ public class AuthenticationTests
         };
         var chapGranted = Property(await nps.Verify(mschap, "https://sts.example"), "Value");
         Assert.Equal((true, false), ((bool)Property(chapGranted, "validAccess"), (bool)Property(chapGranted, "authCode")));
+        // A static password step takes no MS-CHAPv2 answer: it is refused, not a server error.
+        mschap.Session_id = NpsSession(app, ids, "SPASS");
+        var spassDenied = await nps.Verify(mschap, "https://sts.example");
+        Assert.Equal((0, false), ((int)Property(spassDenied, "StatusCode"), (bool)Property(Property(spassDenied, "Value"), "validAccess")));
 
         var unknownClient = await nps.MfaCheck(new NpsExtensionMfaCheckRequest { Username = "alice@org.example" }, "other", "https://sts.example");
         Assert.Equal((400, "A service provider has not been found for this Radius client"), ((int)Property(unknownClient, "StatusCode"), (string)Property(unknownClient, "message")));
